@@ -1,0 +1,137 @@
+namespace IxveRo.Services.Cloud;
+
+/// <summary>POS kullanıcısı üzerinden OblaLia destek çağrıları.</summary>
+public sealed class SupportTicketCloudService
+{
+    private readonly OblaLiaApiClient _api;
+
+    public SupportTicketCloudService(OblaLiaApiClient api) => _api = api;
+
+    public async Task<(bool Ok, string? Error, OmniApiCredentials? Creds)> TryGetCredentialsAsync()
+    {
+        var creds = await OmniApiCredentials.FromStoreAsync().ConfigureAwait(false);
+        if (!creds.IsValid)
+        {
+            return (false,
+                "Bulut bağlantısı yok. Yönetim → Bulut Bağlantısı üzerinden OblaLia API adresini girin.",
+                null);
+        }
+
+        if (LooksLikeMelvotroKurumsalLicenseHost(creds.BaseUrl))
+        {
+            return (false,
+                "Destek için MelvotroKurumsal lisans API adresi kullanılamaz. Yönetim → Bulut Bağlantısı'nda OblaLia Cloud API adresini kullanın (ör. https://api.cloudpos.example).",
+                null);
+        }
+
+        return (true, null, creds);
+    }
+
+    private static bool LooksLikeMelvotroKurumsalLicenseHost(string? baseUrl)
+    {
+        if (!Uri.TryCreate((baseUrl ?? "").Trim(), UriKind.Absolute, out var uri))
+            return false;
+        var host = uri.Host;
+        return host.Contains("license-host.example", StringComparison.OrdinalIgnoreCase)
+               || host.Contains("nexakurumsal", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public async Task<OmniApiCallResult<SupportTicketListResponse>> ListAsync(CancellationToken ct = default)
+    {
+        var (ok, err, creds) = await TryGetCredentialsAsync().ConfigureAwait(false);
+        if (!ok || creds is null)
+            return OmniApiCallResult<SupportTicketListResponse>.Fail(
+                err ?? "Bulut bağlantısı yok.",
+                "AUTH_HEADERS_MISSING");
+        return await _api.GetSupportTicketsAsync(creds, ct).ConfigureAwait(false);
+    }
+
+    public async Task<OmniApiCallResult<SupportTicketCreateResponse>> CreateAsync(
+        SupportTicketCreateRequestDto request,
+        CancellationToken ct = default)
+    {
+        var (ok, err, creds) = await TryGetCredentialsAsync().ConfigureAwait(false);
+        if (!ok || creds is null)
+            return OmniApiCallResult<SupportTicketCreateResponse>.Fail(
+                err ?? "Bulut bağlantısı yok.",
+                "AUTH_HEADERS_MISSING");
+        return await _api.CreateSupportTicketAsync(creds, request, ct).ConfigureAwait(false);
+    }
+
+    public async Task<OmniApiCallResult<SupportTicketMessagesResponse>> GetThreadAsync(
+        Guid ticketId,
+        CancellationToken ct = default)
+    {
+        var (ok, err, creds) = await TryGetCredentialsAsync().ConfigureAwait(false);
+        if (!ok || creds is null)
+            return OmniApiCallResult<SupportTicketMessagesResponse>.Fail(
+                err ?? "Bulut bağlantısı yok.",
+                "AUTH_HEADERS_MISSING");
+        return await _api.GetSupportMessagesAsync(creds, ticketId, ct).ConfigureAwait(false);
+    }
+
+    public async Task<OmniApiCallResult<SupportTicketMessagesResponse>> SendAsync(
+        Guid ticketId,
+        string message,
+        CancellationToken ct = default)
+    {
+        var (ok, err, creds) = await TryGetCredentialsAsync().ConfigureAwait(false);
+        if (!ok || creds is null)
+            return OmniApiCallResult<SupportTicketMessagesResponse>.Fail(
+                err ?? "Bulut bağlantısı yok.",
+                "AUTH_HEADERS_MISSING");
+        return await _api.SendSupportMessageAsync(
+                creds,
+                ticketId,
+                new SupportTicketMessageRequestDto { Message = message },
+                ct)
+            .ConfigureAwait(false);
+    }
+
+    public async Task<OmniApiCallResult<SupportUnreadCountResponse>> UnreadCountAsync(
+        CancellationToken ct = default)
+    {
+        var (ok, err, creds) = await TryGetCredentialsAsync().ConfigureAwait(false);
+        if (!ok || creds is null)
+            return OmniApiCallResult<SupportUnreadCountResponse>.Fail(
+                err ?? "Bulut bağlantısı yok.",
+                "AUTH_HEADERS_MISSING");
+        return await _api.GetSupportUnreadCountAsync(creds, ct).ConfigureAwait(false);
+    }
+}
+
+public sealed class SupportTicketListResponse
+{
+    public bool Success { get; set; }
+    public List<SupportTicketListItemDto> Items { get; set; } = new();
+    public string? Message { get; set; }
+}
+
+public sealed class SupportTicketDetailResponse
+{
+    public bool Success { get; set; }
+    public SupportTicketDetailDto? Item { get; set; }
+    public string? Message { get; set; }
+}
+
+public sealed class SupportTicketMessagesResponse
+{
+    public bool Success { get; set; }
+    public SupportTicketDetailDto? Ticket { get; set; }
+    public List<SupportTicketMessageDto> Items { get; set; } = new();
+    public string? Message { get; set; }
+}
+
+public sealed class SupportTicketCreateResponse
+{
+    public bool Success { get; set; }
+    public Guid? TicketId { get; set; }
+    public string? Message { get; set; }
+}
+
+public sealed class SupportUnreadCountResponse
+{
+    public bool Success { get; set; }
+    public int Count { get; set; }
+    public string? Message { get; set; }
+}
