@@ -556,7 +556,7 @@ public class LicenseExpired : ComponentBase
             DialogService,
             TabletExit,
             Snackbar,
-            kioskAllowed: false);
+            hasPendingCart: false);
     }
 
     private const string PageStyles = """

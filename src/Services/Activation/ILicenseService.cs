@@ -72,3 +72,22 @@ public class LicenseStartupDecision
     public string Message { get; set; } = string.Empty;
     public bool UsedOfflineGrace { get; set; }
 }
+
+public interface ILicenseService
+{
+    Task<LicenseStartupDecision> ResolveStartupUiGateAsync();
+    Task<LicenseStartupDecision> RecheckAuthoritativeAsync();
+    Task<ActivationResult> ActivateAsync(string customerName, string companyName, string email, string phone, string address);
+    Task<(ActivationResult Result, LicenseStartupRoute Route)> RestoreAsync();
+    string GetCloudUrl();
+    Task<string> GetDeviceSerialAsync();
+    Task<bool> IsActivatedAsync();
+    string? GetLicenseKey();
+    string? GetCustomerName();
+    string GetCompanyName();
+    string GetCustomerEmail();
+    string GetCustomerPhone();
+    string GetCustomerAddress();
+    DateTime? GetLicenseExpirationDate();
+    void ApplyServerValidUntil(DateTime utc);
+}

@@ -95,7 +95,7 @@ public sealed class CloudCatalogSyncService
         return collectionsError ?? await PullCustomerMovementsAsync(db, creds, cancellationToken);
     }
 
-    public async Task<(bool, string?, int)> PerformInitialCatalogTransitionAsync(
+    public async Task<(bool Success, string? Error, int ProductCount)> PerformInitialCatalogTransitionAsync(
         PelvaZaDbContext db,
         OmniApiCredentials creds,
         CancellationToken cancellationToken)

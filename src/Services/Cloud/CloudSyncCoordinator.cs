@@ -13,7 +13,7 @@ public sealed class CloudSyncCoordinator : BackgroundService
 {
     private readonly IServiceScopeFactory _scopes;
     private readonly IDatabaseInitializationService _dbInit;
-    private readonly OblaLiaApiClient _api;
+    private readonly OmniMarketApiClient _api;
     private readonly CloudCatalogSyncService _catalog;
     private readonly CloudOutboundSyncService _outbound;
     private readonly PosPersonnelSyncService _personnel;
@@ -36,7 +36,7 @@ public sealed class CloudSyncCoordinator : BackgroundService
     public CloudSyncCoordinator(
         IServiceScopeFactory scopes,
         IDatabaseInitializationService dbInit,
-        OblaLiaApiClient api,
+        OmniMarketApiClient api,
         CloudCatalogSyncService catalog,
         CloudOutboundSyncService outbound,
         PosPersonnelSyncService personnel,

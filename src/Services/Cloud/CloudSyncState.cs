@@ -61,7 +61,7 @@ public sealed class CloudSyncState
     /// Null tenant, firm or blank name keep the previous values, so callers can update status
     /// without repeating identity; Disabled always wipes identity and the SignalR flag.
     /// </summary>
-    public void Set(CloudConnectionStatus status, string text, string? error, int? tenantId, int? firmaId, string? firmaName)
+    public void Set(CloudConnectionStatus status, string text, string? error = null, int? tenantId = null, int? firmaId = null, string? firmaName = null)
     {
         bool changed;
         lock (_sync)

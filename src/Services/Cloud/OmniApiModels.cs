@@ -562,3 +562,150 @@ public sealed class OmniQuickMenuDto
     /// </summary>
     public List<Guid>? RejectedProductIds { get; set; }
 }
+
+public sealed class OmniQuickMenuGroupDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = "";
+    public int Sort { get; set; }
+    public List<Guid> ProductIds { get; set; } = new();
+}
+
+public sealed class OmniQuickMenuResponse
+{
+    public bool Success { get; set; }
+    public string? Message { get; set; }
+    public OmniQuickMenuDto? Data { get; set; }
+}
+
+/// <summary>
+/// A passive firm still answers with IsActive false; the ids are null when the server omits them.
+/// </summary>
+public sealed class OmniFirmStatusDto
+{
+    public bool IsActive { get; set; }
+    public string? Message { get; set; }
+    public int? TenantId { get; set; }
+    public int? FirmaId { get; set; }
+}
+
+public sealed class OmniCategoryChangesEnvelope
+{
+    public bool Success { get; set; }
+    public List<OmniCategoryChangeDto> Data { get; set; } = new();
+}
+
+public sealed class OmniCategoryChangeDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = "";
+    public bool IsActive { get; set; }
+    public bool IsDeleted { get; set; }
+    public DateTime UpdatedAt { get; set; }
+}
+
+public sealed class OmniCategoryUpsertItem
+{
+    public Guid? CategoryId { get; set; }
+    public string LocalCategoryId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public bool IsActive { get; set; } = true;
+}
+
+public sealed class OmniCustomerListEnvelope
+{
+    public bool Success { get; set; }
+    public List<OmniCustomerDto> Data { get; set; } = new();
+}
+
+/// <summary>
+/// Cari kartı; ResolvedBalance sunucunun hesapladığı güncel bakiyedir.
+/// </summary>
+public sealed class OmniCustomerDto
+{
+    public Guid Id { get; set; }
+    public string CariAdi { get; set; } = "";
+    public string? CariKodu { get; set; }
+    public string? Telefon { get; set; }
+    public string? Email { get; set; }
+    public string? Adres { get; set; }
+    public string? VergiDairesi { get; set; }
+    public string? VergiNo { get; set; }
+    public string? Tckn { get; set; }
+    public bool Durum { get; set; }
+    public decimal ResolvedBalance { get; set; }
+}
+
+public sealed class OmniCustomerRequest
+{
+    public string LocalCustomerId { get; set; } = "";
+    public Guid? CloudCariId { get; set; }
+    public string? CariKodu { get; set; }
+    public string FullName { get; set; } = "";
+    public string? Phone { get; set; }
+    public string? Email { get; set; }
+    public string? Address { get; set; }
+    public bool IsActive { get; set; } = true;
+    public decimal Balance { get; set; }
+}
+
+public sealed class OmniSaleLineRequest
+{
+    public string LocalLineId { get; set; } = "";
+    public Guid? ProductId { get; set; }
+    public string? Barcode { get; set; }
+    public string ProductName { get; set; } = "";
+    public decimal Quantity { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal Discount { get; set; }
+    public decimal LineTotal { get; set; }
+    public decimal VatRate { get; set; }
+    public decimal Multiplier { get; set; } = 1m;
+}
+
+public sealed class OmniSaleFeedEnvelope
+{
+    public bool Success { get; set; }
+    public List<OmniSaleFeedDto> Data { get; set; } = new();
+}
+
+public sealed class OmniSaleFeedLineDto
+{
+    public Guid? ProductId { get; set; }
+    public string? ProductName { get; set; }
+    public decimal Quantity { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal LineTotal { get; set; }
+    public decimal? VatRate { get; set; }
+}
+
+public sealed class OmniCustomerMovementChangesEnvelope
+{
+    public bool Success { get; set; }
+    public List<OmniCustomerMovementChangeDto> Data { get; set; } = new();
+}
+
+public sealed class OmniCustomerMovementChangeDto
+{
+    public Guid Id { get; set; }
+    public Guid CariId { get; set; }
+    public string? DocumentNo { get; set; }
+    public decimal Debit { get; set; }
+    public decimal Credit { get; set; }
+    public decimal Balance { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime Date { get; set; }
+    public string? MovementType { get; set; }
+    public string? Description { get; set; }
+    public string? Source { get; set; }
+}
+
+/// <summary>
+/// POS kullanıcıları; ServerUtc bir sonraki personel imlecidir.
+/// </summary>
+public sealed class OmniPersonnelEnvelope
+{
+    public bool Success { get; set; }
+    public List<OmniLoginUserDto> Data { get; set; } = new();
+    public string? ServerUtc { get; set; }
+}

@@ -3,9 +3,9 @@ namespace IxveRo.Services.Cloud;
 /// <summary>POS kullanıcısı üzerinden OblaLia destek çağrıları.</summary>
 public sealed class SupportTicketCloudService
 {
-    private readonly OblaLiaApiClient _api;
+    private readonly OmniMarketApiClient _api;
 
-    public SupportTicketCloudService(OblaLiaApiClient api) => _api = api;
+    public SupportTicketCloudService(OmniMarketApiClient api) => _api = api;
 
     public async Task<(bool Ok, string? Error, OmniApiCredentials? Creds)> TryGetCredentialsAsync()
     {
@@ -134,4 +134,69 @@ public sealed class SupportUnreadCountResponse
     public bool Success { get; set; }
     public int Count { get; set; }
     public string? Message { get; set; }
+}
+
+public sealed class SupportTicketCreateRequestDto
+{
+    public string Subject { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Priority { get; set; } = "";
+    public string Description { get; set; } = "";
+}
+
+public sealed class SupportTicketMessageRequestDto
+{
+    public string Message { get; set; } = "";
+}
+
+public sealed class SupportTicketListItemDto
+{
+    public Guid Id { get; set; }
+    public string Subject { get; set; } = "";
+    public string Status { get; set; } = "";
+    public int UnreadCount { get; set; }
+    public DateTime UpdatedAt { get; set; }
+}
+
+public sealed class SupportTicketDetailDto
+{
+    public Guid Id { get; set; }
+    public string Subject { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Priority { get; set; } = "";
+    public string Status { get; set; } = "";
+    public string? Description { get; set; }
+    public DateTime CreatedAt { get; set; }
+}
+
+public sealed class SupportTicketMessageDto
+{
+    public Guid Id { get; set; }
+    public string Message { get; set; } = "";
+    /// <summary>Destek ekibinden gelen mesajlarda true.</summary>
+    public bool IsStaff { get; set; }
+    public string? SenderName { get; set; }
+    public DateTime CreatedAt { get; set; }
+}
+
+/// <summary>
+/// Destek talebi seçenekleri: Item1 sunucuya giden değer, Item2 ekranda görünen ad.
+/// </summary>
+public static class SupportTicketLabels
+{
+    public static readonly IReadOnlyList<(string, string)> Types =
+    [
+        ("Technical", "Teknik Destek"),
+        ("Billing", "Fatura / Ödeme"),
+        ("Feature", "Öneri / İstek"),
+        ("Other", "Diğer")
+    ];
+
+    public static readonly IReadOnlyList<(string, string)> Priorities =
+    [
+        ("Low", "Düşük"),
+        ("Normal", "Normal"),
+        ("High", "Yüksek"),
+        ("Urgent", "Acil")
+    ];
 }

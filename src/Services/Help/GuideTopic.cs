@@ -17,9 +17,9 @@ public sealed record GuideTopic(
 /// caption, and optional red and blue callouts.
 /// </summary>
 public sealed record GuideSection(
-    string Title,
-    string ScreenshotLabel,
-    string ScreenshotCaption,
-    string[] Steps,
-    string CalloutRed,
-    string CalloutBlue);
+    string? Title = null,
+    string? Media = null,
+    string? Intro = null,
+    string[]? Steps = null,
+    string? CalloutRed = null,
+    string? CalloutBlue = null);

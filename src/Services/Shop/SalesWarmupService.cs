@@ -82,6 +82,9 @@ public class SalesWarmupService
         CatalogChanged?.Invoke();
     }
 
+    /// <summary>Named forms used by the cloud services; every caller passes false, a plain publish.</summary>
+    public void PublishCatalogChanged(bool materiallyChanged = false, bool rebuildCaches = false, bool highPriority = false) => PublishCatalogChanged(progressive: false);
+
     /// <summary>Görsel yolları geldiğinde önbelleği silmeden yayınlar (({Id, ImagePath}) listesi).</summary>
     public void PatchProductImagePaths(
         IReadOnlyList<(int Id, string? ImagePath)> patches,

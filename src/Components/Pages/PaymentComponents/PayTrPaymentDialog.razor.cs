@@ -756,7 +756,7 @@ namespace IxveRo.Components.Pages.PaymentComponents
 
             var authorityDecision = await LicenseService.RecheckAuthoritativeAsync();
             BringAppToForeground();
-            if (authorityDecision.Route == LicenseStartupRoute.Activate)
+            if (authorityDecision.Route == LicenseStartupRoute.Activation)
                 NavManager.NavigateTo("/activate", forceLoad: false, replace: true);
             else if (authorityDecision.Route == LicenseStartupRoute.LicenseExpired)
                 NavManager.NavigateTo("/license-expired", forceLoad: false, replace: true);

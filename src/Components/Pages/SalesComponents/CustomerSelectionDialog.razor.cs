@@ -25,7 +25,7 @@ public class CustomerSelectionDialog : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<MudDialog>(0);
-        builder.AddComponentParameter(1, "DisableSidePadding", "true");
+        builder.AddComponentParameter(1, "Gutters", false);
         builder.AddAttribute(2, "DialogContent", (RenderFragment)(content =>
         {
             content.OpenElement(3, "div");

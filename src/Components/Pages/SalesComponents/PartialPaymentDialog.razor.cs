@@ -491,7 +491,7 @@ namespace IxveRo.Components.Pages.SalesComponents
             builder.AddAttribute(183, "ChildContent", (RenderFragment)(b =>
             {
                 b.OpenComponent<MudText>(184);
-                b.AddComponentParameter(185, "Typo", Typo.input);
+                b.AddComponentParameter(185, "Typo", Typo.body1);
                 b.AddComponentParameter(186, "Style", "font-weight: 800;");
                 b.AddAttribute(187, "ChildContent", (RenderFragment)(t => t.AddContent(188, "TÜMÜ")));
                 b.CloseComponent();
@@ -511,7 +511,7 @@ namespace IxveRo.Components.Pages.SalesComponents
                 b.CloseComponent();
                 b.AddMarkupContent(198, " ");
                 b.OpenComponent<MudText>(199);
-                b.AddComponentParameter(200, "Typo", Typo.input);
+                b.AddComponentParameter(200, "Typo", Typo.body1);
                 b.AddComponentParameter(201, "Style", "font-weight: 800;");
                 b.AddAttribute(202, "ChildContent", (RenderFragment)(t => t.AddContent(203, "SİL")));
                 b.CloseComponent();

@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text;
-using IxveRo.Components.Pages.Settings;
 
 namespace IxveRo.Components.Pages.SalesComponents;
 
@@ -27,7 +26,7 @@ public class ReportsDialog : ComponentBase
         const string reportButtonStyle = "background-color: var(--mud-palette-background); color: var(--mud-palette-text-primary); border: 1px solid var(--mud-palette-lines-default); font-weight: 500; min-height: 40px; text-transform: none;";
 
         builder.OpenComponent<MudDialog>(0);
-        builder.AddAttribute(1, "DisableSidePadding", "true");
+        builder.AddAttribute(1, "Gutters", false);
         builder.AddAttribute(2, "DialogContent", (RenderFragment)(content =>
         {
             content.OpenElement(3, "div");

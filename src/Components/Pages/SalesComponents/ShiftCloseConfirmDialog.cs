@@ -40,7 +40,7 @@ namespace IxveRo.Components.Pages.SalesComponents
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<MudDialog>(0);
-            __builder.AddComponentParameter(1, "DisableSidePadding", "true");
+            __builder.AddComponentParameter(1, "Gutters", false);
             __builder.AddComponentParameter(2, "Class", "rounded-lg");
             __builder.AddAttribute(3, "DialogContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenElement(4, "div");
@@ -82,7 +82,7 @@ namespace IxveRo.Components.Pages.SalesComponents
             }));
             __builder.AddAttribute(28, "DialogActions", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenElement(29, "div");
-                __builder2.AddAttribute(30, "class", "px-6 pb-4 w-100 d-flex justify-content-end gap-2");
+                __builder2.AddAttribute(30, "class", "px-6 pb-4 w-100 d-flex justify-end gap-2");
                 __builder2.OpenComponent<MudButton>(31);
                 __builder2.AddComponentParameter(32, "Variant", MudBlazor.Variant.Text);
                 __builder2.AddComponentParameter(33, "Color", MudBlazor.Color.Default);

@@ -1,0 +1,77 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using Microsoft.Playwright;
+
+namespace IxveRo.Tests;
+
+/// <summary>
+/// Starts the program as its start does (IxveRo.WinUI.Program.Main) on a fresh data folder and a free port,
+/// and opens it in headless Chromium.
+/// </summary>
+public sealed class AppHost : IAsyncLifetime
+{
+    Process? _process;
+    IPlaywright? _playwright;
+
+    public string DataDir { get; } = Directory.CreateTempSubdirectory("pelvaza-test-").FullName;
+    public string BaseUrl { get; private set; } = "";
+    public IBrowser Browser { get; private set; } = null!;
+
+    static string AppDll()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "src", "IxveRo.csproj"))) dir = dir.Parent;
+        var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+        return Path.Combine(dir!.FullName, "src", "bin", config, "net10.0", "IxveRo.dll");
+    }
+
+    public async Task InitializeAsync()
+    {
+        var start = new ProcessStartInfo("dotnet", $"\"{AppDll()}\"")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = DataDir,
+        };
+        start.Environment["PELVAZA_DATA_DIR"] = DataDir;
+        start.Environment["PELVAZA_HOST_PORT"] = "0";
+        _process = Process.Start(start)!;
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginErrorReadLine();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        while (BaseUrl.Length == 0)
+        {
+            var line = await _process.StandardOutput.ReadLineAsync(timeout.Token) ?? throw new InvalidOperationException("The program ended before it served.");
+            var m = Regex.Match(line, @"^IxveRo: (http://127\.0\.0\.1:\d+)");
+            if (m.Success) BaseUrl = m.Groups[1].Value;
+        }
+        _ = _process.StandardOutput.ReadToEndAsync();
+
+        _playwright = await Playwright.CreateAsync();
+        Browser = await _playwright.Chromium.LaunchAsync(new()
+        {
+            ExecutablePath = "/usr/bin/chromium",
+            Args = ["--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync"],
+        });
+    }
+
+    /// <summary>A new page, opened at the given path, once Blazor has rendered into it.</summary>
+    public async Task<IPage> OpenAsync(string path = "/")
+    {
+        var page = await Browser.NewPageAsync(new() { ViewportSize = new() { Width = 1280, Height = 800 } });
+        await page.GotoAsync(BaseUrl + path);
+        await page.WaitForSelectorAsync("#app .mud-layout, #app .mud-main-content, #app main", new() { Timeout = 30000 });
+        return page;
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (Browser is not null) await Browser.DisposeAsync();
+        _playwright?.Dispose();
+        if (_process is { HasExited: false }) _process.Kill(entireProcessTree: true);
+        try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("app")]
+public sealed class AppCollection : ICollectionFixture<AppHost>;
