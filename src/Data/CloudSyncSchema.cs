@@ -29,7 +29,6 @@ public static class CloudSyncSchema
         ("SaleItems", "VatRate", "TEXT NULL"),
         ("SaleItems", "DiscountAmount", "TEXT NOT NULL DEFAULT '0'"),
         ("CustomerCollections", "CloudPaymentId", "TEXT NULL"),
-        ("CustomerCollections", "CloudDocumentNo", "TEXT NULL"),
         ("CustomerCollections", "CloudSyncStatus", "TEXT NULL"),
         ("CustomerCollections", "CloudSyncedAt", "TEXT NULL"),
         ("CustomerCollections", "CloudSyncError", "TEXT NULL"),

@@ -175,7 +175,8 @@ namespace Microsoft.Extensions.DependencyInjection
 
         public static IMauiBlazorWebViewBuilder AddMauiBlazorWebView(this IServiceCollection services)
         {
-            services.AddServerSideBlazor();
+            // A web view passes messages of any size; camera frames reach a few MB.
+            services.AddServerSideBlazor().AddHubOptions(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
             services.AddOptions<CircuitOptions>().Configure(o =>
             {
                 foreach (var (type, id) in BlazorWebViewServer.Registered) o.RootComponents.RegisterForJavaScript(type, id);

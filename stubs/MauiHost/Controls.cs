@@ -102,7 +102,9 @@ namespace Microsoft.Maui.Hosting
             // PELVAZA_HOST_PORT sets the port on 127.0.0.1; 0 picks a free one.
             var port = Web.Configuration["PELVAZA_HOST_PORT"] is { Length: > 0 } p ? p : "5180";
             Web.WebHost.UseUrls($"http://127.0.0.1:{port}");
-            Web.Logging.SetMinimumLevel(LogLevel.Warning);
+            // A MAUI app logs to no console: here only the web host's own warnings are shown.
+            Web.Logging.ClearProviders();
+            Web.Logging.AddConsole().AddFilter((category, level) => level >= LogLevel.Warning && category?.StartsWith("Microsoft.AspNetCore") == true);
         }
 
         public IServiceCollection Services => Web.Services;
