@@ -51,7 +51,9 @@ public static class MauiProgram
     builder.Services.AddSingleton<IxveRo.Services.Device.IDeviceAppLauncher, IxveRo.Services.Device.DeviceAppLauncher>();
     builder.Services.AddSingleton<IxveRo.Services.Activation.ILicenseService, IxveRo.Services.Activation.LicenseService>();
     builder.Services.AddSingleton<IxveRo.Services.Activation.IDeviceAddonService, IxveRo.Services.Activation.DeviceAddonService>();
-    builder.Services.AddSingleton<IxveRo.Services.Gemini.GeminiLiveService>();
+    // IJSRuntime and NavigationManager are per circuit: the UI attaches them (AttachJSRuntime/AttachNavigationManager).
+    builder.Services.AddSingleton(sp => new IxveRo.Services.Gemini.GeminiLiveService(null!, sp.GetRequiredService<IxveRo.Services.Shop.ShopCommandService>(),
+      sp.GetRequiredService<IxveRo.Services.Device.IDeviceAppLauncher>(), null, sp.GetRequiredService<IxveRo.Services.Activation.IDeviceAddonService>()));
     builder.Services.AddSingleton<IxveRo.Services.Gateway.GatewayCommandDispatcher>();
     builder.Services.AddSingleton<IxveRo.Services.Gateway.GatewayConnectionService>();
     builder.Services.AddHostedService(sp => sp.GetRequiredService<IxveRo.Services.Gateway.GatewayConnectionService>());

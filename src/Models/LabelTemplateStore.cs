@@ -20,6 +20,8 @@ namespace IxveRo.Models
         /// </summary>
         public static List<LabelTemplate> SavedTemplates { get; set; } = new();
 
+        static LabelTemplateStore() => LoadFromDisk();
+
         /// <summary>
         /// Replaces SavedTemplates only when the file exists and parses to a non-null list.
         /// Otherwise, or on any exception, the current list stays as it was and no error surfaces.

@@ -34,6 +34,10 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
         public string StartPath { get; set; } = "/";
         public ObservableCollection<RootComponent> RootComponents { get; } = new();
         public event EventHandler<BlazorWebViewInitializedEventArgs>? BlazorWebViewInitialized;
+        /// <summary>As in MAUI 10: every request of the page passes here first; a handler may answer it.</summary>
+        public event EventHandler<WebViewWebResourceRequestedEventArgs>? WebResourceRequested;
+
+        internal void RaiseWebResourceRequested(WebViewWebResourceRequestedEventArgs e) => WebResourceRequested?.Invoke(this, e);
 
         internal void RaiseInitialized()
             => BlazorWebViewInitialized?.Invoke(this, new BlazorWebViewInitializedEventArgs { WebView = new Microsoft.UI.Xaml.Controls.WebView2() });
@@ -98,6 +102,15 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                 return tag.Success ? html.Replace(tag.Value, script) : html.Replace("</body>", script + "\n</body>");
             }
 
+            web.Use(async (ctx, next) =>
+            {
+                var e = new WebViewWebResourceRequestedEventArgs(new Uri(Microsoft.AspNetCore.Http.Extensions.UriHelper.GetDisplayUrl(ctx.Request)), ctx.Request.Method);
+                view.RaiseWebResourceRequested(e);
+                if (!e.Handled) { await next(); return; }
+                ctx.Response.StatusCode = e.Response.Code;
+                if (e.Response.ContentType is not null) ctx.Response.ContentType = e.Response.ContentType;
+                if (e.Response.Content is { } body) await using (body) await body.CopyToAsync(ctx.Response.Body);
+            });
             web.UseStaticFiles();
             web.UseRouting();
             web.MapBlazorHub();
@@ -117,6 +130,19 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                     : Results.NotFound());
             web.MapFallback(() => Results.Content(HostPage(), "text/html; charset=utf-8"));
         }
+    }
+}
+
+namespace Microsoft.Maui.Controls
+{
+    public class WebViewWebResourceRequestedEventArgs(Uri uri, string method) : EventArgs
+    {
+        public Uri Uri { get; } = uri;
+        public string Method { get; } = method;
+        public bool Handled { get; set; }
+        internal (int Code, string? ContentType, Stream? Content) Response;
+
+        public void SetResponse(int code, string reason, string? contentType, Stream? content) => Response = (code, contentType, content);
     }
 }
 

@@ -8,7 +8,7 @@ namespace IxveRo.Tests;
 /// Starts the program as its start does (IxveRo.WinUI.Program.Main) on a fresh data folder and a free port,
 /// and opens it in headless Chromium.
 /// </summary>
-public sealed class AppHost : IAsyncLifetime
+public class AppHost : IAsyncLifetime
 {
     Process? _process;
     IPlaywright? _playwright;
@@ -25,8 +25,15 @@ public sealed class AppHost : IAsyncLifetime
         return Path.Combine(dir!.FullName, "src", "bin", config, "net10.0", "IxveRo.dll");
     }
 
+    /// <summary>Preferences the program finds at its start (settings that point it at a stand-in).</summary>
+    protected virtual Task<IReadOnlyDictionary<string, object>> PreferencesAsync()
+        => Task.FromResult<IReadOnlyDictionary<string, object>>(new Dictionary<string, object>());
+
     public async Task InitializeAsync()
     {
+        var prefs = await PreferencesAsync();
+        if (prefs.Count > 0)
+            await File.WriteAllTextAsync(Path.Combine(DataDir, "preferences.json"), System.Text.Json.JsonSerializer.Serialize(prefs));
         var start = new ProcessStartInfo("dotnet", $"\"{AppDll()}\"")
         {
             RedirectStandardOutput = true,
@@ -64,7 +71,7 @@ public sealed class AppHost : IAsyncLifetime
         return page;
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         if (Browser is not null) await Browser.DisposeAsync();
         _playwright?.Dispose();

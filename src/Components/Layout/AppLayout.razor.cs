@@ -174,6 +174,7 @@ namespace IxveRo.Components.Layout
                 _licenseGateChecked = true;
                 try
                 {
+                    await Services.Payment.PayTrPurchaseResumeService.TryResumeAsync(LicenseService);
                     var gate = await LicenseService.ResolveStartupUiGateAsync();
                     // Routes other than Activation and LicenseExpired leave the user on the
                     // current page; replace: true keeps the gated page out of back history.

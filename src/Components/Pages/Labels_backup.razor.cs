@@ -6,10 +6,13 @@ using Microsoft.JSInterop;
 using MudBlazor;
 using IxveRo.Data;
 using IxveRo.Models;
+using IxveRo.Components.Shared;
+using System.Globalization;
 
 namespace IxveRo.Components.Pages
 {
     [Route("/labels-backup")]
+    [Route("/labels")]
     public class Labels_backup : ComponentBase
     {
         [Inject] private IJSRuntime JSRuntime { get; set; } = null!;
@@ -62,8 +65,8 @@ namespace IxveRo.Components.Pages
             width: 100%;
         }
         .a4-page {
-            width: 210mm;
-            height: 297mm;
+            width: 297mm;
+            height: 210mm;
             background: white;
             position: relative;
             page-break-after: always;
@@ -74,7 +77,7 @@ namespace IxveRo.Components.Pages
             overflow: hidden;
         }
         @page {
-            size: A4;
+            size: A4 landscape;
             margin: 0;
         }
     }
@@ -141,6 +144,7 @@ namespace IxveRo.Components.Pages
                 fragment.CloseElement();
             }));
             builder.CloseComponent();
+            AddMudButton(builder, 240, Variant.Outlined, Color.Primary, Icons.Material.Filled.Checklist, "mb-2", null, Size.Small, SelectProducts, "Listeden Ürün Seç");
 
             AddMudText(builder, 100, Typo.caption, Color.Secondary, null, t =>
             {
@@ -241,7 +245,7 @@ namespace IxveRo.Components.Pages
             builder.AddComponentParameter(154, "Class", "mb-4");
             // Only one A4 profile is offered, and the select is not bound to LayoutProfile, so the
             // layout always comes from the default A4LayoutProfile.
-            builder.AddAttribute(155, "ChildContent", (RenderFragment)(select => AddSelectItem(select, 0, "1", "Matbaa A4 — 80x38 — 14'lü")));
+            builder.AddAttribute(155, "ChildContent", (RenderFragment)(select => AddSelectItem(select, 0, "1", LayoutProfile.Name)));
             builder.CloseComponent();
 
             builder.OpenElement(160, "div");
@@ -282,7 +286,7 @@ namespace IxveRo.Components.Pages
             builder.OpenElement(213, "div");
             // The sheet is drawn at true A4 size in mm and then scaled to 60%, so label mm offsets
             // match print exactly while fitting on screen.
-            builder.AddAttribute(214, "style", "width: 210mm; height: 297mm; background: white; position: relative; box-shadow: 0 4px 8px rgba(0,0,0,0.2); transform: scale(0.6); transform-origin: top center;");
+            builder.AddAttribute(214, "style", "width: 297mm; height: 210mm; background: white; position: relative; box-shadow: 0 4px 8px rgba(0,0,0,0.2); transform: scale(0.6); transform-origin: top center;");
             if (SelectedTemplate != null)
             {
                 // The preview shows only the first sheet: the expanded label list is capped at
@@ -366,9 +370,9 @@ namespace IxveRo.Components.Pages
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "print-label");
             builder.AddAttribute(2, "style",
-                $"position: absolute; left: {LayoutProfile.MarginLeft + col * (LayoutProfile.LabelWidth + LayoutProfile.HorizontalGap)}mm; " +
-                $"top: {LayoutProfile.MarginTop + row * (LayoutProfile.LabelHeight + LayoutProfile.VerticalGap)}mm; " +
-                $"width: {LayoutProfile.LabelWidth}mm; height: {LayoutProfile.LabelHeight}mm; " +
+                $"position: absolute; left: {ShelfLabelSheet.Mm(LayoutProfile.MarginLeft + col * (LayoutProfile.LabelWidth + LayoutProfile.HorizontalGap))}; " +
+                $"top: {ShelfLabelSheet.Mm(LayoutProfile.MarginTop + row * (LayoutProfile.LabelHeight + LayoutProfile.VerticalGap))}; " +
+                $"width: {ShelfLabelSheet.Mm(LayoutProfile.LabelWidth)}; height: {ShelfLabelSheet.Mm(LayoutProfile.LabelHeight)}; " +
                 (showGuide ? "border: 1px dashed #ccc; " : "") +
                 $"overflow: hidden; background: {labelBackground};");
 
@@ -385,6 +389,14 @@ namespace IxveRo.Components.Pages
                 builder.CloseElement();
             }
 
+            if (!string.IsNullOrEmpty(template.DesignImageUrl))
+            {
+                builder.OpenElement(47, "img");
+                builder.AddAttribute(48, "src", template.DesignImageUrl);
+                builder.AddAttribute(49, "style", "position: absolute; top: 0; left: 0; width: 100%; height: 100%; object-fit: fill; z-index: 0; pointer-events: none;");
+                builder.CloseElement();
+            }
+
             // Elements are emitted in ZIndex order and also receive z-index in their style, so
             // stacking follows ZIndex both in DOM order and in CSS.
             foreach (var el in template.Elements.OrderBy(x => x.ZIndex))
@@ -392,13 +404,13 @@ namespace IxveRo.Components.Pages
                 var justify = el.TextAlign == "center" ? "center" : el.TextAlign == "right" ? "flex-end" : "flex-start";
 
                 builder.OpenElement(5, "div");
-                builder.AddAttribute(6, "style",
+                builder.AddAttribute(6, "style", string.Create(CultureInfo.InvariantCulture,
                     $"position: absolute; left: {el.X}mm; top: {el.Y}mm; width: {el.Width}mm; height: {el.Height}mm; z-index: {el.ZIndex}; " +
                     $"transform: rotate({el.Rotation}deg); transform-origin: center center; font-family: {el.FontFamily}; font-size: {el.FontSize}pt; " +
                     $"color: {el.Color}; background-color: {el.BackgroundColor}; text-align: {el.TextAlign}; " +
                     $"font-weight: {(el.IsBold ? "bold" : "normal")}; font-style: {(el.IsItalic ? "italic" : "normal")}; " +
-                    $"border: {(el.BorderWidth > 0 ? $"{el.BorderWidth}px solid {el.BorderColor}" : "none")}; " +
-                    $"border-radius: {el.BorderRadius}mm; box-sizing: border-box; overflow: hidden;");
+                    $"border: {(el.BorderWidth > 0 ? el.BorderWidth.ToString(CultureInfo.InvariantCulture) + $"px solid {el.BorderColor}" : "none")}; " +
+                    $"border-radius: {el.BorderRadius}mm; box-sizing: border-box; overflow: hidden;"));
 
                 if (el.Type == LabelElementType.Text)
                 {
@@ -429,21 +441,21 @@ namespace IxveRo.Components.Pages
                     builder.OpenElement(34, "span");
                     // The fraction's top margin scales with the element font size: at 30pt it is
                     // 3px.
-                    builder.AddAttribute(35, "style", $"font-size: {el.FractionFontSize}pt; margin-top: {el.FontSize * 0.1}px;");
+                    builder.AddAttribute(35, "style", string.Create(CultureInfo.InvariantCulture, $"font-size: {el.FractionFontSize}pt; margin-top: {el.FontSize * 0.1}px;"));
                     builder.AddContent(36, "," + fractionPart + " ₺");
                     builder.CloseElement();
                     builder.CloseElement();
                 }
                 else if (el.Type == LabelElementType.Barcode)
                 {
-                    // The barcode is drawn as fixed repeating stripes and does not depend on the
-                    // product's barcode value.
-                    builder.AddMarkupContent(40, "<div style=\"width: 100%; height: 100%; display: flex; flex-direction: column; align-items: center; justify-content: center;\"><div style=\"width: 100%; height: 80%; background: repeating-linear-gradient(90deg, #000, #000 2px, #fff 2px, #fff 4px);\"></div></div>");
+                    builder.OpenComponent<Ean13Barcode>(37);
+                    builder.AddComponentParameter(38, "Value", prod.Barcode);
+                    builder.CloseComponent();
                 }
                 else if (el.Type == LabelElementType.CampaignIcon)
                 {
                     builder.OpenElement(41, "div");
-                    builder.AddAttribute(42, "style", $"width: 100%; height: 100%; background-color: {el.Color}; border-radius: 50%; color: white; display: flex; align-items: center; justify-content: center; font-weight: bold; font-size: {el.FontSize}pt; text-align: center; padding: 2px;");
+                    builder.AddAttribute(42, "style", string.Create(CultureInfo.InvariantCulture, $"width: 100%; height: 100%; background-color: {el.Color}; border-radius: 50%; color: white; display: flex; align-items: center; justify-content: center; font-weight: bold; font-size: {el.FontSize}pt; text-align: center; padding: 2px;"));
                     builder.AddContent(43, el.StaticText);
                     builder.CloseElement();
                 }
@@ -548,6 +560,12 @@ namespace IxveRo.Components.Pages
             {
                 existing.Quantity++;
             }
+        }
+
+        private async Task SelectProducts()
+        {
+            var dialog = await DialogService.ShowAsync<LabelProductSelectionDialog>("Etiket İçin Ürün Seç", new DialogOptions { MaxWidth = MaxWidth.Large, FullWidth = true });
+            if (await dialog.Result is { Canceled: false, Data: List<Product> products }) products.ForEach(OnProductSelected);
         }
 
         private async Task TestPrint()

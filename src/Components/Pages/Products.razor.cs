@@ -51,6 +51,11 @@ public partial class Products
             Nav.NavigateTo("/products", forceLoad: false, replace: true);
             await OpenDialog(null, barcode);
         }
+        else if (firstRender && !string.IsNullOrWhiteSpace(NewFlag))
+        {
+            Nav.NavigateTo("/products", forceLoad: false, replace: true);
+            await CreateAsync();
+        }
     }
 
     private void ToggleAccordion(int productId)

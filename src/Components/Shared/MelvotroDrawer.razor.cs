@@ -36,16 +36,24 @@ public class MelvotroDrawer : ComponentBase
             drawer.OpenComponent<MudNavMenu>(8);
             drawer.AddComponentParameter(9, "ChildContent", (RenderFragment)(menu =>
             {
+                menu.AddContent(9, Link("/sales", "Satış", Icons.Material.Filled.PointOfSale));
                 menu.AddContent(10, Group("Ürün ve Stok", Icons.Material.Filled.Inventory2,
                     Link("/products", "Ürünler", Icons.Material.Filled.Inventory),
+                    Link("/product-groups", "Ürün Grupları", Icons.Material.Filled.Category),
                     Link("/stock-movement", "Stok Hareketi", Icons.Material.Filled.SwapVert),
                     Link("/inventory", "Sayım", Icons.Material.Filled.FactCheck)));
                 menu.AddContent(11, Group("Müşteri ve Finans", Icons.Material.Filled.People,
                     Link("/customers", "Müşteriler", Icons.Material.Filled.Person),
                     Link("/sales-history", "Satış Geçmişi", Icons.Material.Filled.ReceiptLong)));
+                menu.AddContent(11, Group("Raporlar", Icons.Material.Filled.BarChart,
+                    Link("/labels", "Günlük Etiket Yazdır", Icons.Material.Filled.LocalOffer),
+                    Link("/label-studio", "Tasarım Stüdyosu", Icons.Material.Filled.DesignServices)));
                 menu.AddContent(12, Group("Yönetim", Icons.Material.Filled.Settings,
                     Link("/definitions", "Tanımlamalar", Icons.Material.Filled.Tune),
-                    Link("/scale-settings", "Terazi Ayarları", Icons.Material.Filled.Scale)));
+                    Link("/cloud-connection", "Bulut Bağlantısı", Icons.Material.Filled.Cloud),
+                    Link("/scale-settings", "Terazi Ayarları", Icons.Material.Filled.Scale),
+                    Link("/settings", "Ayarlar", Icons.Material.Filled.SettingsApplications),
+                    Link("/melvotro-ai", "Melvotro AI (Canlı Ses)", Icons.Material.Filled.RecordVoiceOver)));
                 menu.OpenComponent<MudNavLink>(13);
                 menu.AddComponentParameter(14, "Icon", Icons.Material.Filled.ExitToApp);
                 menu.AddComponentParameter(15, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ExitAsync));

@@ -36,6 +36,18 @@ public static class CloudSyncSettingsStore
         }
     }
 
+    /// <summary>Written by the Bulut Bağlantısı page.</summary>
+    public static void SetEnabled(bool enabled) => Preferences.Set(P + "enabled", enabled);
+
+    public static void SetConnection(string url, string tenantId, string firmaId)
+    {
+        Set("url", url);
+        Set("tenantId", tenantId);
+        Set("firmaId", firmaId);
+    }
+
+    public static Task SetApiKeyAsync(string apiKey) => SecureStorage.SetAsync(ApiKeyKey, apiKey.Trim());
+
     public static bool HasCompleteCredentials(string? url, string? tenantId, string? firmaId, string? apiKey) =>
         OmniCloudBinding.HasCompleteCredentials(url, tenantId, firmaId, apiKey);
 

@@ -1,7 +1,7 @@
 namespace IxveRo.Services.Cloud;
 
 /// <summary>Omni API kimlik bilgileri — secure storage'dan yüklenir.</summary>
-public sealed class OmniApiCredentials
+public sealed record OmniApiCredentials
 {
     /// <summary>
     /// Empty strings rather than null are the defaults, so an unset value reaches IsValid as "".

@@ -308,7 +308,7 @@ public sealed class PosSignalRClientService : IAsyncDisposable
         int? saleId = null;
         if (localSaleId.StartsWith("melvotro-", StringComparison.OrdinalIgnoreCase))
         {
-            var idPart = localSaleId.Substring(5);
+            var idPart = localSaleId.Substring(9);
             if (int.TryParse(idPart, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var parsed))
                 saleId = parsed;
         }
@@ -318,13 +318,11 @@ public sealed class PosSignalRClientService : IAsyncDisposable
                 saleId = parsed;
         }
 
-        if (!saleId.HasValue) return;
-
         try
         {
             using var scope = _scopes.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<PelvaZaDbContext>();
-            var sale = await db.Sales.FirstOrDefaultAsync(s => s.Id == saleId.Value);
+            var sale = await db.Sales.FirstOrDefaultAsync(s => s.LocalSaleId == localSaleId || s.Id == saleId);
             if (sale is not null && sale.CloudSyncStatus != "Synced")
             {
                 sale.CloudSyncStatus = "Synced";

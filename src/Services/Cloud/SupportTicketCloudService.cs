@@ -177,6 +177,8 @@ public sealed class SupportTicketMessageDto
     public bool IsStaff { get; set; }
     public string? SenderName { get; set; }
     public DateTime CreatedAt { get; set; }
+    /// <summary>False for a support reply not seen before this read of the thread.</summary>
+    public bool IsRead { get; set; }
 }
 
 /// <summary>

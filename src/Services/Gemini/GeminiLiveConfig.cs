@@ -12,6 +12,7 @@ public class GeminiLiveConfig
     private const string KeyVoiceGreeting = "Gemini_Live_VoiceGreeting";
     private const string KeyUserName = "Gemini_Live_UserName";
     private const string KeySpeechLanguage = "Gemini_Live_SpeechLanguage";
+    private const string KeyEndpoint = "Gemini_Live_Endpoint";
 
     /// <summary>
     /// This is emitted as "MELVOTRO_SPEECH_LANG_V2=&lt;code&gt;" in front of the language rule, and
@@ -26,6 +27,14 @@ public class GeminiLiveConfig
     private const string SpeechLanguageInstructionPrefix = "MELVOTRO_SPEECH_LANG";
 
     public const string DefaultApiKey = "YOUR_GEMINI_API_KEY";
+
+    /// <summary>The shipped placeholder: it is no key, so it is never taken, stored or sent.</summary>
+    private const string PlaceholderApiKey = "YOUR_GEMINI_API_KEY";
+
+    private static string RealKey(string? key) => key?.Trim() is { Length: > 0 } k && k != PlaceholderApiKey ? k : string.Empty;
+
+    /// <summary>The live API's WebSocket address; the key goes on it as ?key=.</summary>
+    public const string DefaultEndpoint = "wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContent";
 
     public const string DefaultModel = "models/gemini-3.8-live";
     public const string DefaultVoice = "Zephyr";
@@ -64,6 +73,7 @@ public class GeminiLiveConfig
     public bool VoiceGreeting { get; set; } = true;
     public string UserName { get; set; } = string.Empty;
     public string SpeechLanguage { get; set; } = DefaultSpeechLanguage;
+    public string Endpoint { get; set; } = DefaultEndpoint;
 
     /// <summary>
     /// Names are checked in priority order: the assistant's own stored name, then
@@ -291,7 +301,7 @@ public class GeminiLiveConfig
     {
         var config = new GeminiLiveConfig
         {
-            ApiKey = Microsoft.Maui.Storage.Preferences.Default.Get(KeyApiKey, string.Empty),
+            ApiKey = RealKey(Microsoft.Maui.Storage.Preferences.Default.Get(KeyApiKey, string.Empty)),
             Model = Microsoft.Maui.Storage.Preferences.Default.Get(KeyModel, DefaultModel),
             Voice = Microsoft.Maui.Storage.Preferences.Default.Get(KeyVoice, DefaultVoice),
             SystemInstruction = Microsoft.Maui.Storage.Preferences.Default.Get(KeySystemInstruction, DefaultSystemInstruction),
@@ -300,6 +310,7 @@ public class GeminiLiveConfig
             UserName = Microsoft.Maui.Storage.Preferences.Default.Get<string?>(KeyUserName, null) ?? string.Empty,
             SpeechLanguage = NormalizeSpeechLanguage(
                 Microsoft.Maui.Storage.Preferences.Default.Get(KeySpeechLanguage, DefaultSpeechLanguage)),
+            Endpoint = Microsoft.Maui.Storage.Preferences.Default.Get(KeyEndpoint, DefaultEndpoint),
         };
 
         // Stored text that holds the older greeting sentence but no navigate_app_page call is
@@ -396,7 +407,7 @@ public class GeminiLiveConfig
                 }
 
                 if (string.IsNullOrWhiteSpace(config.ApiKey) && !string.IsNullOrWhiteSpace(DefaultApiKey))
-                    config.ApiKey = DefaultApiKey.Trim();
+                    config.ApiKey = RealKey(DefaultApiKey);
             }
 
             // A key found by any route is stored. Later loads take it from preferences and skip

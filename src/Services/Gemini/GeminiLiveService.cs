@@ -36,6 +36,7 @@ public class GeminiLiveService : IAsyncDisposable
     public event Action? OnStateChanged;
 
     private DotNetObjectReference<GeminiLiveService>? _dotNetRef;
+    private IJSRuntime? _dotNetRefRuntime;
     private LiveChatMessage? _currentAssistantMessage;
     private System.Threading.CancellationTokenSource? _connectionCts;
     private static bool _hasEverAutoStartedInSession;
@@ -168,7 +169,7 @@ public class GeminiLiveService : IAsyncDisposable
                 return false;
             }
 
-            _dotNetRef ??= DotNetObjectReference.Create(this);
+            EnsureDotNetRef();
 
             // Aynı oturumda sadece bir kez karşılama
             string? voiceGreeting = null;
@@ -200,7 +201,8 @@ public class GeminiLiveService : IAsyncDisposable
                 model = Config.Model,
                 voice = Config.Voice,
                 systemInstruction,
-                voiceGreeting
+                voiceGreeting,
+                endpoint = Config.Endpoint
             };
 
             if (token.IsCancellationRequested || ManuallyDisabled) return false;
@@ -1007,7 +1009,7 @@ public class GeminiLiveService : IAsyncDisposable
         try
         {
             IsMicTesting = true;
-            _dotNetRef ??= DotNetObjectReference.Create(this);
+            EnsureDotNetRef();
             var result = await _jsRuntime!.InvokeAsync<bool>("geminiLive.testMicrophone", _dotNetRef);
             return result;
         }
@@ -1030,6 +1032,18 @@ public class GeminiLiveService : IAsyncDisposable
     {
         IsMicTesting = false;
         OnMicTestCompleted?.Invoke(success, message);
+    }
+
+    /// <summary>
+    /// A reference is tracked by the one JSRuntime it was first sent through, so a new circuit (a reloaded page) gets
+    /// a new one.
+    /// </summary>
+    private void EnsureDotNetRef()
+    {
+        if (_dotNetRef is not null && ReferenceEquals(_dotNetRefRuntime, _jsRuntime)) return;
+        _dotNetRef?.Dispose();
+        _dotNetRef = DotNetObjectReference.Create(this);
+        _dotNetRefRuntime = _jsRuntime;
     }
 
     private void NotifyStateChanged()

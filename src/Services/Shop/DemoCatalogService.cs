@@ -16,7 +16,11 @@ public sealed class DemoCatalogService : IDemoCatalogService
     /// Demo products are recognised by this barcode prefix, the same one the cloud image repair uses.
     /// </summary>
     private const string BarcodePrefix = "NXD";
-    private const string ImageFolder = "images/demo/";
+    /// <summary>
+    /// Demo images are drawn, not shipped: an SVG tile with the product's first letter, kept in
+    /// ImagePath as a data URL (any value without the appdata: prefix is shown as it is).
+    /// </summary>
+    private const string ImagePrefix = "data:image/svg+xml,";
 
     /// <summary>
     /// Group name, VAT rate, then "name;price;unit" per product. Barcodes come from the positions
@@ -56,7 +60,8 @@ public sealed class DemoCatalogService : IDemoCatalogService
     /// <summary>Bir sonraki TryAutoLoadOnceAsync çağrısının demo kataloğu yüklemesini ister.</summary>
     public static void MarkLaunchRequest() => _launchRequested = true;
 
-    private static string ImageFor(string barcode) => ImageFolder + barcode + ".png";
+    private static string ImageFor(string name) => ImagePrefix + Uri.EscapeDataString(
+        $"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 96 96'><rect width='96' height='96' rx='12' fill='#2563EB'/><text x='48' y='63' font-family='Arial' font-size='44' font-weight='700' fill='#fff' text-anchor='middle'>{name[..1]}</text></svg>");
 
     public async Task<DemoCatalogLoadResult> LoadAsync(CancellationToken cancellationToken = default)
     {
@@ -115,7 +120,7 @@ public sealed class DemoCatalogService : IDemoCatalogService
                         IsWeighted = weighted,
                         VatRate = vat,
                         StockQuantity = weighted ? 25m : 50m,
-                        ImagePath = ImageFor(barcode),
+                        ImagePath = ImageFor(parts[0]),
                         Group = group
                     });
                     productsAdded++;
@@ -188,9 +193,9 @@ public sealed class DemoCatalogService : IDemoCatalogService
         var changed = 0;
         foreach (var product in demo)
         {
-            var image = ImageFor(product.Barcode!);
+            var image = ImageFor(product.Name);
             if (product.ImagePath == image ||
-                !string.IsNullOrWhiteSpace(product.ImagePath) && !product.ImagePath.StartsWith(ImageFolder, StringComparison.Ordinal))
+                !string.IsNullOrWhiteSpace(product.ImagePath) && !product.ImagePath.StartsWith(ImagePrefix, StringComparison.Ordinal))
                 continue;
             product.ImagePath = image;
             product.UpdatedAt = DateTime.UtcNow;

@@ -104,6 +104,7 @@ public partial class ProductDialog : ComponentBase
             });
             // A null result means the user closed the picker without choosing, so there is nothing
             // to import or clean up.
+            Console.WriteLine("DBG picked " + (picked?.FullPath ?? "null") + " js=" + typeof(Microsoft.Maui.BrowserBridge).GetField("_js", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null));
             if (picked == null) return;
 
             var relative = await ProductImageStore.ImportAsync(picked);
@@ -125,8 +126,9 @@ public partial class ProductDialog : ComponentBase
                 "Görsel 4 MB sınırını aşıyor. Daha küçük bir dosya seçin.",
                 Severity.Warning);
         }
-        catch
+        catch (Exception dbg)
         {
+            Console.WriteLine("DBG " + dbg);
             Snackbar.Add("Görsel seçilemedi. Yeniden deneyin.", Severity.Error);
         }
     }

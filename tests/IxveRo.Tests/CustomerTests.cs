@@ -1,0 +1,116 @@
+using IxveRo.Data;
+using IxveRo.Models;
+using IxveRo.Services.Customers;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Playwright;
+
+namespace IxveRo.Tests;
+
+/// <summary>The program on its own data folder, for the customer pages.</summary>
+public sealed class CustomerHost : AppHost
+{
+    /// <summary>The program's database, opened as MauiProgram registers it.</summary>
+    public PelvaZaDbContext Db() => new(new DbContextOptionsBuilder<PelvaZaDbContext>()
+        .UseSqlite($"Filename={Path.Combine(DataDir, "PelvaZa.db3")};Cache=Shared;Default Timeout=15").Options);
+
+    /// <summary>A page opened past the licence gate's landing, then moved inside the app to the path.</summary>
+    public async Task<IPage> InsideAsync(string path)
+    {
+        var page = await Browser.NewPageAsync(new() { ViewportSize = new() { Width = 1280, Height = 800 } });
+        await page.GotoAsync(BaseUrl + path);
+        await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
+        await page.EvaluateAsync("p => Blazor.navigateTo(p)", path);
+        await page.WaitForURLAsync("**" + path);
+        return page;
+    }
+
+    /// <summary>A customer with an account sale, written as the sales screen's readers read it.</summary>
+    public async Task<int> AccountSaleAsync(string name, decimal total)
+    {
+        await using var db = Db();
+        var customer = new Customer { Name = name, Phone = "0532 000 00 00" };
+        db.Customers.Add(customer);
+        await db.SaveChangesAsync();
+        var sale = new Sale { Date = DateTime.Now.AddMinutes(-5), TotalAmount = total, PaymentMethod = PaymentMethod.CreditAccount, CustomerId = customer.Id };
+        db.Sales.Add(sale);
+        customer.CurrentBalance += total;
+        await db.SaveChangesAsync();
+        db.CustomerMovements.Add(new CustomerMovement
+        {
+            CustomerId = customer.Id, Date = sale.Date, MovementType = "Veresiye Satış", DocumentNo = sale.LocalSaleId,
+            Description = "Veresiye satış", Debit = total, Balance = customer.CurrentBalance,
+        });
+        await db.SaveChangesAsync();
+        return customer.Id;
+    }
+}
+
+[CollectionDefinition("customers")]
+public sealed class CustomerCollection : ICollectionFixture<CustomerHost>;
+
+[Collection("customers")]
+public class CustomerTests(CustomerHost app)
+{
+    [Fact]
+    public async Task Customers_are_added_and_edited_and_an_empty_name_is_refused()
+    {
+        var page = await app.InsideAsync("/customers");
+        var dialog = page.Locator(".mud-dialog");
+        var save = dialog.GetByRole(AriaRole.Button, new() { Name = "Kaydet" });
+        foreach (var name in new[] { "Ayşe Yılmaz", "Mehmet Demir" })
+        {
+            await page.ClickAsync("button:has-text('Yeni Müşteri')");
+            await dialog.GetByLabel("Telefon").FillAsync("0212 000 00 00");
+            Assert.True(await save.IsDisabledAsync());
+            await dialog.GetByLabel("Müşteri / Firma Adı").FillAsync(name);
+            await dialog.GetByLabel("Telefon").FocusAsync();
+            await save.ClickAsync();
+            await page.Locator(".nx-acc-name", new() { HasText = name }).WaitForAsync();
+        }
+
+        await page.ClickAsync(".nx-acc-head:has-text('Mehmet Demir')");
+        await page.ClickAsync(".nx-acc.is-open button:has-text('Düzelt')");
+        await dialog.GetByLabel("Müşteri / Firma Adı").FillAsync("");
+        await dialog.GetByLabel("Telefon").FocusAsync();
+        await dialog.GetByText("Müşteri adı zorunludur").WaitForAsync();
+        await save.ClickAsync(new() { Force = true });
+        Assert.True(await dialog.GetByText("Müşteri adı zorunludur").IsVisibleAsync());
+        await dialog.GetByLabel("Müşteri / Firma Adı").FillAsync("Mehmet Demir Ltd.");
+        await dialog.GetByLabel("Telefon").FillAsync("0555 123 45 67");
+        await dialog.GetByLabel("E-Posta").FocusAsync();
+        await save.ClickAsync();
+        await page.Locator(".nx-acc-head:has-text('Mehmet Demir Ltd.'):has-text('0555 123 45 67')").WaitForAsync();
+
+        await using var db = app.Db();
+        Assert.Equal(2, await db.Customers.CountAsync(c => c.Name == "Ayşe Yılmaz" || c.Name == "Mehmet Demir Ltd."));
+        Assert.False(await db.Customers.AnyAsync(c => c.Name == ""));
+    }
+
+    [Fact]
+    public async Task An_account_sale_and_a_collection_show_in_the_movements_and_the_statement_opens_in_the_browser()
+    {
+        var id = await app.AccountSaleAsync("Veli Kaya", 250m);
+        var page = await app.InsideAsync($"/customers/{id}/movements");
+        await page.Locator(".nx-ledger tbody tr:has-text('Veresiye Satış'):has-text('250,00 TL (B)')").WaitForAsync();
+
+        await page.ClickAsync("button:has-text('Tahsilat Al')");
+        await page.Locator(".hugin-collection-modal input").FillAsync("100");
+        await page.ClickAsync(".hugin-col-btn.cash");
+        var collection = page.Locator(".nx-ledger tbody tr").First;
+        await collection.Locator(":text('Tahsilat')").WaitForAsync();
+        Assert.Contains("150,00 TL (B)", await collection.InnerTextAsync());
+        Assert.Contains("150,00 TL (B)", await page.Locator(".nx-sums").InnerTextAsync());
+
+        await page.ClickAsync("button:has-text('Hareketleri Yazdır')");
+        var opened = await page.Context.RunAndWaitForPageAsync(() => page.ClickAsync("button:has-text('Hemen Yazdır')"));
+        await opened.WaitForLoadStateAsync();
+        var statement = await opened.InnerTextAsync("body");
+        Assert.Contains("MÜŞTERİ CARİ HESAP EKSTRESİ", statement);
+        Assert.Contains("Veli Kaya", statement);
+        Assert.Contains("GÜNCEL BAKİYE:150,00 TL (B)", statement.Replace("\n", "").Replace("\t", "").Replace(" ", ""));
+
+        await using var db = app.Db();
+        Assert.Equal(150m, (await db.Customers.SingleAsync(c => c.Id == id)).CurrentBalance);
+        Assert.Equal(100m, (await db.CustomerCollections.SingleAsync(c => c.CustomerId == id)).CashAmount);
+    }
+}
