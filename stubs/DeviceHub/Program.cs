@@ -25,11 +25,11 @@ public sealed class DeviceLink(IHubContext<DeviceHubEndpoint> hub)
     TaskCompletionSource<HubCallerContext> _device = new(TaskCreationOptions.RunContinuationsAsynchronously);
     string _token = "";
 
-    /// <summary>The admitted token; a new one drops the connected device, which has to come back with it.</summary>
+    /// <summary>The admitted token; a new one cuts the connected device off (as a lost network would), so it has to come back with it.</summary>
     public string Token
     {
         get => _token;
-        set { _token = value; if (_device.Task.IsCompleted) _device.Task.Result.Abort(); }
+        set { _token = value; if (_device.Task.IsCompleted) _device.Task.Result.GetHttpContext()?.Abort(); }
     }
     public int Refused;
     public ConcurrentQueue<Answer> Answers { get; } = new();

@@ -2,9 +2,9 @@
 // WebSocket at the preference "Gemini_Live_Endpoint". The model itself is not rebuilt. The server refuses a session
 // without a key, as the real service does, and takes a setup that names a model. It answers each text turn with a
 // transcript: the quoted sentence the turn asks to be said, or else the turn itself. It sends the newest open session
-// the tool calls it is given (POST /control/tool-calls {name, args}), but only the ones that session declared, and it
-// speaks the message of each tool response. Sessions, their text turns and tool responses are kept in memory
-// (GET /control/sessions). Microphone audio is only counted; no audio is sent back.
+// the tool calls it is given (POST /control/tool-calls {name, args, id?}; the reply carries the app's tool response),
+// but only the ones that session declared, and it speaks the message of each tool response. Sessions, their text turns
+// and tool responses are kept in memory (GET /control/sessions). Microphone audio is only counted; no audio is sent.
 // Start: dotnet run --project stubs/GeminiLive -- --urls http://127.0.0.1:5291
 // The app then needs Gemini_Live_Endpoint = ws://127.0.0.1:5291/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContent
 using System.Collections.Concurrent;
@@ -71,6 +71,8 @@ public static class GeminiLiveApp
                         foreach (var response in responses)
                         {
                             session.ToolResponses.Enqueue(response!.DeepClone());
+                            if (session.Waiting.TryRemove(response["id"]?.GetValue<string>() ?? "", out var waiting))
+                                waiting.TrySetResult(response.DeepClone());
                             if (response["response"]?["message"]?.GetValue<string>() is { Length: > 0 } said)
                                 await session.SpeakAsync(said);
                         }
@@ -89,9 +91,12 @@ public static class GeminiLiveApp
                 return Results.Conflict(new { error = "No session is open." });
             if (!session.Tools.Contains(call.Name))
                 return Results.BadRequest(new { error = $"The session did not declare {call.Name}." });
-            var id = "call-" + Guid.NewGuid().ToString("N")[..12];
+            var id = call.Id ?? "call-" + Guid.NewGuid().ToString("N")[..12];
+            var waiting = session.Waiting[id] = new TaskCompletionSource<JsonNode>(TaskCreationOptions.RunContinuationsAsynchronously);
             await session.SendAsync(new { toolCall = new { functionCalls = new[] { new { id, name = call.Name, args = call.Args ?? new JsonObject() } } } });
-            return Results.Ok(new { id, session = session.Id });
+            if (await Task.WhenAny(waiting.Task, Task.Delay(TimeSpan.FromSeconds(15))) != waiting.Task)
+                return Results.Json(new { error = "The app gave no tool response." }, statusCode: 504);
+            return Results.Ok(new { id, session = session.Id, response = (await waiting.Task)["response"] });
         });
 
         app.MapGet("/control/sessions", () => sessions.Values.OrderBy(s => s.Id).Select(s => new
@@ -124,7 +129,7 @@ public static class GeminiLiveApp
         }
     }
 
-    public sealed record ToolCall(string Name, JsonObject? Args);
+    public sealed record ToolCall(string Name, JsonObject? Args, string? Id);
 
     sealed class Session(int id, string model, HashSet<string> tools, WebSocket ws)
     {
@@ -135,6 +140,7 @@ public static class GeminiLiveApp
         public bool Open { get; set; } = true;
         public ConcurrentQueue<string> Texts { get; } = new();
         public ConcurrentQueue<JsonNode> ToolResponses { get; } = new();
+        public ConcurrentDictionary<string, TaskCompletionSource<JsonNode>> Waiting { get; } = new();
         public int AudioChunks;
 
         public async Task SendAsync(object message)

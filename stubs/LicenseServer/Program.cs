@@ -55,9 +55,9 @@ public static class LicenseServerApp
             : Results.NotFound());
 
         // PayTR's server-to-server notification of the payment's outcome.
-        app.MapPost("/api/v1/payment/paytr-callback", (HttpRequest req) =>
+        app.MapPost("/api/v1/payment/paytr-callback", async (HttpRequest req) =>
         {
-            var form = req.Form;
+            var form = await req.ReadFormAsync();
             if (!purchases.TryGetValue(form["merchant_oid"].ToString(), out var p))
                 return Results.NotFound();
             lock (p)

@@ -152,7 +152,7 @@ namespace Microsoft.Maui
     public static class BrowserBridge
     {
         internal static readonly ConcurrentDictionary<string, (string Path, string ContentType)> Served = new();
-        static IJSRuntime? _js;
+        internal static IJSRuntime? _js;
 
         internal sealed class Tracker(IJSRuntime js) : CircuitHandler
         {
@@ -203,6 +203,9 @@ namespace Microsoft.Extensions.DependencyInjection
         {
             // A web view passes messages of any size; camera frames reach a few MB.
             services.AddServerSideBlazor().AddHubOptions(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
+            // A circuit whose root components the page adds gets no circuit handlers: its JS runtime is caught as it is made.
+            var js = services.Last(d => d.ServiceType == typeof(IJSRuntime)).ImplementationType!;
+            services.AddScoped(sp => Microsoft.Maui.BrowserBridge._js = (IJSRuntime)ActivatorUtilities.CreateInstance(sp, js));
             services.AddOptions<CircuitOptions>().Configure(o =>
             {
                 foreach (var (type, id) in BlazorWebViewServer.Registered) o.RootComponents.RegisterForJavaScript(type, id);

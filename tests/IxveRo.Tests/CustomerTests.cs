@@ -97,7 +97,7 @@ public class CustomerTests(CustomerHost app)
         await page.Locator(".hugin-collection-modal input").FillAsync("100");
         await page.ClickAsync(".hugin-col-btn.cash");
         var collection = page.Locator(".nx-ledger tbody tr").First;
-        await collection.Locator(":text('Tahsilat')").WaitForAsync();
+        await collection.Locator(".nx-tag-collect").WaitForAsync();
         Assert.Contains("150,00 TL (B)", await collection.InnerTextAsync());
         Assert.Contains("150,00 TL (B)", await page.Locator(".nx-sums").InnerTextAsync());
 

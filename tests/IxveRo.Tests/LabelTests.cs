@@ -114,7 +114,7 @@ public class LabelTests(LabelHost app)
         await page.GetByLabel("Yazı Rengi").FillAsync("#0000ff");
         await page.GetByLabel("X (mm)").FillAsync("12");
         await page.Keyboard.PressAsync("Tab");
-        Assert.Contains("left: 15%", await page.Locator(".label-studio-preview .nexalabel-sheet > div").First.GetAttributeAsync("style"));
+        await page.Locator(".label-studio-preview .nexalabel-sheet > div[style*='left: 15%; top: 3.947%']").WaitForAsync();
         await page.ClickAsync("button:has-text('Kaydet')");
         await page.Locator(".mud-snackbar", new() { HasText = "kaydedildi" }).WaitForAsync();
 

@@ -8,7 +8,7 @@ namespace IxveRo.Tests;
 /// <summary>
 /// The program with a cashier already logged in and a small catalogue in its own SQLite file: two piece
 /// products, one sold by weight (product code 00123), an active scale label format (29 + code + grams),
-/// an open shift, a bank and a customer.
+/// an open shift and a customer (the banks are the context's seed).
 /// </summary>
 public sealed class SalesApp : AppHost, IAsyncLifetime
 {
@@ -37,7 +37,6 @@ public sealed class SalesApp : AppHost, IAsyncLifetime
             new Product { Name = "Ekmek", Barcode = "8690000000028", SalePrice = 10m, VatRate = 1, StockQuantity = 50 },
             new Product { Name = "Kaşar Peyniri", ProductCode = "00123", Unit = "Kg", IsWeighted = true, SalePrice = 80m, VatRate = 10, StockQuantity = 1 });
         db.ScaleBrandSettings.Add(new ScaleBrandSetting { BrandName = "Test", Prefix = "29", IsActive = true });
-        db.Banks.Add(new Bank { Name = "Ziraat POS" });
         db.Customers.Add(new Customer { Name = "Ali Veli" });
         var shift = new Shift { IsActive = true };
         db.Shifts.Add(shift);
@@ -51,14 +50,22 @@ public sealed class SalesApp : AppHost, IAsyncLifetime
         catch (Microsoft.Data.Sqlite.SqliteException) { return false; }
     }
 
-    /// <summary>The sales screen, reached inside the app after the licence gate, with an empty active cart.</summary>
+    IPage? _page;
+
+    /// <summary>
+    /// The sales screen with an empty active cart. One browser page serves every test: the carts and the search bridge
+    /// are the program's singletons, so a sales screen left open in another page would take each scan too.
+    /// </summary>
     public async Task<IPage> OpenSalesAsync()
     {
-        var page = await OpenAsync("/sales");
-        await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
-        await page.EvaluateAsync("Blazor.navigateTo('/sales')");
-        await page.GetByRole(AriaRole.Button, new() { Name = "Temizle" }).ClickAsync();
-        return page;
+        if (_page is null)
+        {
+            _page = await OpenAsync("/sales");
+            await _page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
+        }
+        await _page.EvaluateAsync("Blazor.navigateTo('/sales')");
+        await _page.GetByRole(AriaRole.Button, new() { Name = "Temizle" }).ClickAsync();
+        return _page;
     }
 
     public static async Task ScanAsync(IPage page, string code)
@@ -154,7 +161,7 @@ public class SalesTests(SalesApp app)
         await SalesApp.PayAsync(page, "NAKİT");
 
         var sale = await app.LastSaleAsync(page);
-        Assert.Equal((PaymentMethod.Cash, 125m, 11.26m), (sale.PaymentMethod, sale.TotalAmount, sale.TaxAmount)); // 25×20/120 + 100×10/110
+        Assert.Equal((PaymentMethod.Cash, 125m, 13.26m), (sale.PaymentMethod, sale.TotalAmount, sale.TaxAmount)); // 25×20/120 + 100×10/110
         Assert.Equal((null, null), (sale.CashAmount, sale.CreditCardAmount));
         Assert.Equal((app.ShiftId, "Kasiyer 1"), (sale.ShiftId, sale.CashierName));
         Assert.StartsWith("melvotro-", sale.LocalSaleId);
@@ -165,6 +172,7 @@ public class SalesTests(SalesApp app)
         await page.GetByRole(AriaRole.Button, new() { Name = "Diğer" }).ClickAsync();
         await page.GetByText("Fiş Kopyası").ClickAsync();
         Assert.Contains("125,00", await page.Locator(".receipt-paper").InnerTextAsync());
+        await page.GetByRole(AriaRole.Button, new() { Name = "Kapat" }).ClickAsync();
     }
 
     [Fact]
@@ -182,11 +190,12 @@ public class SalesTests(SalesApp app)
         await dialog.GetByRole(AriaRole.Button, new() { Name = "TÜMÜ" }).ClickAsync();
         await dialog.GetByRole(AriaRole.Button, new() { Name = "KREDİ KARTI" }).ClickAsync();
         await dialog.GetByRole(AriaRole.Button, new() { Name = "ÖDEMEYİ TAMAMLA" }).ClickAsync();
+        await page.Locator(".nx-pos-bank-card", new() { HasText = "GARANT" }).ClickAsync();
         await page.GetByRole(AriaRole.Button, new() { Name = "Seç ve Devam Et" }).ClickAsync();
 
         var sale = await app.LastSaleAsync(page);
         await using var db = app.Db();
-        var bank = await db.Banks.SingleAsync();
+        var bank = await db.Banks.SingleAsync(b => b.Name == "Garanti POS");
         Assert.Equal((PaymentMethod.Partial, 22.50m, 10m, 12.50m, bank.Id), (sale.PaymentMethod, sale.TotalAmount, sale.CashAmount, sale.CreditCardAmount, sale.BankId));
     }
 

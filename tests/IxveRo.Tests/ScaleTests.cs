@@ -43,6 +43,18 @@ public class ScaleTests(LabelHost app)
         Assert.Equal(("Domates", 1.250m, 39.90m, 49.88m), (sale.Product!.Name, sale.Quantity, sale.UnitPrice, sale.TotalPrice));
     }
 
+    [Fact]
+    public async Task Scale_label_sells_the_weight_on_the_sales_screen()
+    {
+        await Scale.SaveSettingAsync(Format(ScaleValueType.Weight, 1000m));
+        var page = await app.OpenInsideAsync("/sales");
+        var search = page.Locator(".nx-topbar input").First;
+        await search.FillAsync("2901001012505");
+        await search.PressAsync("Enter");
+        await page.GetByText("₺49,88").First.WaitForAsync();
+        Assert.Contains("1,25 KG", await page.Locator("body").InnerTextAsync());
+    }
+
     [Theory]
     [InlineData(ScaleValueType.Weight, 1000, "2901001012505")]
     [InlineData(ScaleValueType.Amount, 100, "2901001049884")]

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using MudBlazor;
 using IxveRo.Data;
 using IxveRo.Models;
+using IxveRo.Services.Cloud;
 
 namespace IxveRo.Components.Pages
 {
@@ -130,6 +131,7 @@ namespace IxveRo.Components.Pages
             if (_editUser.Id == 0)
             {
                 _editUser.Username = username;
+                _editUser.Password = PosPinHashHelper.ComputeHash(_editUser.Password)!;
                 _editUser.CreatedAt = DateTime.UtcNow;
                 DbContext.AppUsers.Add(_editUser);
             }
@@ -142,7 +144,7 @@ namespace IxveRo.Components.Pages
                     return;
                 }
                 dbUser.Username = username;
-                dbUser.Password = _editUser.Password;
+                if (_editUser.Password != dbUser.Password) dbUser.Password = PosPinHashHelper.ComputeHash(_editUser.Password)!;
                 dbUser.FullName = _editUser.FullName ?? string.Empty;
                 dbUser.Role = string.IsNullOrWhiteSpace(_editUser.Role) ? "Kasiyer" : _editUser.Role;
                 dbUser.IsActive = _editUser.IsActive;

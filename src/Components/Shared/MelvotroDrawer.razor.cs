@@ -54,6 +54,8 @@ public class MelvotroDrawer : ComponentBase
                     Link("/scale-settings", "Terazi Ayarları", Icons.Material.Filled.Scale),
                     Link("/settings", "Ayarlar", Icons.Material.Filled.SettingsApplications),
                     Link("/melvotro-ai", "Melvotro AI (Canlı Ses)", Icons.Material.Filled.RecordVoiceOver)));
+                menu.AddContent(12, Group("Yardım", Icons.Material.Filled.HelpOutline,
+                    Link("/support", "Destek Taleplerim", Icons.Material.Filled.SupportAgent)));
                 menu.OpenComponent<MudNavLink>(13);
                 menu.AddComponentParameter(14, "Icon", Icons.Material.Filled.ExitToApp);
                 menu.AddComponentParameter(15, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ExitAsync));

@@ -6,7 +6,8 @@ using IxveRo.Services.Cloud;
 namespace IxveRo.Components.Shared;
 
 /// <summary>
-/// Destek taleplerine gelen okunmamış yanıt sayısını gösterir; sayı sıfırken hiçbir şey çizilmez.
+/// Destek taleplerine gelen okunmamış yanıt sayısını Destek Taleplerim'e bağlantı olarak gösterir; sayı sıfırken
+/// hiçbir şey çizilmez.
 /// </summary>
 public class SupportUnreadNotifier : ComponentBase, IDisposable
 {
@@ -17,14 +18,15 @@ public class SupportUnreadNotifier : ComponentBase, IDisposable
         if (Monitor.UnreadCount <= 0)
             return;
 
-        builder.OpenElement(0, "div");
+        builder.OpenElement(0, "a");
         builder.AddAttribute(1, "class", "nx-support-unread");
         builder.AddAttribute(2, "role", "status");
-        builder.OpenComponent<MudIcon>(3);
-        builder.AddComponentParameter(4, "Icon", Icons.Material.Filled.SupportAgent);
-        builder.AddComponentParameter(5, "Size", Size.Small);
+        builder.AddAttribute(3, "href", "/support");
+        builder.OpenComponent<MudIcon>(4);
+        builder.AddComponentParameter(5, "Icon", Icons.Material.Filled.SupportAgent);
+        builder.AddComponentParameter(6, "Size", Size.Small);
         builder.CloseComponent();
-        builder.AddContent(6, $"Destek: {Monitor.UnreadCount} okunmamış yanıt");
+        builder.AddContent(7, $"Destek: {Monitor.UnreadCount} okunmamış yanıt");
         builder.CloseElement();
     }
 

@@ -201,4 +201,13 @@ public static class SupportTicketLabels
         ("High", "Yüksek"),
         ("Urgent", "Acil")
     ];
+
+    /// <summary>Sunucunun talep durumu için ekranda görünen ad; bilinmeyen durum olduğu gibi gösterilir.</summary>
+    public static string StatusLabel(string status) => status switch
+    {
+        "Open" => "Açık",
+        "Answered" => "Yanıtlandı",
+        "Closed" => "Kapandı",
+        _ => status
+    };
 }

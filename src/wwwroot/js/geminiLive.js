@@ -178,11 +178,11 @@
                 s.ws.onmessage = async e => {
                     let msg;
                     try { msg = JSON.parse(typeof e.data === 'string' ? e.data : await e.data.text()); } catch { return; }
-                    if (msg.setupComplete) resolve(true);
+                    if (msg.setupComplete) resolve(s.ready = true);
                     else onMessage(s, msg);
                 };
                 s.ws.onclose = e => {
-                    s.failure = e.reason || (e.code === 1000 ? 'Bağlantı kapandı.' : 'Sunucuya bağlanılamadı (' + e.code + ').');
+                    s.failure = e.reason || (e.code === 1000 ? 'Bağlantı kapandı.' : (s.ready ? 'Bağlantı kesildi' : 'Sunucuya bağlanılamadı') + ' (' + e.code + ').');
                     resolve(false);
                     if (session !== s) return;
                     close(s);

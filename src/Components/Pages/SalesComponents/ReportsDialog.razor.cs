@@ -18,6 +18,7 @@ public class ReportsDialog : ComponentBase
     [Inject] private PelvaZaDbContext DbContext { get; set; } = null!;
     [Inject] private IDialogService DialogService { get; set; } = null!;
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
+    [Inject] private NavigationManager Nav { get; set; } = null!;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -238,12 +239,12 @@ public class ReportsDialog : ComponentBase
             var today = DateTime.Today;
             var tomorrow = today.AddDays(1);
 
-            // Every SaleItem whose parent sale falls on today is loaded, with no check on the
-            // cancel or return flags. Sale is included because the date filter and the items go
+            // Every SaleItem whose parent sale falls on today and is neither cancelled nor returned
+            // is loaded. Sale is included because the date filter and the items go
             // through it.
             var saleItems = await DbContext.SaleItems
                 .Include(si => si.Sale)
-                .Where(si => si.Sale.Date >= today && si.Sale.Date < tomorrow)
+                .Where(si => si.Sale.Date >= today && si.Sale.Date < tomorrow && !si.Sale.IsCancelled && !si.Sale.IsReturn)
                 .ToListAsync();
 
             // Rows are merged by product name text, so two products with the same name share one
@@ -328,7 +329,7 @@ public class ReportsDialog : ComponentBase
                 .Include(si => si.Sale)
                 .Include(si => si.Product)
                 .ThenInclude(p => p.Group)
-                .Where(si => si.Sale.Date >= today && si.Sale.Date < tomorrow)
+                .Where(si => si.Sale.Date >= today && si.Sale.Date < tomorrow && !si.Sale.IsCancelled && !si.Sale.IsReturn)
                 .ToListAsync();
 
             var grouped = saleItems
@@ -408,16 +409,22 @@ public class ReportsDialog : ComponentBase
 
     private async Task GenerateCancelledSalesReport()
     {
-        // The body is fixed text and reads no data.
+        // Today's cancelled and returned sales; with none, the fixed text below is shown.
+        var today = DateTime.Today;
+        var rows = await DbContext.Sales.AsNoTracking()
+            .Where(s => s.Date >= today && s.Date < today.AddDays(1) && (s.IsCancelled || s.IsReturn))
+            .OrderBy(s => s.Date).ToListAsync();
+        var list = string.Concat(rows.Select(s => $"<div class='d-flex justify-space-between mb-1'><span>{s.Id:D6} {s.Date:HH:mm} {(s.IsCancelled ? "İptal" : "İade")}</span><span>{s.TotalAmount:C2}</span></div>"))
+            + $"<div class='d-flex justify-space-between mt-2' style='font-weight: bold;'><span>TOPLAM ({rows.Count})</span><span>{rows.Sum(s => s.TotalAmount):C2}</span></div>";
         var sb = new StringBuilder();
         sb.AppendLine($@"
 <div style='text-align: center; margin-bottom: 20px;'>
     <div style='font-size: 1.1rem; font-weight: bold;'>İPTAL SATIŞLAR</div>
     <div style='font-size: 0.9rem; color: #64748b;'>Tarih: {DateTime.Now:dd.MM.yyyy HH:mm}</div>
 </div>
-<div style='text-align: center; padding: 20px; font-size: 1rem;'>
+{(rows.Count > 0 ? list : @"<div style='text-align: center; padding: 20px; font-size: 1rem;'>
     Bugün iptal edilen bir satış bulunmamaktadır.
-</div>
+</div>")}
 <div style='text-align: center; margin-top: 25px; font-size: 0.85rem; color: #64748b; font-weight: bold;'>
     *** MALİ DEĞERİ YOKTUR ***
 </div>");
@@ -493,9 +500,9 @@ public class ReportsDialog : ComponentBase
             // On cancel, nothing has been changed, and the shift stays active.
             if (result.Canceled) return;
 
-            // Sales are picked by ShiftId alone, with no date window and no cancel or return
-            // filter.
-            var shiftSales = await DbContext.Sales.Where(s => s.ShiftId == activeShift.Id).ToListAsync();
+            // Sales are picked by ShiftId, with no date window; cancelled and returned sales are
+            // left out, as on ShiftsPage.
+            var shiftSales = await DbContext.Sales.Where(s => s.ShiftId == activeShift.Id && !s.IsCancelled && !s.IsReturn).ToListAsync();
             // Here CashAmount is summed over every sale, not only Partial ones, and Cash sales
             // then add their TotalAmount on top. This rule differs from the end-of-day split.
             decimal cashSales = shiftSales.Sum(s => s.CashAmount ?? 0) + shiftSales.Where(s => s.PaymentMethod == PaymentMethod.Cash).Sum(s => s.TotalAmount);
@@ -571,6 +578,7 @@ public class ReportsDialog : ComponentBase
 
     private void ViewShifts()
     {
-        Snackbar.Add("Geçmiş vardiyalar sayfası yapım aşamasındadır.", Severity.Info);
+        Close();
+        Nav.NavigateTo("/shifts");
     }
 }
