@@ -18,6 +18,15 @@ namespace IxveRo
             // reachable through it.
             Current = this;
             this.InitializeComponent();
+            // Product images under /_melvotro_img/ are answered from the app data folder.
+            blazorWebView.WebResourceRequested += (_, e) =>
+            {
+                if (global::IxveRo.Services.ProductImageStore.TryOpenServeStream(e.Uri.ToString(), out var stream, out var mime))
+                {
+                    e.Handled = true;
+                    e.SetResponse(200, "OK", mime, stream);
+                }
+            };
             // CoreWebView2 may not exist yet when the Blazor view reports it is initialized, so
             // configuration waits for CoreWebView2Initialized in that case.
             blazorWebView.BlazorWebViewInitialized += (_, e) =>

@@ -135,7 +135,10 @@ public static class CloudServerApp
                     ?? firm.Categories.Values.FirstOrDefault(x => !x.IsDeleted && string.Equals(x.Name, c.Name.Trim(), StringComparison.CurrentCultureIgnoreCase));
                 var created = row is null;
                 if (row is null)
-                    firm.Categories[(row = new CategoryRow { Id = Guid.NewGuid() }).Id] = row;
+                {
+                    row = new CategoryRow { Id = Guid.NewGuid() };
+                    firm.Categories[row.Id] = row;
+                }
                 row.Name = c.Name.Trim();
                 row.IsActive = c.IsActive;
                 row.UpdatedAt = DateTime.UtcNow;
@@ -365,7 +368,6 @@ public static class CloudServerApp
                     KullaniciId = firm.Next(), KullaniciAdi = r.KullaniciAdi, AdSoyad = r.AdSoyad, Rol = r.Rol ?? "Kasiyer", EmployeeId = Guid.NewGuid(),
                     PosPinHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(r.Pin.Trim()))), UpdatedAt = DateTime.UtcNow,
                 });
-                return true;
             });
             await hub.Clients.Group(firm.Group).SendAsync("PersonnelChanged", "personnel-saved");
             return Results.Ok(new { success = true });
@@ -434,7 +436,7 @@ public sealed class CloudStore
             firm.ApiKey = r.ApiKey;
             firm.Name = r.Name ?? firm.Name;
             firm.IsActive = r.IsActive ?? firm.IsActive;
-            return firm.WorkPermit = r.WorkPermit ?? firm.WorkPermit;
+            firm.WorkPermit = r.WorkPermit ?? firm.WorkPermit;
         });
         return firm;
     }
@@ -495,6 +497,11 @@ public sealed class Firm(int tenantId, int firmaId)
     public T Lock<T>(Func<T> work)
     {
         lock (_gate) return work();
+    }
+
+    public void Lock(Action work)
+    {
+        lock (_gate) work();
     }
 
     internal int Next() => ++_counter;

@@ -4,9 +4,13 @@
 // (code license_not_found, which LicenseGatePolicy reads as a definite "record missing"). Purchases are kept in memory
 // and stay unpaid until PayTR's notification (POST /api/v1/payment/paytr-callback) marks one paid or failed; only a
 // test makes that call. A paid purchase still waits for activation, which needs a licence record.
+// App updates: a release published here (POST /api/app-updates/releases, a form with the file, appCode, versionName,
+// versionCode, releaseNotes, isMandatory) is what both version endpoints the app asks answer for its appCode (the highest
+// versionCode, with the file's SHA-256); the file is served from memory. Publishing a version again replaces its file.
 // Start: dotnet run --project stubs/LicenseServer -- --urls http://127.0.0.2:5290
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Security.Cryptography;
 
 namespace LicenseServer;
 
@@ -95,6 +99,32 @@ public static class LicenseServerApp
             return NoLicence(r.DeviceSerial);
         });
 
+        var releases = new ConcurrentDictionary<(string AppCode, int VersionCode), Release>();
+        app.MapPost("/api/app-updates/releases", async (HttpRequest req) =>
+        {
+            var form = await req.ReadFormAsync();
+            if (form.Files["file"] is not { Length: > 0 } file || string.IsNullOrWhiteSpace(form["appCode"])
+                || !int.TryParse(form["versionCode"], out var code) || code <= 0)
+                return Error(400, "release_invalid", "Uygulama kodu, sürüm kodu ve dosya gerekli.");
+            using var buffer = new MemoryStream();
+            await file.CopyToAsync(buffer);
+            var bytes = buffer.ToArray();
+            var r = new Release(form["appCode"].ToString(), form["versionName"].ToString(), code, form["releaseNotes"].ToString(),
+                form["isMandatory"] == "true", Convert.ToHexStringLower(SHA256.HashData(bytes)), bytes);
+            releases[(r.AppCode, code)] = r;
+            return Results.Ok(new { success = true, r.AppCode, r.VersionCode, r.Sha256 });
+        });
+        Func<string?, IResult> latest = appCode => releases.Values.Where(r => r.AppCode == appCode).MaxBy(r => r.VersionCode) is { } r
+            ? Results.Ok(new { latestVersion = r.VersionName, versionCode = r.VersionCode, downloadUrl = $"/api/app-updates/files/{r.AppCode}/{r.VersionCode}",
+                sha256 = r.Sha256, releaseNotes = r.ReleaseNotes, isMandatory = r.IsMandatory, fileSizeBytes = r.File.LongLength })
+            : Error(404, "release_not_found", "Bu uygulama için yayınlanmış sürüm yok.");
+        app.MapGet("/api/app-updates/latest", latest);
+        app.MapGet("/api/v1/app/version", latest);
+        app.MapGet("/api/app-updates/files/{appCode}/{versionCode:int}", (string appCode, int versionCode) =>
+            releases.TryGetValue((appCode, versionCode), out var r)
+                ? Results.File(r.File, "application/vnd.android.package-archive", $"{r.AppCode}-{r.VersionCode}.apk")
+                : Results.NotFound());
+
         return app;
     }
 
@@ -111,6 +141,7 @@ public static class LicenseServerApp
     record DeviceRequest(string? CihazSeriNo, string? DeviceSerial);
     record SessionRequest(string? DeviceSerial, bool IncludeAnnualLicense, int[]? AiPackageIds, int[]? WhatsAppPackageIds, string? CustomerEmail);
     record CompleteRequest(string? MerchantOid, string? DeviceSerial);
+    sealed record Release(string AppCode, string VersionName, int VersionCode, string ReleaseNotes, bool IsMandatory, string Sha256, byte[] File);
 
     sealed record Package(int Id, string Name, decimal Price, string? Description = null, int Tokens = 0, int ValidityDays = 0,
         string? Period = null, int OrderQuota = 0)

@@ -211,6 +211,8 @@ namespace Microsoft.Extensions.DependencyInjection
                 foreach (var (type, id) in BlazorWebViewServer.Registered) o.RootComponents.RegisterForJavaScript(type, id);
             });
             services.TryAddEnumerable(ServiceDescriptor.Scoped<CircuitHandler, Microsoft.Maui.BrowserBridge.Tracker>());
+            // As BlazorWebView does: [SupplyParameterFromQuery] values come from the address.
+            Microsoft.AspNetCore.Components.SupplyParameterFromQueryProviderServiceCollectionExtensions.AddSupplyValueFromQueryProvider(services);
             return new Builder(services);
         }
 

@@ -107,10 +107,61 @@ public class CustomerTests(CustomerHost app)
         var statement = await opened.InnerTextAsync("body");
         Assert.Contains("MÜŞTERİ CARİ HESAP EKSTRESİ", statement);
         Assert.Contains("Veli Kaya", statement);
-        Assert.Contains("GÜNCEL BAKİYE:150,00 TL (B)", statement.Replace("\n", "").Replace("\t", "").Replace(" ", ""));
+        Assert.Contains("GÜNCELBAKİYE:150,00TL(B)", string.Concat(statement.Where(c => !char.IsWhiteSpace(c))));
 
         await using var db = app.Db();
         Assert.Equal(150m, (await db.Customers.SingleAsync(c => c.Id == id)).CurrentBalance);
         Assert.Equal(100m, (await db.CustomerCollections.SingleAsync(c => c.CustomerId == id)).CashAmount);
+    }
+
+    [Fact]
+    public async Task The_collection_dialog_picks_an_active_customer_by_search_and_adds_a_new_one()
+    {
+        var id = await app.AccountSaleAsync("Hasan Çelik", 40m);
+        await using (var db = app.Db())
+        {
+            db.Customers.AddRange(new Customer { Name = "Zehra Aksoy" }, new Customer { Name = "Zehra Pasif", IsActive = false });
+            await db.SaveChangesAsync();
+        }
+        var page = await app.InsideAsync($"/customers/{id}/movements");
+        await page.ClickAsync("button:has-text('Tahsilat Al')");
+        var picker = page.Locator(".nx-picker");
+        await page.ClickAsync("button:has-text('Müşteri Seç')");
+        var hasan = picker.Locator("tbody tr", new() { HasText = "Hasan Çelik" });
+        await hasan.WaitForAsync();
+        await picker.GetByPlaceholder("Müşteri ara (ad, tel)...").FillAsync("zehra");
+        await hasan.WaitForAsync(new() { State = WaitForSelectorState.Detached });
+        Assert.Equal(["Zehra Aksoy"], await picker.Locator("tbody tr td:first-child").AllInnerTextsAsync());
+        await picker.GetByText("Zehra Aksoy").ClickAsync();
+        await page.Locator(".hugin-col-customer", new() { HasText = "Zehra Aksoy" }).WaitForAsync();
+
+        await page.ClickAsync("button:has-text('Müşteri Seç')");
+        await picker.GetByRole(AriaRole.Button, new() { Name = "YENİ EKLE" }).ClickAsync();
+        await page.GetByLabel("Müşteri / Firma Adı").Last.FillAsync("Can Öztürk");
+        await page.Locator(".mud-dialog").Last.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
+        await page.Locator(".hugin-col-customer", new() { HasText = "Can Öztürk" }).WaitForAsync();
+    }
+}
+
+public class CustomerLedgerTests
+{
+    static CustomerMovement M(int id, int day, string type, decimal debit, decimal credit, string? doc = null, string? cloudDoc = null)
+        => new() { Id = id, Date = new DateTime(2026, 3, day, 10, 0, 0), MovementType = type, Debit = debit, Credit = credit, DocumentNo = doc, CloudDocumentNo = cloudDoc };
+
+    [Fact]
+    public void The_running_balance_follows_the_order_and_collections_come_off_the_sales()
+    {
+        var ledger = CustomerLedger.Build([
+            M(1, 1, "Veresiye Satış", 100m, 0m, "melvotro-a"),
+            M(2, 2, "Veresiye Satış", 50m, 0m, "melvotro-b", "SF-7"),
+            M(3, 3, "Tahsilat", 0m, 120m),
+            M(4, 4, "Tahsilat", 0m, 40m, "MELVOTRO-COL-1")]);
+
+        Assert.Equal([100m, 150m, 30m, -10m], ledger.Chronological.Select(l => l.RunningBalance));
+        Assert.Equal([4, 3, 2, 1], ledger.NewestFirst.Select(l => l.Movement.Id));
+        Assert.Equal((150m, 160m, -10m), (ledger.TotalDebit, ledger.TotalCredit, ledger.Balance));
+        Assert.Equal(["100,00 TL (B)", "150,00 TL (B)", "30,00 TL (B)", "10,00 TL (A)"], ledger.Chronological.Select(l => l.FormattedBalance));
+        Assert.Equal(["melvotro-a", "SF-7", "-", "MELVOTRO-COL-1"], ledger.Chronological.Select(l => l.DisplayDocumentNo));
+        Assert.Equal(["Borçlu", "Alacaklı", "Bakiye yok"], new[] { 30m, -10m, 0m }.Select(CustomerLedger.BalanceSide));
     }
 }

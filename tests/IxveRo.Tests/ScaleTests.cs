@@ -20,7 +20,7 @@ public class ScaleTests(LabelHost app)
         await page.GetByLabel("Terazi Markası").FillAsync("CAS");
         await page.GetByLabel("Örnek Barkod").FillAsync("2901001012505");
         await page.ClickAsync("button:has-text('Kaydet')");
-        await page.Locator(".nx-scale-brand-chip", new() { HasText = "CAS" }).WaitForAsync();
+        await page.Locator(".mud-snackbar", new() { HasText = "terazi ayarları kaydedildi" }).WaitForAsync();
         await page.ClickAsync("button:has-text('Ayrıştır')");
         await page.Locator(".nx-chip-success").WaitForAsync();
         var preview = await page.Locator(".nx-scale-preview").InnerTextAsync();

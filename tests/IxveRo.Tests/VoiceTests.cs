@@ -58,13 +58,13 @@ public sealed class VoiceHost : AppHost, IAsyncLifetime
         return db.Products.Single(p => p.Name == name).StockQuantity;
     }
 
-    /// <summary>A page past the licence gate's landing, at the path.</summary>
-    public async Task<IPage> InsideAsync(string path)
+    /// <summary>The Melvotro AI page, reached inside the app after the licence gate's landing, once it has rendered.</summary>
+    public async Task<IPage> AiPageAsync()
     {
-        var page = await OpenAsync("/activate");
+        var page = await OpenAsync("/sales-history");
         await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
-        await page.EvaluateAsync("p => Blazor.navigateTo(p)", path);
-        await page.WaitForURLAsync("**" + path);
+        await page.EvaluateAsync("p => Blazor.navigateTo(p)", "/melvotro-ai");
+        await page.Locator(".nx-ai-shell").WaitForAsync();
         return page;
     }
 
@@ -106,7 +106,7 @@ public class VoiceTests(VoiceHost app)
     [Fact]
     public async Task Page_starts_a_session_answers_a_typed_message_applies_saved_settings_and_stops()
     {
-        var page = await app.InsideAsync("/melvotro-ai");
+        var page = await app.AiPageAsync();
         await page.GetByRole(AriaRole.Button, new() { Name = "Başlat", Exact = true }).ClickAsync();
         await page.GetByRole(AriaRole.Button, new() { Name = "Durdur", Exact = true }).WaitForAsync();
         await page.FillAsync(".nx-ai-send input", "Rafta kaç süt var?");
@@ -128,7 +128,7 @@ public class VoiceTests(VoiceHost app)
     [Fact]
     public async Task A_start_with_the_placeholder_key_shows_the_missing_key_message()
     {
-        var page = await app.InsideAsync("/melvotro-ai");
+        var page = await app.AiPageAsync();
         await page.ClickAsync("[aria-label='Ayarlar']");
         await page.GetByLabel("API anahtarı").FillAsync("YOUR_GEMINI_API_KEY");
         await page.GetByRole(AriaRole.Button, new() { Name = "Kaydet", Exact = true }).ClickAsync();
@@ -149,7 +149,7 @@ public class VoiceTests(VoiceHost app)
     [Fact]
     public async Task Top_bar_switch_runs_a_navigation_and_a_count_tool_call()
     {
-        var page = await app.InsideAsync("/sales-history");
+        var page = await app.AiPageAsync();
         await app.SwitchAsync(page, open: true);
 
         Assert.True((await app.ToolAsync("navigate_app_page", new { page = "urunler" })).GetProperty("success").GetBoolean());
@@ -168,7 +168,7 @@ public class VoiceTests(VoiceHost app)
     [Fact]
     public async Task Count_tool_calls_ask_before_doubling_or_saving_and_refuse_a_wrong_unit()
     {
-        var page = await app.InsideAsync("/sales-history");
+        var page = await app.AiPageAsync();
         await app.SwitchAsync(page, open: true);
         await app.ToolAsync("cancel_count");
 

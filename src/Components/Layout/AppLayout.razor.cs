@@ -26,6 +26,18 @@ namespace IxveRo.Components.Layout
         [Inject]
         private NavigationManager NavManager { get; set; } = null!;
 
+        [Inject]
+        private Data.IDatabaseInitializationService DbInit { get; set; } = null!;
+
+        [Inject]
+        private Services.Updates.IAppUpdateService UpdateService { get; set; } = null!;
+
+        // Açılış: veritabanı hazırlanırken splash, ardından açılış güncelleme kontrolü, sonra lisans kapısının ekranı.
+        private bool _booting = true;
+        private bool _splashFading;
+        private Services.Updates.UpdateCheckResult? _startupUpdate;
+        private TaskCompletionSource? _startupUpdateClosed;
+
         // Tema durumu için değişkenler
         private MudThemeProvider? _themeProvider;
         private bool _isDarkMode = false;
@@ -59,6 +71,26 @@ namespace IxveRo.Components.Layout
                 content.CloseComponent();
                 content.OpenComponent<MudPopoverProvider>(14);
                 content.CloseComponent();
+
+                if (_startupUpdate != null)
+                {
+                    content.OpenComponent<AppUpdatePrompt>(56);
+                    content.AddComponentParameter(57, "StartupGate", true);
+                    content.AddComponentParameter(58, "PrefetchedResult", _startupUpdate);
+                    content.AddComponentParameter(59, "OnContinue", EventCallback.Factory.Create(this, () => _startupUpdateClosed?.TrySetResult()));
+                    content.CloseComponent();
+                }
+                if (_booting || _splashFading)
+                {
+                    content.OpenComponent<MelvotroSplashScreen>(60);
+                    content.AddComponentParameter(61, "IsFading", _splashFading);
+                    content.CloseComponent();
+                }
+                if (_booting)
+                {
+                    content.CloseElement();
+                    return;
+                }
 
                 content.OpenElement(16, "div");
                 content.AddAttribute(17, "class", "nx-sales-chrome");
@@ -172,6 +204,7 @@ namespace IxveRo.Components.Layout
             if (!_licenseGateChecked)
             {
                 _licenseGateChecked = true;
+                await StartupAsync();
                 try
                 {
                     await Services.Payment.PayTrPurchaseResumeService.TryResumeAsync(LicenseService);
@@ -187,7 +220,32 @@ namespace IxveRo.Components.Layout
                 {
                     // Lisans özeti hatası boot'u kilitlemez.
                 }
+                _booting = false;
+                _splashFading = true;
+                StateHasChanged();
+                await Task.Delay(400);
+                _splashFading = false;
             }
+        }
+
+        /// <summary>
+        /// Yeni açılış: splash veritabanı hazırlanana dek kalır; açılış kontrolü yeni sürüm bulursa kartı tam ekran
+        /// gösterilir ve kapanana (Daha Sonra) dek beklenir.
+        /// </summary>
+        private async Task StartupAsync()
+        {
+            Services.Updates.AppUpdateSession.NotifyNewLaunch();
+            try { await DbInit.EnsureInitializedAsync(); } catch { }
+            var update = await UpdateService.CheckForUpdateAsync();
+            Services.Updates.AppUpdateSession.MarkStartupCheckFinished();
+            // Aynı anda tek güncelleme kartı açık olabilir; başka bir kart açıksa beklemeden devam edilir.
+            if (!update.HasUpdate || Services.Updates.AppUpdateSession.PromptVisible)
+                return;
+            _startupUpdateClosed = new TaskCompletionSource();
+            _startupUpdate = update;
+            StateHasChanged();
+            await _startupUpdateClosed.Task;
+            _startupUpdate = null;
         }
 
         /// <summary>

@@ -198,7 +198,7 @@ namespace IxveRo.Components.Pages
         /// </summary>
         private void Load(string id)
         {
-            Template = Clone(Catalog.First(t => t.Id == id));
+            Console.WriteLine("DEBUGLOAD " + id + " " + GetHashCode() + Environment.StackTrace.Split("\n")[3]); Template = Clone(Catalog.First(t => t.Id == id));
             Element = Template.Elements.FirstOrDefault();
         }
 

@@ -10,15 +10,14 @@ using IxveRo.Models;
 namespace IxveRo.Components.Pages;
 
 /// <summary>
-/// Raporlar &amp; Etiket: bugünün özeti (gün sonu kuralıyla: iptal ve iade hariç, parçalı satış
-/// nakit/kart payıyla), raporlar ve vardiya işlemleri ReportsDialog'da.
+/// Raporlar: bugünün özeti (gün sonu raporunun kuralıyla: iptal ve iade hariç, parçalı satış
+/// nakit/kart payıyla); raporlar ve vardiya işlemleri ReportsDialog'da.
 /// </summary>
 [Route("/reports")]
 public class ReportsPage : ComponentBase
 {
     [Inject] private PelvaZaDbContext DbContext { get; set; } = default!;
     [Inject] private IDialogService DialogService { get; set; } = default!;
-    [Inject] private NavigationManager Nav { get; set; } = default!;
 
     private decimal _total, _cash, _card, _account;
     private int _count;
@@ -34,44 +33,32 @@ public class ReportsPage : ComponentBase
         builder.OpenElement(4, "div");
         builder.AddAttribute(5, "class", "page-heading mb-3 d-flex justify-space-between align-center flex-wrap gap-2");
         builder.AddMarkupContent(6, "<div><h5 class=\"mud-typography mud-typography-h5 fw-bold\">Raporlar</h5><p class=\"mud-typography mud-typography-body2 mud-secondary-text\">Bugünün özeti, raporlar ve vardiyalar.</p></div>");
-        builder.OpenElement(7, "div");
-        builder.AddAttribute(8, "class", "d-flex gap-2 flex-wrap");
-        Button(builder, 9, "Etiket Yazdır", Icons.Material.Filled.LocalOffer, Variant.Outlined, () => Go("/labels"));
-        Button(builder, 10, "Vardiyalar", Icons.Material.Filled.Schedule, Variant.Outlined, () => Go("/shifts"));
-        Button(builder, 11, "Rapor Al", Icons.Material.Filled.BarChart, Variant.Filled, OpenReportsAsync);
-        builder.CloseElement();
-        builder.CloseElement();
-
-        builder.OpenElement(12, "div");
-        builder.AddAttribute(13, "style", "display: grid; grid-template-columns: repeat(auto-fill, minmax(200px, 1fr)); gap: 12px;");
-        Tile(builder, 14, "Toplam Satış", _total.ToString("C2"));
-        Tile(builder, 15, "Nakit", _cash.ToString("C2"));
-        Tile(builder, 16, "Kredi Kartı", _card.ToString("C2"));
-        Tile(builder, 17, "Veresiye", _account.ToString("C2"));
-        Tile(builder, 18, "İşlem Adedi", _count.ToString());
-        builder.CloseElement();
-        builder.CloseElement();
-    }
-
-    private void Button(RenderTreeBuilder builder, int seq, string text, string icon, Variant variant, Func<Task> onClick)
-    {
-        builder.OpenRegion(seq);
-        builder.OpenComponent<MudButton>(0);
-        builder.AddComponentParameter(1, "Variant", variant);
-        builder.AddComponentParameter(2, "Color", Color.Primary);
-        builder.AddComponentParameter(3, "StartIcon", icon);
-        builder.AddComponentParameter(4, "Style", "text-transform: none;");
-        builder.AddComponentParameter(5, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, onClick));
-        builder.AddComponentParameter(6, "ChildContent", (RenderFragment)(t => t.AddContent(0, text)));
+        builder.OpenComponent<MudButton>(7);
+        builder.AddComponentParameter(8, "Variant", Variant.Filled);
+        builder.AddComponentParameter(9, "Color", Color.Primary);
+        builder.AddComponentParameter(10, "StartIcon", Icons.Material.Filled.BarChart);
+        builder.AddComponentParameter(11, "Style", "text-transform: none;");
+        builder.AddComponentParameter(12, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenReportsAsync));
+        builder.AddComponentParameter(13, "ChildContent", (RenderFragment)(t => t.AddContent(0, "Rapor Al")));
         builder.CloseComponent();
-        builder.CloseRegion();
+        builder.CloseElement();
+
+        builder.OpenElement(14, "div");
+        builder.AddAttribute(15, "style", "display: grid; grid-template-columns: repeat(auto-fill, minmax(200px, 1fr)); gap: 12px;");
+        Tile(builder, 16, "Toplam Satış", _total.ToString("C2"));
+        Tile(builder, 17, "Nakit", _cash.ToString("C2"));
+        Tile(builder, 18, "Kredi Kartı", _card.ToString("C2"));
+        Tile(builder, 19, "Veresiye", _account.ToString("C2"));
+        Tile(builder, 20, "İşlem Adedi", _count.ToString());
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     private static void Tile(RenderTreeBuilder builder, int seq, string label, string value)
     {
         builder.OpenRegion(seq);
         builder.OpenComponent<MudPaper>(0);
-        builder.AddComponentParameter(1, "Class", "pa-3 nx-report-tile");
+        builder.AddComponentParameter(1, "Class", "pa-3");
         builder.AddComponentParameter(2, "Outlined", true);
         builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(b =>
         {
@@ -104,17 +91,12 @@ public class ReportsPage : ComponentBase
         _count = sales.Count;
     }
 
+    /// <summary>Diyalog kapanınca (vardiya ya da rapor sonrası) özet yeniden okunur.</summary>
     private async Task OpenReportsAsync()
     {
         var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.Small, FullWidth = true, NoHeader = true };
         var dialog = await DialogService.ShowAsync<ReportsDialog>("", options);
         await dialog.Result;
         await LoadAsync();
-    }
-
-    private Task Go(string route)
-    {
-        Nav.NavigateTo(route);
-        return Task.CompletedTask;
     }
 }

@@ -15,6 +15,7 @@ using IxveRo.Services.Device;
 using IxveRo.Services.Payment;
 using IxveRo.Services.Payment.Hugin;
 using IxveRo.Services.Payment.Pavo;
+using IxveRo.Services.Payment.ProPay;
 using IxveRo.Services.Scale;
 using IxveRo.Services.Shop;
 
@@ -36,6 +37,7 @@ public class Sales : ComponentBase, IDisposable
     [Inject] private ICashRegisterService CashRegister { get; set; } = default!;
     [Inject] private IHuginPcLinkService Hugin { get; set; } = default!;
     [Inject] private IPavoRestService Pavo { get; set; } = default!;
+    [Inject] private IProPayService ProPay { get; set; } = default!;
     [Inject] private IDialogService DialogService { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
@@ -54,6 +56,8 @@ public class Sales : ComponentBase, IDisposable
     private string _search = "";
     private CashRegisterMasterSettings _master = new();
     private Customer? _customer;
+    /// <summary>PAVO faturalı satışın müşterisi; bir sonraki satışla gönderilir.</summary>
+    private PavoCustomerParty? _party;
     private bool _payOpen;
     private bool _paying;
     private int? _lastSaleId;
@@ -347,7 +351,18 @@ public class Sales : ComponentBase, IDisposable
             menu.AddContent(6, MenuItem("İade", () => { Nav.NavigateTo("/sales-history"); return Task.CompletedTask; }));
             menu.AddContent(7, MenuItem("Fiş Kopyası", () => ShowAsync<ReceiptCopyDialog>("Fiş Kopyası", new() { { "SaleId", _lastSaleId } }), _lastSaleId == null));
             menu.AddContent(8, MenuItem("Raporlar", () => ShowAsync<ReportsDialog>("")));
-            menu.AddContent(9, MenuItem("Çıkış", () => AppExitPrompt.ConfirmAndExitAsync(DialogService, TabletExit, Snackbar, CartState.HasAnyItems)));
+            if (_master.IsEnabled && _master.ActiveBrand == CashRegisterBrand.Pavo)
+            {
+                menu.AddContent(9, MenuItem("Faturalı Satış", PickPartyAsync));
+                menu.AddContent(10, MenuItem("Fiş İptal", PavoCancelAsync));
+                menu.AddContent(11, MenuItem("Satış Sorgula", PavoQueryAsync));
+            }
+            if (_master.IsEnabled && _master.ActiveBrand == CashRegisterBrand.Hugin)
+            {
+                menu.AddContent(12, MenuItem("Cari Bilgi Fişi", () => ShowAsync<HuginChargeAccountDialog>("", new() { { "MealSlip", false } })));
+                menu.AddContent(13, MenuItem("Yemek Kartı Bilgi Fişi", () => ShowAsync<HuginChargeAccountDialog>("", new() { { "MealSlip", true } })));
+            }
+            menu.AddContent(14, MenuItem("Çıkış", () => AppExitPrompt.ConfirmAndExitAsync(DialogService, TabletExit, Snackbar, CartState.HasAnyItems)));
         }));
         b.CloseComponent();
     };
@@ -554,6 +569,7 @@ public class Sales : ComponentBase, IDisposable
             CartState.Carts[index].Clear();
             CartState.NotifyStateChanged();
             _customer = null;
+            _party = null;
             _payOpen = false;
             try { CloudSync.RequestSyncNow(); } catch { }
             Snackbar.Add("Satış tamamlandı: " + Money(total), Severity.Success);
@@ -642,8 +658,8 @@ public class Sales : ComponentBase, IDisposable
 
     /// <summary>
     /// Etkin yazarkasada fişi keser (CustomerCollectionDialog ile aynı sıra: önce cihaz, sonra
-    /// kayıt). Kâğıt bitti, kart reddi ve kurtarma akışları burada yok; başarısız her sonuçta
-    /// sepet korunur ve hiçbir şey kaydedilmez.
+    /// kayıt). Başarısız her sonuçta sepet korunur ve hiçbir şey kaydedilmez. Satışta belge kimliği
+    /// (Hugin belgesi / PAVO satış no) ile fiş numarası saklanır. Ödeal için yalnız ayarlar vardır.
     /// </summary>
     private async Task<(bool Ok, string? DocumentId, string? ReceiptNo)> PrintFiscalAsync(CashRegisterBrand brand,
         string localSaleId, List<CartItem> lines, PaymentMethod method, decimal total, decimal cash, decimal card)
@@ -662,7 +678,7 @@ public class Sales : ComponentBase, IDisposable
                 return (false, null, null);
             }
 
-            var result = await Hugin.ExecuteSaleAsync(config, new HuginReceiptRequest
+            var result = await RunHuginSaleAsync(config, new HuginReceiptRequest
             {
                 FiscalRequestId = localSaleId,
                 SiparisId = localSaleId,
@@ -680,19 +696,20 @@ public class Sales : ComponentBase, IDisposable
                 {
                     Name = l.Name,
                     Quantity = l.Quantity,
+                    Unit = l.Unit,
                     VatRate = (int)Vat(l),
                     UnitPrice = l.UnitPrice,
                     LineTotal = LineTotal(l)
                 }).ToList()
             });
-            if (!result.Success)
-                Snackbar.Add(result.ErrorMessage ?? "Satış gönderilmedi, sepet korundu.", Severity.Error);
             return (result.Success, result.DocumentId, result.ReceiptNo);
         }
 
         if (brand == CashRegisterBrand.Pavo)
         {
             var config = await CashRegister.GetConfigAsync(CashRegisterBrand.Pavo);
+            if (method == PaymentMethod.MealCard && !await PickMealMediatorAsync(config))
+                return (false, null, null);
             var result = await Pavo.ProcessFiscalSaleAsync(config, new PavoReceiptRequest
             {
                 OrderNo = localSaleId,
@@ -708,6 +725,9 @@ public class Sales : ComponentBase, IDisposable
                 CashAmount = cash,
                 CardAmount = card,
                 MealAmount = method == PaymentMethod.MealCard ? total : 0m,
+                CheckCardApproval = card > 0 || method == PaymentMethod.MealCard,
+                // Yemek kartı faturalı satış değildir (PavoManualTestHelper.IsInvoiceKind).
+                CustomerParty = method == PaymentMethod.MealCard ? null : _party,
                 Items = lines.Select(l => new PavoReceiptLine
                 {
                     Name = l.Name,
@@ -715,7 +735,9 @@ public class Sales : ComponentBase, IDisposable
                     UnitPrice = l.UnitPrice,
                     GrossPrice = l.UnitPrice,
                     TotalPrice = LineTotal(l),
-                    VatRate = (int)Vat(l)
+                    VatRate = (int)Vat(l),
+                    // Birim kodu boş kalırsa servis KGM gönderir; adet ürünler C62 (adet) olarak gider.
+                    UnitCode = l.IsWeighted ? "KGM" : "C62"
                 }).ToList()
             });
             // Servis seri no / donanım kimliğini yalnız bellekte değiştirir.
@@ -723,11 +745,199 @@ public class Sales : ComponentBase, IDisposable
             var ok = result.Success && !string.IsNullOrWhiteSpace(result.ReceiptNo);
             if (!ok)
                 Snackbar.Add(string.IsNullOrWhiteSpace(result.Message) ? "PAVO satışı tamamlanamadı, sepet korundu." : result.Message, Severity.Error);
-            return (ok, null, null);
+            return (ok, result.SaleNumber, result.ReceiptNo);
         }
 
-        Snackbar.Add(brand + " yazarkasa ile satış desteklenmiyor. Satış kaydedilmedi.", Severity.Warning);
+        if (brand == CashRegisterBrand.ProPay)
+        {
+            var config = await CashRegister.GetConfigAsync(CashRegisterBrand.ProPay);
+            var result = await ProPay.ProcessSaleAsync(config, new ProPayReceiptRequest
+            {
+                OrderNo = localSaleId,
+                PaymentMethod = method switch
+                {
+                    PaymentMethod.CreditCard => "Kredi Kartı",
+                    PaymentMethod.Partial => "Parçalı",
+                    _ => "Nakit"
+                },
+                TotalAmount = total,
+                CashAmount = cash,
+                CardAmount = card,
+                Items = lines.Select(l => new ProPayReceiptItem
+                {
+                    Name = l.Name,
+                    Quantity = l.Quantity,
+                    UnitPrice = l.UnitPrice,
+                    TotalPrice = LineTotal(l),
+                    VatRate = (int)Vat(l)
+                }).ToList()
+            });
+            if (!result.IsSuccess)
+                Snackbar.Add(string.IsNullOrWhiteSpace(result.ErrorMessage) ? "ProPay satışı tamamlanamadı, sepet korundu." : result.ErrorMessage, Severity.Error);
+            return (result.IsSuccess, null, string.IsNullOrWhiteSpace(result.FiscalReceiptNo) ? result.ReceiptNo : result.FiscalReceiptNo);
+        }
+
+        // Ödeal için yalnız varsayılan ayarlar ve gizli anahtar var; cihaz veya bulut istemcisi yok.
+        Snackbar.Add("Ödeal ile satış bu sürümde yapılamaz (yalnız ayarları kaydedilir). Satış kaydedilmedi, sepet korundu.", Severity.Warning);
         return (false, null, null);
+    }
+
+    private static readonly DialogOptions DeviceDialog = new()
+    {
+        CloseOnEscapeKey = false,
+        BackdropClick = false,
+        CloseButton = false,
+        MaxWidth = MaxWidth.Large,
+        FullWidth = true,
+        NoHeader = true
+    };
+
+    /// <summary>
+    /// Hugin satışı ilerleme diyaloğuyla (CustomerCollectionDialog'daki sıra): kâğıt bitince aynı belge
+    /// sürdürülür; kart reddinde aynı belgede yeniden ödeme ya da fiş iptali sorulur; cihaza
+    /// ulaşılamazsa HuginOfflineDialog gösterilir. Sonuç ne olursa olsun sepet çağıranda kalır.
+    /// </summary>
+    private async Task<HuginCompleteResult> RunHuginSaleAsync(CashRegisterConfig config, HuginReceiptRequest request)
+    {
+        var progress = new HuginProgressState();
+        if (request.KartToplam > 0)
+            progress.SetBusy("Kart Ödemesi", "Yazarkasada kart işlemi bekleniyor...");
+        var dialog = await DialogService.ShowAsync<HuginProgressDialog>("", new DialogParameters { { "State", progress } }, DeviceDialog);
+        var result = await ResumeIfPaperAsync(config, await Hugin.ExecuteSaleAsync(config, request), progress);
+        while (IsCardDecline(result))
+        {
+            dialog.Close(DialogResult.Ok(false));
+            var choice = await (await DialogService.ShowAsync<HuginCardDeclineDialog>("", DeviceDialog)).Result;
+            var action = choice?.Data as string ?? "";
+            if (action == "cancel")
+            {
+                // Başarısız bir iptalde ret diyaloğu yeniden açılır; iptal edilen ya da belirsiz kalan fiş kaydedilmez.
+                var cancel = await Hugin.CancelDocumentAsync(config);
+                if (!cancel.Success && !cancel.Uncertain && !string.Equals(cancel.ErrorCode, "CARD_CAPTURED", StringComparison.OrdinalIgnoreCase))
+                    continue;
+                Snackbar.Add(cancel.Success ? "Açık fiş iptal edildi. Satış kaydedilmedi, sepet korundu." : cancel.ErrorMessage ?? "Fiş iptal edilemedi.",
+                    cancel.Success ? Severity.Info : Severity.Error);
+                return new HuginCompleteResult { ErrorCode = cancel.ErrorCode, ErrorMessage = cancel.ErrorMessage };
+            }
+            if (action != "retry")
+                return result;
+
+            progress = new HuginProgressState();
+            progress.SetBusy("Kart Ödemesi", "Aynı belge üzerinden yeniden kart ödemesi bekleniyor...");
+            dialog = await DialogService.ShowAsync<HuginProgressDialog>("", new DialogParameters { { "State", progress } }, DeviceDialog);
+            var docId = result.DocumentId ?? HuginPcLinkTransactionStore.Current.DocumentId ?? "";
+            result = await ResumeIfPaperAsync(config, await Hugin.RetryCardPaymentOnOpenDocumentAsync(config, docId, request), progress);
+        }
+
+        if (result.Unreachable || result.TimedOut)
+        {
+            dialog.Close(DialogResult.Ok(false));
+            // Zaman aşımında sonuç belirsizdir; servisin mesajı varsayılan "gönderilmedi" metninin yerine geçer.
+            await (await DialogService.ShowAsync<HuginOfflineDialog>("", new DialogParameters { { "Detail", result.TimedOut ? result.ErrorMessage : null } }, DeviceDialog)).Result;
+            return result;
+        }
+
+        progress.Complete(result.Success, result.ErrorMessage ?? (result.Success ? "Fiş yazdırıldı." : "Satış gönderilmedi, sepet korundu."), result.ReceiptNo);
+        await dialog.Result;
+        return result;
+    }
+
+    /// <summary>
+    /// Kâğıt bitti / kapak açık oldukça aynı belge sürdürülür; kasiyer beklemeyi seçerse satış
+    /// kaydedilmez (belge cihazda açık kalır, sonraki denemede yeniden sürdürülür).
+    /// </summary>
+    private async Task<HuginCompleteResult> ResumeIfPaperAsync(CashRegisterConfig config, HuginCompleteResult result, HuginProgressState progress)
+    {
+        while (result.NeedsResume || string.Equals(result.ErrorCode, "PAPER_OUT", StringComparison.OrdinalIgnoreCase))
+        {
+            progress.SetBusy("Kâğıt Bitti", "Yazarkasaya yeni kâğıt takın. Aynı satış belgesi devam edecek.");
+            var choice = await (await DialogService.ShowAsync<HuginPaperOutDialog>("", DeviceDialog)).Result;
+            if (choice == null || choice.Canceled)
+            {
+                result.Success = false;
+                result.ErrorMessage = "Kâğıt takılmadan satış durduruldu. Satış kaydedilmedi, sepet korundu.";
+                break;
+            }
+
+            progress.SetBusy("Devam Ediliyor", "Belge kaldığı yerden yazdırılıyor...");
+            result = await Hugin.ResumeDocumentAsync(config, result.DocumentId ?? "");
+        }
+
+        return result;
+    }
+
+    /// <summary>Yalnız kesin ret; belirsiz, zaman aşımı ve ulaşılamayan sonuçlar ret sayılmaz.</summary>
+    private static bool IsCardDecline(HuginCompleteResult result) =>
+        !result.Success && !result.Uncertain && !result.TimedOut && !result.Unreachable &&
+        (result.CanRetryCardOnSameDocument || result.CardDeclined || string.Equals(result.ErrorCode, "CARD_DECLINED", StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Kayıtlı yemek kartı aracı yoksa cihazın araçları okunur; birden fazla yemek kartı varsa
+    /// kasiyer seçer ve seçim ayarlarla birlikte kaydedilir. Tek araç varsa servis onu kendisi bulur.
+    /// </summary>
+    private async Task<bool> PickMealMediatorAsync(CashRegisterConfig config)
+    {
+        if (!string.IsNullOrWhiteSpace(PavoConfigExtras.GetStoredMediator(config, "YEMEK_KARTI")))
+            return true;
+        var meals = (await Pavo.GetPaymentMediatorsAsync(config)).Mediators
+            .Where(m => PavoManualTestHelper.IsMealMediatorName(m.Name) || m.PaymentTypeId == "3").ToList();
+        if (meals.Count < 2)
+            return true;
+        if (await ShowAsync<PavoMealMediatorDialog>("", new() { { "Mediators", meals } }) is not string id)
+            return false;
+        PavoConfigExtras.SetMediator(config, "YEMEK_KARTI", id);
+        return true;
+    }
+
+    /// <summary>Faturalı satışın müşterisi (VKN/TCKN); bir sonraki PAVO satışıyla gönderilir.</summary>
+    private async Task PickPartyAsync()
+    {
+        if (await ShowAsync<PavoCustomerPartyDialog>("", null, MaxWidth.Medium) is not PavoCustomerParty party)
+            return;
+        _party = party;
+        _payOpen = Cart.Count > 0;
+        Snackbar.Add("Faturalı satış: ödeme yöntemini seçin.", Severity.Info);
+    }
+
+    /// <summary>Tamamlanmış PAVO satışı fatura numarasıyla iptal edilir; öneri son satışın faturasıdır.</summary>
+    private async Task PavoCancelAsync()
+    {
+        var parameters = new DialogParameters
+        {
+            { "Title", "Fiş İptal" },
+            { "Message", "Tamamlanmış PAVO satışı fatura numarasıyla cihazda iptal edilir." },
+            { "Label", "Fatura No" },
+            { "ConfirmText", "İPTAL ET" },
+            { "InitialValue", PavoRestTransactionStore.Load()?.InvoiceNo }
+        };
+        if (await ShowAsync<PavoPromptDialog>("", parameters) is not string invoiceNo)
+            return;
+        var config = await CashRegister.GetConfigAsync(CashRegisterBrand.Pavo);
+        var result = await Pavo.CancelCompletedSaleByInvoiceNoAsync(config, invoiceNo);
+        await CashRegister.SaveConfigAsync(config);
+        Snackbar.Add(result.Message, result.Success ? Severity.Success : Severity.Error);
+    }
+
+    /// <summary>Cihazın son işlediği satış ve kayıtlı son satışın güncel sonucu.</summary>
+    private async Task PavoQueryAsync()
+    {
+        var config = await CashRegister.GetConfigAsync(CashRegisterBrand.Pavo);
+        var results = new List<(string Source, PavoOperationResult Result)> { ("Son işlenen satış", await Pavo.QueryLastProcessedSaleAsync(config)) };
+        if (PavoRestTransactionStore.Load() is { } txn && !string.IsNullOrWhiteSpace(txn.SaleNumber + txn.OrderNo))
+            results.Add(("Kayıtlı son satış", await Pavo.RefreshKnownSaleAsync(config, txn.SaleNumber, txn.OrderNo)));
+        await CashRegister.SaveConfigAsync(config);
+        var rows = results.Where(r => !string.IsNullOrWhiteSpace(r.Result.SaleNumber + r.Result.OrderNo)).Select(r => new PavoSaleQueryRow
+        {
+            Source = r.Source,
+            Status = r.Result.Success ? "Tamamlandı" : r.Result.Phase == "PAYMENT" ? "Askıda" : "Tamamlanmadı",
+            ReceiptNo = r.Result.ReceiptNo,
+            InvoiceNo = r.Result.InvoiceNo,
+            SaleNumber = r.Result.SaleNumber,
+            OrderNo = r.Result.OrderNo,
+            Message = r.Result.Message
+        }).ToList();
+        var unreachable = results.FirstOrDefault(r => !r.Result.Reachable).Result?.Message;
+        await ShowAsync<PavoSaleQueryDialog>("", new() { { "Rows", rows }, { "ApiMessage", unreachable } }, MaxWidth.Medium);
     }
 
     private decimal Vat(CartItem line) => _products.FirstOrDefault(p => p.Id == line.ProductId)?.VatRate ?? 20m;

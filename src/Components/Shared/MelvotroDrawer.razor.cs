@@ -44,12 +44,17 @@ public class MelvotroDrawer : ComponentBase
                     Link("/inventory", "Sayım", Icons.Material.Filled.FactCheck)));
                 menu.AddContent(11, Group("Müşteri ve Finans", Icons.Material.Filled.People,
                     Link("/customers", "Müşteriler", Icons.Material.Filled.Person),
-                    Link("/sales-history", "Satış Geçmişi", Icons.Material.Filled.ReceiptLong)));
+                    Link("/banks", "Bankalar (POS)", Icons.Material.Filled.AccountBalance),
+                    Link("/sales-history", "Satış Geçmişi", Icons.Material.Filled.ReceiptLong),
+                    Link("/completed-sales", "Yapılan Satışlar", Icons.Material.Filled.Receipt)));
                 menu.AddContent(11, Group("Raporlar", Icons.Material.Filled.BarChart,
+                    Link("/reports", "Raporlar & Etiket", Icons.Material.Filled.Assessment),
+                    Link("/shifts", "Vardiyalar", Icons.Material.Filled.Schedule),
                     Link("/labels", "Günlük Etiket Yazdır", Icons.Material.Filled.LocalOffer),
                     Link("/label-studio", "Tasarım Stüdyosu", Icons.Material.Filled.DesignServices)));
                 menu.AddContent(12, Group("Yönetim", Icons.Material.Filled.Settings,
                     Link("/definitions", "Tanımlamalar", Icons.Material.Filled.Tune),
+                    Link("/cash-register", "Yazarkasa POS", Icons.Material.Filled.Print),
                     Link("/cloud-connection", "Bulut Bağlantısı", Icons.Material.Filled.Cloud),
                     Link("/scale-settings", "Terazi Ayarları", Icons.Material.Filled.Scale),
                     Link("/settings", "Ayarlar", Icons.Material.Filled.SettingsApplications),

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Storage;
 using MudBlazor;
@@ -26,7 +25,6 @@ public partial class ProductDialog : ComponentBase
     [Inject] private IDialogService DialogService { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private SalesWarmupService SalesWarmup { get; set; } = default!;
-    [Inject] private IServiceProvider Sp { get; set; } = default!;
 
     private Product editModel = new();
     private MudForm form = default!;
@@ -106,8 +104,6 @@ public partial class ProductDialog : ComponentBase
             });
             // A null result means the user closed the picker without choosing, so there is nothing
             // to import or clean up.
-            Console.WriteLine("DBG handlers " + string.Join(",", Sp.GetServices<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler>().Select(h => h.GetType().FullName)));
-            Console.WriteLine("DBG picked " + (picked?.FullPath ?? "null") + " js=" + typeof(Microsoft.Maui.BrowserBridge).GetField("_js", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null));
             if (picked == null) return;
 
             var relative = await ProductImageStore.ImportAsync(picked);
@@ -129,9 +125,8 @@ public partial class ProductDialog : ComponentBase
                 "Görsel 4 MB sınırını aşıyor. Daha küçük bir dosya seçin.",
                 Severity.Warning);
         }
-        catch (Exception dbg)
+        catch
         {
-            Console.WriteLine("DBG " + dbg);
             Snackbar.Add("Görsel seçilemedi. Yeniden deneyin.", Severity.Error);
         }
     }

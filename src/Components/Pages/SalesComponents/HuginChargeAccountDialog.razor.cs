@@ -45,7 +45,7 @@ public class HuginChargeAccountDialog : ComponentBase
         // The render tree is built by hand, so each sequence number must stay fixed for its call
         // site or diffing breaks. Gaps between numbers are harmless.
         builder.OpenComponent<MudBlazor.MudDialog>(0);
-        builder.AddComponentParameter(1, "DisableSidePadding", "true");
+        builder.AddComponentParameter(1, "Gutters", false);
         builder.AddAttribute(2, "DialogContent", (RenderFragment)(content =>
         {
             content.OpenElement(3, "div");
@@ -187,7 +187,7 @@ public class HuginChargeAccountDialog : ComponentBase
 
     protected override void OnInitialized()
     {
-        if (!MealSlip) _footer = "YEMEK ÇEKİ TAHSİLATI";
+        if (!MealSlip) _footer = "CARİ TAHSİLAT";
     }
 
     /// <summary>

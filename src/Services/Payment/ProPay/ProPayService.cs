@@ -11,9 +11,10 @@ using Microsoft.Extensions.Logging;
 namespace IxveRo.Services.Payment.ProPay;
 
 /// <summary>
-/// ProPay terminal over a WebSocket (WSS by default, port from the config). One JSON message per
-/// call; the sale is recorded in ProPayTransactionStore before it is sent, so an unanswered sale is
-/// never sent twice.
+/// ProPay terminal over a WebSocket (WSS by default, port from the config). A sale is one message,
+/// the ProPayReceiptRequest as JSON, answered by one message in the shape of ProPayCallResult (Status,
+/// ReceiptNo, FiscalReceiptNo, ZNo, DeviceStatus, DeviceMessage / ErrorMessage); the sale is recorded
+/// in ProPayTransactionStore before it is sent, so an unanswered sale is never sent twice.
 /// </summary>
 public class ProPayService : IProPayService
 {
@@ -98,7 +99,7 @@ public class ProPayService : IProPayService
                 string raw;
                 try
                 {
-                    var payload = JsonSerializer.SerializeToUtf8Bytes(new { Command = "SALE", Sale = request });
+                    var payload = JsonSerializer.SerializeToUtf8Bytes(request);
                     txn.Phase = "Sent";
                     ProPayTransactionStore.Save(txn);
                     await socket.SendAsync(payload, WebSocketMessageType.Text, true, ct);
@@ -185,20 +186,21 @@ public class ProPayService : IProPayService
         {
             using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;
-            var status = Read(root, "status");
-            var receiptNo = Read(root, "receiptNo");
-            var fiscalNo = Read(root, "fiscalReceiptNo");
-            var message = Read(root, "message");
+            var status = Read(root, "Status");
+            var receiptNo = Read(root, "ReceiptNo");
+            var fiscalNo = Read(root, "FiscalReceiptNo");
+            var message = Read(root, "DeviceMessage");
             if (string.Equals(status, "SUCCESS", StringComparison.OrdinalIgnoreCase) && (receiptNo.Length > 0 || fiscalNo.Length > 0))
             {
-                var ok = Success(receiptNo, fiscalNo, Read(root, "zNo"), orderNo, message);
-                ok.DeviceStatus = Read(root, "deviceStatus");
+                var ok = Success(receiptNo, fiscalNo, Read(root, "ZNo"), orderNo, message);
+                ok.DeviceStatus = Read(root, "DeviceStatus");
                 ok.RawResponse = raw;
                 return ok;
             }
 
-            var fail = ProPayCallResult.Fail(message.Length > 0 ? message : "ProPay satışı onaylamadı.", status.Length > 0 ? status : "FAIL");
-            fail.DeviceStatus = Read(root, "deviceStatus");
+            var error = Read(root, "ErrorMessage");
+            var fail = ProPayCallResult.Fail(error.Length > 0 ? error : "ProPay satışı onaylamadı.", status.Length > 0 ? status : "FAIL");
+            fail.DeviceStatus = Read(root, "DeviceStatus");
             fail.RawResponse = raw;
             fail.OrderNo = orderNo;
             return fail;
