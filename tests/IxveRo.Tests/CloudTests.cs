@@ -30,7 +30,7 @@ public class CloudHost : AppHost
 
     protected override async Task<IReadOnlyDictionary<string, object>> PreferencesAsync()
     {
-        _cloud = CloudServerApp.Create(["--urls", "http://127.0.0.3:0", "--firm", "7:3:" + ApiKey]);
+        _cloud = CloudServerApp.Create(["--urls", "http://127.0.0.3:0", "--firm", "7:3:" + ApiKey, "--Logging:LogLevel:Default=Warning"]);
         await _cloud.StartAsync();
         CloudUrl = _cloud.Urls.First();
         Admin = new HttpClient { BaseAddress = new Uri(CloudUrl) };
@@ -68,11 +68,15 @@ public class CloudHost : AppHost
 
     public T InCloud<T>(Func<Firm, T> read) => Firm.Lock(() => read(Firm));
 
-    /// <summary>A page opened past the licence gate's landing, then moved inside the app to the path.</summary>
+    /// <summary>
+    /// A page opened past the licence gate's landing, then moved inside the app to the path once the splash is gone
+    /// (a page opened while it fades loses what is typed into it).
+    /// </summary>
     public async Task<IPage> InsideAsync(string path)
     {
         var page = await OpenAsync(path);
         await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
+        await page.Locator(".nx-premium-splash-screen").WaitForAsync(new() { State = WaitForSelectorState.Detached });
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", path);
         await page.WaitForURLAsync("**" + path);
         return page;

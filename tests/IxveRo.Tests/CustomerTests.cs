@@ -19,6 +19,7 @@ public sealed class CustomerHost : AppHost
         var page = await Browser.NewPageAsync(new() { ViewportSize = new() { Width = 1280, Height = 800 } });
         await page.GotoAsync(BaseUrl + path);
         await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
+        await page.Locator(".nx-premium-splash-screen").WaitForAsync(new() { State = WaitForSelectorState.Detached });
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", path);
         await page.WaitForURLAsync("**" + path);
         return page;
@@ -52,7 +53,7 @@ public sealed class CustomerCollection : ICollectionFixture<CustomerHost>;
 public class CustomerTests(CustomerHost app)
 {
     [Fact]
-    public async Task Customers_are_added_and_edited_and_an_empty_name_is_refused()
+    public async Task Customers_are_added_edited_deactivated_and_searched_and_an_empty_name_is_refused()
     {
         var page = await app.InsideAsync("/customers");
         var dialog = page.Locator(".mud-dialog");
@@ -77,9 +78,13 @@ public class CustomerTests(CustomerHost app)
         Assert.True(await dialog.GetByText("Müşteri adı zorunludur").IsVisibleAsync());
         await dialog.GetByLabel("Müşteri / Firma Adı").FillAsync("Mehmet Demir Ltd.");
         await dialog.GetByLabel("Telefon").FillAsync("0555 123 45 67");
-        await dialog.GetByLabel("E-Posta").FocusAsync();
+        await dialog.GetByLabel("Aktif Müşteri").UncheckAsync();
         await save.ClickAsync();
-        await page.Locator(".nx-acc-head:has-text('Mehmet Demir Ltd.'):has-text('0555 123 45 67')").WaitForAsync();
+        await page.Locator(".nx-acc-head:has-text('Mehmet Demir Ltd.'):has-text('0555 123 45 67'):has-text('Pasif')").WaitForAsync();
+
+        await page.GetByPlaceholder("Ad, telefon veya e-posta ara...").FillAsync("0555 123");
+        await page.Locator(".nx-acc-name", new() { HasText = "Ayşe Yılmaz" }).WaitForAsync(new() { State = WaitForSelectorState.Detached });
+        Assert.Equal(["Mehmet Demir Ltd."], await page.Locator(".nx-acc-name").AllInnerTextsAsync());
 
         await using var db = app.Db();
         Assert.Equal(2, await db.Customers.CountAsync(c => c.Name == "Ayşe Yılmaz" || c.Name == "Mehmet Demir Ltd."));

@@ -26,6 +26,7 @@ public class ExitTests(ExitHost app)
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", "/sales");
         await page.GetByText("Kasiyer Girişi").WaitForAsync();
         await page.ClickAsync("[aria-label='Menü']");
+        await page.Locator(".mud-drawer--open").WaitForAsync();
         await page.GetByText("Çıkış", new() { Exact = true }).ClickAsync();
         await page.GetByText("Sepetlerinizde tamamlanmamış satış bulunuyor.").WaitForAsync();
         await page.GetByRole(AriaRole.Button, new() { Name = "Evet, Çıkış Yap" }).ClickAsync();

@@ -59,6 +59,8 @@ public class LabelHost : AppHost, IAsyncLifetime
         await page.GotoAsync(BaseUrl + "/activate");
         await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
         await page.WaitForSelectorAsync("#app .mud-layout, #app main", new() { Timeout = 30000 });
+        // The layout re-creates the page when its splash goes, so go inside only after that.
+        await page.Locator(".nx-splash-stage").WaitForAsync(new() { State = WaitForSelectorState.Detached });
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", path);
         await page.WaitForURLAsync("**" + path);
         return page;

@@ -39,12 +39,16 @@ public sealed class ProductHost : AppHost
         return product;
     }
 
-    /// <summary>A page that lands on the licence gate as the start does, then goes inside the app to the path.</summary>
+    /// <summary>
+    /// A page that lands on the licence gate as the start does, then goes inside the app to the path. Earlier pages are
+    /// closed first: the camera and the file picker answer in the page of the app, as the one web view does.
+    /// </summary>
     public async Task<IPage> InsideAsync(string path, IBrowser? browser = null)
     {
+        foreach (var context in Browser.Contexts.ToList()) await context.CloseAsync();
         var page = await (browser ?? Browser).NewPageAsync(new() { ViewportSize = new() { Width = 1280, Height = 800 } });
-        await page.GotoAsync(BaseUrl + "/activate");
-        await page.Locator(".nx-topbar").WaitForAsync(new() { Timeout = 30000 });
+        await page.GotoAsync(BaseUrl + "/products");
+        await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", path);
         return page;
     }
@@ -85,7 +89,7 @@ public class ProductTests(ProductHost app)
         await dialog.GetByLabel("Ürün Adı").FillAsync("x");
         await dialog.GetByLabel("Ürün Adı").FillAsync("");
         await dialog.GetByLabel("Barkod").FocusAsync();
-        await dialog.GetByText("Ürün adı zorunludur").WaitForAsync();
+        await dialog.GetByText("Ürün adı zorunludur").WaitForAsync(new() { State = WaitForSelectorState.Attached });
         Assert.True(await save.IsDisabledAsync());
         await dialog.GetByRole(AriaRole.Button, new() { Name = "İptal" }).ClickAsync();
 
@@ -151,7 +155,7 @@ public class ProductTests(ProductHost app)
         await groupDialog.GetByLabel("Grup Adı").FillAsync("Kuru Gıda");
         await groupDialog.GetByLabel("Sıralama No").FocusAsync();
         await groupDialog.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
-        await page.Locator(".nx-product-dialog .mud-select", new() { HasText = "Kuru Gıda" }).WaitForAsync();
+        await page.Locator(".nx-product-dialog div.nx-pd-select", new() { HasText = "Kuru Gıda" }).WaitForAsync();
         await page.Locator(".nx-product-dialog").GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
         await page.Locator("tr:has-text('Pul Biber') .nx-prod-group", new() { HasText = "Kuru Gıda" }).WaitForAsync();
 

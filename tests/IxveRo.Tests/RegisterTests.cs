@@ -99,6 +99,8 @@ public sealed class RegisterApp : AppHost, IAsyncLifetime
         var page = await PageAsync();
         await page.EvaluateAsync("Blazor.navigateTo('/cash-register')");
         await page.GetByRole(AriaRole.Tab, new() { Name = tab, Exact = true }).ClickAsync();
+        try { await page.Locator(".mud-tab-active", new() { HasText = tab }).WaitForAsync(new() { Timeout = 5000 }); }
+        catch (TimeoutException) { await page.ScreenshotAsync(new() { Path = "/tmp/reg-fail.png" }); await File.WriteAllTextAsync("/tmp/reg-fail.html", await page.ContentAsync()); throw; }
         await FillAsync(page, "IP Adresi", ip);
         if (tab == "Hugin")
         {
@@ -360,7 +362,7 @@ public class RegisterTests(RegisterApp app)
 
         page = await app.CartAsync(Bread);
         await SalesApp.PayAsync(page, "YEMEK KARTI");
-        await page.Locator(".mud-dialog .mud-select").ClickAsync();
+        await page.Locator(".mud-dialog .mud-select").First.ClickAsync();
         await page.GetByText("YEMEK KARTI (Multinet)").ClickAsync();
         await page.GetByRole(AriaRole.Button, new() { Name = "Seç", Exact = true }).ClickAsync();
         var meal = await app.LastSaleAsync(page);

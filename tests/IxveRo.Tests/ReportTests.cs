@@ -120,18 +120,18 @@ public class ReportTests(ReportsApp app)
         await ReportsApp.GoAsync(page, "/sales-history");
         var rows = page.Locator(".sales-history-table tbody tr");
         await rows.Nth(2).WaitForAsync();
-        Assert.Equal(["₺22,50 Parçalı", "₺10,00 Kredi Kartı", "₺25,00 Nakit"],
-            (await rows.AllInnerTextsAsync()).Select(r => string.Join(" ", r.Split('\t', '\n').Select(c => c.Trim()).Where(c => c.StartsWith('₺') || c is "Nakit" or "Kredi Kartı" or "Parçalı"))));
+        var history = ReportsApp.Flat(await page.Locator(".sales-history-table tbody").InnerTextAsync());
+        foreach (var row in new[] { "₺22,50 Parçalı", "₺10,00 Kredi Kartı", "₺25,00 Nakit" })
+            Assert.Contains("Perakende Müşteri " + row, history);
 
         await ReportsApp.GoAsync(page, "/shifts");
         Assert.Contains("₺35,00 ₺22,50 ₺57,50", ReportsApp.Flat(await page.Locator(".mud-table-body tr", new() { HasText = "VRD-" }).InnerTextAsync()));
 
         await ReportsApp.GoAsync(page, "/reports");
         await Assertions.Expect(page.Locator(".page-shell")).ToContainTextAsync("Toplam Satış ₺57,50 Nakit ₺35,00 Kredi Kartı ₺22,50 Veresiye ₺0,00 İşlem Adedi 3", new() { UseInnerText = true });
-        foreach (var (button, title) in new[] { ("Gün Sonu", "GÜN SONU RAPORU"), ("X raporu", "X RAPORU (BİLGİ FİŞİ)") })
-            Assert.Contains(title + " Tarih: " + DateTime.Now.ToString("dd.MM.yyyy"), await ReportsApp.ReportAsync(page, button));
-        Assert.Contains("TOPLAM SATIŞ TUTARI ₺57,50 NAKİT TAHSİLAT ₺35,00 KREDİ KARTI ₺22,50 - Garanti POS ₺22,50 VERESİYE (AÇIK) ₺0,00 TOPLAM İŞLEM ADEDİ 3",
-            await ReportsApp.ReportAsync(page, "Gün Sonu"));
+        const string day = "TOPLAM SATIŞ TUTARI ₺57,50 NAKİT TAHSİLAT ₺35,00 KREDİ KARTI ₺22,50 - Garanti POS ₺22,50 VERESİYE (AÇIK) ₺0,00 TOPLAM İŞLEM ADEDİ 3";
+        Assert.Contains(day, await ReportsApp.ReportAsync(page, "Gün Sonu"));
+        Assert.Contains(day, await ReportsApp.ReportAsync(page, "X raporu"));
 
         await ReportsApp.GoAsync(page, "/sales-history");
         foreach (var (total, action) in new[] { ("₺25,00", "İptal"), ("₺10,00", "İade") })

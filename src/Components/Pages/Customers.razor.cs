@@ -271,7 +271,6 @@ public class Customers : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         CloudState.Changed += OnCloudStateChanged;
-        Console.WriteLine("DBGCUST init " + GetHashCode());
         try
         {
             // Initialization errors are swallowed so the page still attempts a load; if the
@@ -320,7 +319,6 @@ public class Customers : ComponentBase, IDisposable
         // Unsubscribing prevents the cloud event from keeping this disposed page alive and
         // reloading it; the gate is disposed after the handler is detached.
         CloudState.Changed -= OnCloudStateChanged;
-        Console.WriteLine("DBGCUST dispose " + GetHashCode() + Environment.StackTrace);
         _loadGate.Dispose();
     }
 

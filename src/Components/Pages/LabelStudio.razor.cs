@@ -198,7 +198,7 @@ namespace IxveRo.Components.Pages
         /// </summary>
         private void Load(string id)
         {
-            Console.WriteLine("DEBUGLOAD " + id + " " + GetHashCode() + Environment.StackTrace.Split("\n")[3]); Template = Clone(Catalog.First(t => t.Id == id));
+            Template = Clone(Catalog.First(t => t.Id == id));
             Element = Template.Elements.FirstOrDefault();
         }
 

@@ -19,6 +19,7 @@ public class SupportTicketThreadPage : ComponentBase
 
     [Parameter] public Guid TicketId { get; set; }
 
+    private Guid _loadedId;
     private SupportTicketMessagesResponse? _thread;
     private string? _error;
     private string _reply = "";
@@ -124,8 +125,12 @@ public class SupportTicketThreadPage : ComponentBase
     private static string Label(IReadOnlyList<(string, string)> labels, string value) =>
         labels.FirstOrDefault(l => l.Item1 == value).Item2 ?? value;
 
+    /// <summary>A re-render of the layout sets the same id again; the thread is read only for a new one.</summary>
     protected override async Task OnParametersSetAsync()
     {
+        if (TicketId == _loadedId)
+            return;
+        _loadedId = TicketId;
         _thread = null;
         _error = null;
         var r = await Support.GetThreadAsync(TicketId);
