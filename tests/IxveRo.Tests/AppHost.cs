@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Microsoft.Playwright;
 
+// The program's settings live in process-wide state (its data folder, the stand-ins' ports): collections run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IxveRo.Tests;
 
 /// <summary>
@@ -67,7 +70,8 @@ public class AppHost : IAsyncLifetime
     {
         var page = await Browser.NewPageAsync(new() { ViewportSize = new() { Width = 1280, Height = 800 } });
         await page.GotoAsync(BaseUrl + path);
-        await page.WaitForSelectorAsync("#app .mud-layout, #app .mud-main-content, #app main", new() { Timeout = 30000 });
+        await page.WaitForSelectorAsync("#app .melvotro-theme-light, #app .melvotro-theme-dark", new() { Timeout = 30000 });
+        await page.WaitForSelectorAsync(".nx-premium-splash-screen", new() { State = WaitForSelectorState.Detached, Timeout = 30000 });
         return page;
     }
 

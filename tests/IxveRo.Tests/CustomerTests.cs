@@ -47,7 +47,7 @@ public sealed class CustomerHost : AppHost
 }
 
 [CollectionDefinition("customers")]
-public sealed class CustomerCollection : ICollectionFixture<CustomerHost>;
+public sealed class CustomerAppCollection : ICollectionFixture<CustomerHost>;
 
 [Collection("customers")]
 public class CustomerTests(CustomerHost app)

@@ -49,6 +49,7 @@ public sealed class ProductHost : AppHost
         var page = await (browser ?? Browser).NewPageAsync(new() { ViewportSize = new() { Width = 1280, Height = 800 } });
         await page.GotoAsync(BaseUrl + "/products");
         await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
+        await page.Locator(".nx-premium-splash-screen").WaitForAsync(new() { State = WaitForSelectorState.Detached });
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", path);
         return page;
     }

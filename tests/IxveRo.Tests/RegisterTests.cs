@@ -33,8 +33,9 @@ public sealed class RegisterApp : AppHost, IAsyncLifetime
     public PavoDevice Pavo => _registers.Services.GetRequiredService<PavoDevice>();
     public ProPayDevice ProPay => _registers.Services.GetRequiredService<ProPayDevice>();
 
-    /// <summary>A data folder for the services the rule tests run in this process.</summary>
-    public string ServiceDataDir { get; } = Directory.CreateTempSubdirectory("pelvaza-registers-").FullName;
+    /// <summary>The data folder of the services the rule tests run in this process (their stores and counters).</summary>
+    readonly string _serviceDataDir = Directory.CreateTempSubdirectory("pelvaza-registers-").FullName;
+    readonly string? _previousDataDir = Environment.GetEnvironmentVariable("PELVAZA_DATA_DIR");
 
     protected override Task<IReadOnlyDictionary<string, object>> PreferencesAsync()
         => Task.FromResult<IReadOnlyDictionary<string, object>>(new Dictionary<string, object>
@@ -48,6 +49,7 @@ public sealed class RegisterApp : AppHost, IAsyncLifetime
 
     public new async Task InitializeAsync()
     {
+        Environment.SetEnvironmentVariable("PELVAZA_DATA_DIR", _serviceDataDir);
         _registers = CashRegistersApp.Create(["--hugin", $"https://{Ip}:{HuginPort}", "--pavo", $"https://{Ip}:4567", "--propay", $"https://{Ip}:{ProPayPort}"]);
         await _registers.StartAsync();
         await base.InitializeAsync();
@@ -98,9 +100,7 @@ public sealed class RegisterApp : AppHost, IAsyncLifetime
     {
         var page = await PageAsync();
         await page.EvaluateAsync("Blazor.navigateTo('/cash-register')");
-        await page.GetByRole(AriaRole.Tab, new() { Name = tab, Exact = true }).ClickAsync();
-        try { await page.Locator(".mud-tab-active", new() { HasText = tab }).WaitForAsync(new() { Timeout = 5000 }); }
-        catch (TimeoutException) { await page.ScreenshotAsync(new() { Path = "/tmp/reg-fail.png" }); await File.WriteAllTextAsync("/tmp/reg-fail.html", await page.ContentAsync()); throw; }
+        await SelectTabAsync(page, tab);
         await FillAsync(page, "IP Adresi", ip);
         if (tab == "Hugin")
         {
@@ -117,6 +117,19 @@ public sealed class RegisterApp : AppHost, IAsyncLifetime
         await page.GetByRole(AriaRole.Button, new() { Name = "Ayarları Kaydet" }).ClickAsync();
         await page.GetByText(tab + " ayarları kaydedildi").Last.WaitForAsync();
         return page;
+    }
+
+    /// <summary>Clicks the brand's tab until it stays selected (a click while the tabs first render can be lost).</summary>
+    public static async Task SelectTabAsync(IPage page, string tab)
+    {
+        var header = page.GetByRole(AriaRole.Tab, new() { Name = tab, Exact = true });
+        await page.GetByRole(AriaRole.Button, new() { Name = "Ayarları Kaydet" }).WaitForAsync();
+        for (var i = 0; await header.GetAttributeAsync("aria-selected") != "true" || i == 0; i++)
+        {
+            if (i == 20) throw new TimeoutException(tab + " sekmesi seçilemedi.");
+            await header.ClickAsync();
+            await page.WaitForTimeoutAsync(300);
+        }
     }
 
     public static async Task FillAsync(IPage page, string label, string value)
@@ -184,7 +197,8 @@ public sealed class RegisterApp : AppHost, IAsyncLifetime
     {
         await base.DisposeAsync();
         await _registers.DisposeAsync();
-        try { Directory.Delete(ServiceDataDir, recursive: true); } catch (IOException) { }
+        Environment.SetEnvironmentVariable("PELVAZA_DATA_DIR", _previousDataDir);
+        try { Directory.Delete(_serviceDataDir, recursive: true); } catch (IOException) { }
     }
 }
 
@@ -207,7 +221,7 @@ public class RegisterTests(RegisterApp app)
         await page.GetByRole(AriaRole.Button, new() { Name = "Bağlantı Testi" }).ClickAsync();
         await page.Locator(".mud-alert", new() { HasText = "ProPay bağlantısı başarılı." }).WaitForAsync();
 
-        await page.GetByRole(AriaRole.Tab, new() { Name = "Ödeal" }).ClickAsync();
+        await RegisterApp.SelectTabAsync(page, "Ödeal");
         await RegisterApp.FillAsync(page, "Terminal ID", "T-42");
         await RegisterApp.FillAsync(page, "API Anahtarı", "gizli-anahtar");
         await page.GetByRole(AriaRole.Button, new() { Name = "Ayarları Kaydet" }).ClickAsync();
@@ -423,7 +437,6 @@ public class RegisterRuleTests(RegisterApp app)
     [Fact]
     public async Task A_PAVO_retry_with_the_same_request_id_or_cart_gets_its_receipt_back_until_the_local_save_is_marked()
     {
-        Environment.SetEnvironmentVariable("PELVAZA_DATA_DIR", app.ServiceDataDir);
         var pavo = new PavoRestService(NullLogger<PavoRestService>.Instance);
         var config = new CashRegisterConfig { Brand = CashRegisterBrand.Pavo, IpAddress = RegisterApp.Ip, ConnectionType = PavoConfigExtras.SchemeHttps };
         await pavo.PairDeviceAsync(config);
@@ -449,7 +462,6 @@ public class RegisterRuleTests(RegisterApp app)
     [Fact]
     public async Task A_ProPay_retry_of_the_same_order_is_answered_from_the_store_not_sent_again()
     {
-        Environment.SetEnvironmentVariable("PELVAZA_DATA_DIR", app.ServiceDataDir);
         var propay = new ProPayService(NullLogger<ProPayService>.Instance);
         var config = new CashRegisterConfig { Brand = CashRegisterBrand.ProPay, IpAddress = RegisterApp.Ip, Port = app.ProPayPort, ConnectionType = "WebSocket (WSS)" };
         var sale = new ProPayReceiptRequest

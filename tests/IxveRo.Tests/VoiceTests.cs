@@ -62,6 +62,7 @@ public sealed class VoiceHost : AppHost, IAsyncLifetime
     public async Task<IPage> AiPageAsync()
     {
         var page = await OpenAsync("/sales-history");
+        page.Console += (_, m) => Console.WriteLine("DIAG console " + m.Text);
         await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", "/melvotro-ai");
         await page.Locator(".nx-ai-shell").WaitForAsync();
@@ -107,8 +108,10 @@ public class VoiceTests(VoiceHost app)
     public async Task Page_starts_a_session_answers_a_typed_message_applies_saved_settings_and_stops()
     {
         var page = await app.AiPageAsync();
+        page.PageError += (_, m) => Console.WriteLine("DIAG pageerror " + m);
         await page.GetByRole(AriaRole.Button, new() { Name = "Başlat", Exact = true }).ClickAsync();
-        await page.GetByRole(AriaRole.Button, new() { Name = "Durdur", Exact = true }).WaitForAsync();
+        try { await page.GetByRole(AriaRole.Button, new() { Name = "Durdur", Exact = true }).WaitForAsync(new() { Timeout = 8000 }); }
+        catch { Console.WriteLine("DIAG " + page.Url + "\n" + await page.InnerTextAsync("body")); await page.ScreenshotAsync(new() { Path = "/tmp/voice-fail.png" }); throw; }
         await page.FillAsync(".nx-ai-send input", "Rafta kaç süt var?");
         await page.GetByRole(AriaRole.Button, new() { Name = "Gönder", Exact = true }).ClickAsync();
         await page.Locator(".nx-ai-msg.is-assistant", new() { HasText = "Rafta kaç süt var?" }).WaitForAsync();
@@ -153,11 +156,14 @@ public class VoiceTests(VoiceHost app)
         await app.SwitchAsync(page, open: true);
 
         Assert.True((await app.ToolAsync("navigate_app_page", new { page = "urunler" })).GetProperty("success").GetBoolean());
-        await page.WaitForURLAsync("**/products");
+        try { await page.WaitForURLAsync("**/products", new() { Timeout = 8000 }); }
+        catch { Console.WriteLine("DIAG " + page.Url + "\n" + await page.InnerTextAsync("body")); await page.ScreenshotAsync(new() { Path = "/tmp/voice-fail3.png" }); throw; }
 
         Assert.Equal("3 Adet sayım sepetine eklendi.", Message(await app.ToolAsync("count_item", new { barcode = "8690000000011", quantity = 3, mode = "set" })));
-        await app.ToolAsync("open_count");
-        await page.WaitForURLAsync("**/inventory");
+        var oc = await app.ToolAsync("open_count");
+        Console.WriteLine("DIAG open_count " + oc + " url " + page.Url);
+        try { await page.WaitForURLAsync("**/inventory", new() { Timeout = 8000 }); }
+        catch { Console.WriteLine("DIAG " + page.Url + "\n" + await page.InnerTextAsync("body")); await page.ScreenshotAsync(new() { Path = "/tmp/voice-fail2.png" }); throw; }
         await page.Locator("tr", new() { HasText = "Test Süt" }).WaitForAsync();
 
         await app.SwitchAsync(page, open: false);

@@ -72,20 +72,23 @@ namespace IxveRo.Components.Layout
                 content.OpenComponent<MudPopoverProvider>(14);
                 content.CloseComponent();
 
+                // Its own region keeps the start-up frames' sequence numbers ahead of the body's, so the body is not rebuilt when they go.
+                content.OpenRegion(15);
                 if (_startupUpdate != null)
                 {
-                    content.OpenComponent<AppUpdatePrompt>(56);
-                    content.AddComponentParameter(57, "StartupGate", true);
-                    content.AddComponentParameter(58, "PrefetchedResult", _startupUpdate);
-                    content.AddComponentParameter(59, "OnContinue", EventCallback.Factory.Create(this, () => _startupUpdateClosed?.TrySetResult()));
+                    content.OpenComponent<AppUpdatePrompt>(0);
+                    content.AddComponentParameter(1, "StartupGate", true);
+                    content.AddComponentParameter(2, "PrefetchedResult", _startupUpdate);
+                    content.AddComponentParameter(3, "OnContinue", EventCallback.Factory.Create(this, () => _startupUpdateClosed?.TrySetResult()));
                     content.CloseComponent();
                 }
                 if (_booting || _splashFading)
                 {
-                    content.OpenComponent<MelvotroSplashScreen>(60);
-                    content.AddComponentParameter(61, "IsFading", _splashFading);
+                    content.OpenComponent<MelvotroSplashScreen>(4);
+                    content.AddComponentParameter(5, "IsFading", _splashFading);
                     content.CloseComponent();
                 }
+                content.CloseRegion();
                 if (_booting)
                 {
                     content.CloseElement();

@@ -84,20 +84,25 @@ public class CashRegisterSettings : ComponentBase
                 card.OpenComponent<MudTabs>(17);
                 card.AddComponentParameter(18, "ActivePanelIndex", _tab);
                 card.AddComponentParameter(19, "ActivePanelIndexChanged", EventCallback.Factory.Create<int>(this, i => { _tab = i; _lastOk = null; }));
-                card.AddComponentParameter(20, "PanelClass", "pt-4 d-flex flex-column gap-3");
                 card.AddComponentParameter(21, "ChildContent", (RenderFragment)(tabs =>
                 {
                     foreach (var (brand, text) in Brands)
                     {
                         tabs.OpenComponent<MudTabPanel>(22);
                         tabs.AddComponentParameter(23, "Text", text);
-                        tabs.AddComponentParameter(24, "ChildContent", BrandPanel(brand));
+                        tabs.AddComponentParameter(24, "ChildContent", (RenderFragment)(panel =>
+                        {
+                            panel.OpenElement(25, "div");
+                            panel.AddAttribute(26, "class", "pt-4 d-flex flex-column gap-3");
+                            panel.AddContent(27, BrandPanel(brand));
+                            panel.CloseElement();
+                        }));
                         tabs.CloseComponent();
                     }
                 }));
                 card.CloseComponent();
 
-                card.AddContent(25, Button("Ayarları Kaydet", SaveAsync, Variant.Filled));
+                card.AddContent(28, Button("Ayarları Kaydet", SaveAsync, Variant.Filled));
             }));
             page.CloseComponent();
         }));

@@ -10,7 +10,7 @@ using IxveRo.Services.Gemini;
 namespace IxveRo.Components.Pages;
 
 /// <summary>
-/// Ayarlar: tema (AppLayout.SetThemeMode), kasiyer hitap adı (Melvotro AI'nın kullandığı ad), Terazi / Bulut kısayolları,
+/// Ayarlar: tema (AppLayout.SetThemeMode), kasiyer hitap adı (Melvotro AI'nın kullandığı ad), Yazarkasa / Terazi / Bulut kısayolları,
 /// lisans ve eklenti durumu, Uzak Cihaz Bağlantısı bölümü (gateway adresi ve erişim anahtarı, GatewaySettingsStore).
 /// </summary>
 [Route("/settings")]
@@ -105,6 +105,7 @@ public class Settings : ComponentBase
         b.AddMarkupContent(0, "<h6 class=\"mud-typography mud-typography-h6 mb-2\">Kısayollar</h6>");
         foreach (var (href, text, icon) in new[]
         {
+            ("/cash-register", "Yazarkasa POS", Icons.Material.Filled.Print),
             ("/scale-settings", "Terazi Ayarları", Icons.Material.Filled.Scale),
             ("/cloud-connection", "Bulut Bağlantısı", Icons.Material.Filled.Cloud)
         })
