@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using IxveRo.Data;
 using IxveRo.Models;
 using IxveRo.Services.Shop;
@@ -39,8 +40,7 @@ public sealed class VoiceHost : AppHost, IAsyncLifetime
         {
             try
             {
-                await using var db = new PelvaZaDbContext(new DbContextOptionsBuilder<PelvaZaDbContext>()
-                    .UseSqlite($"Filename={Path.Combine(DataDir, "PelvaZa.db3")};Cache=Shared;Default Timeout=15").Options);
+                await using var db = Db();
                 db.Products.AddRange(
                     new Product { Name = "Test Süt", Barcode = "8690000000011", StockQuantity = 7, SalePrice = 10 },
                     new Product { Name = "Ayran", Barcode = "8690000000028", StockQuantity = 4, SalePrice = 5 });
@@ -51,10 +51,12 @@ public sealed class VoiceHost : AppHost, IAsyncLifetime
         }
     }
 
+    PelvaZaDbContext Db() => new(new DbContextOptionsBuilder<PelvaZaDbContext>()
+        .UseSqlite($"Filename={Path.Combine(DataDir, "PelvaZa.db3")};Cache=Shared;Default Timeout=15").Options);
+
     public decimal Stock(string name)
     {
-        using var db = new PelvaZaDbContext(new DbContextOptionsBuilder<PelvaZaDbContext>()
-            .UseSqlite($"Filename={Path.Combine(DataDir, "PelvaZa.db3")};Cache=Shared;Default Timeout=15").Options);
+        using var db = Db();
         return db.Products.Single(p => p.Name == name).StockQuantity;
     }
 
@@ -62,8 +64,7 @@ public sealed class VoiceHost : AppHost, IAsyncLifetime
     public async Task<IPage> AiPageAsync()
     {
         var page = await OpenAsync("/sales-history");
-        page.Console += (_, m) => Console.WriteLine("DIAG console " + m.Text);
-        await page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
+        await Assertions.Expect(page).ToHaveURLAsync(new Regex("/activate$"), new() { Timeout = 30000 });
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", "/melvotro-ai");
         await page.Locator(".nx-ai-shell").WaitForAsync();
         return page;
@@ -108,10 +109,8 @@ public class VoiceTests(VoiceHost app)
     public async Task Page_starts_a_session_answers_a_typed_message_applies_saved_settings_and_stops()
     {
         var page = await app.AiPageAsync();
-        page.PageError += (_, m) => Console.WriteLine("DIAG pageerror " + m);
         await page.GetByRole(AriaRole.Button, new() { Name = "Başlat", Exact = true }).ClickAsync();
-        try { await page.GetByRole(AriaRole.Button, new() { Name = "Durdur", Exact = true }).WaitForAsync(new() { Timeout = 8000 }); }
-        catch { Console.WriteLine("DIAG " + page.Url + "\n" + await page.InnerTextAsync("body")); await page.ScreenshotAsync(new() { Path = "/tmp/voice-fail.png" }); throw; }
+        await page.GetByRole(AriaRole.Button, new() { Name = "Durdur", Exact = true }).WaitForAsync();
         await page.FillAsync(".nx-ai-send input", "Rafta kaç süt var?");
         await page.GetByRole(AriaRole.Button, new() { Name = "Gönder", Exact = true }).ClickAsync();
         await page.Locator(".nx-ai-msg.is-assistant", new() { HasText = "Rafta kaç süt var?" }).WaitForAsync();
@@ -156,14 +155,11 @@ public class VoiceTests(VoiceHost app)
         await app.SwitchAsync(page, open: true);
 
         Assert.True((await app.ToolAsync("navigate_app_page", new { page = "urunler" })).GetProperty("success").GetBoolean());
-        try { await page.WaitForURLAsync("**/products", new() { Timeout = 8000 }); }
-        catch { Console.WriteLine("DIAG " + page.Url + "\n" + await page.InnerTextAsync("body")); await page.ScreenshotAsync(new() { Path = "/tmp/voice-fail3.png" }); throw; }
+        await Assertions.Expect(page).ToHaveURLAsync(new Regex("/products$"));
 
         Assert.Equal("3 Adet sayım sepetine eklendi.", Message(await app.ToolAsync("count_item", new { barcode = "8690000000011", quantity = 3, mode = "set" })));
-        var oc = await app.ToolAsync("open_count");
-        Console.WriteLine("DIAG open_count " + oc + " url " + page.Url);
-        try { await page.WaitForURLAsync("**/inventory", new() { Timeout = 8000 }); }
-        catch { Console.WriteLine("DIAG " + page.Url + "\n" + await page.InnerTextAsync("body")); await page.ScreenshotAsync(new() { Path = "/tmp/voice-fail2.png" }); throw; }
+        await app.ToolAsync("open_count");
+        await Assertions.Expect(page).ToHaveURLAsync(new Regex("/inventory$"));
         await page.Locator("tr", new() { HasText = "Test Süt" }).WaitForAsync();
 
         await app.SwitchAsync(page, open: false);
