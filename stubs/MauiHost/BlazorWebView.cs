@@ -4,12 +4,10 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components.Server;
-using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.JSInterop;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
@@ -148,23 +146,11 @@ namespace Microsoft.Maui.Controls
 
 namespace Microsoft.Maui
 {
-    /// <summary>Reaches the browser of the circuit that was used last: Launcher, Share and FilePicker work through it.</summary>
+    /// <summary>Reaches the browser of the circuit opened last: Launcher, Share and FilePicker work through it.</summary>
     public static class BrowserBridge
     {
         internal static readonly ConcurrentDictionary<string, (string Path, string ContentType)> Served = new();
         internal static IJSRuntime? _js;
-
-        internal sealed class Tracker(IJSRuntime js) : CircuitHandler
-        {
-            public override Task OnConnectionUpAsync(Circuit circuit, CancellationToken cancellationToken)
-            {
-                _js = js;
-                return Task.CompletedTask;
-            }
-
-            public override Func<CircuitInboundActivityContext, Task> CreateInboundActivityHandler(Func<CircuitInboundActivityContext, Task> next)
-                => context => { _js = js; return next(context); };
-        }
 
         /// <summary>A URL under which the host serves the file.</summary>
         public static string ServeFile(string path, string? contentType)
@@ -210,7 +196,6 @@ namespace Microsoft.Extensions.DependencyInjection
             {
                 foreach (var (type, id) in BlazorWebViewServer.Registered) o.RootComponents.RegisterForJavaScript(type, id);
             });
-            services.TryAddEnumerable(ServiceDescriptor.Scoped<CircuitHandler, Microsoft.Maui.BrowserBridge.Tracker>());
             // As BlazorWebView does: [SupplyParameterFromQuery] values come from the address.
             Microsoft.AspNetCore.Components.SupplyParameterFromQueryProviderServiceCollectionExtensions.AddSupplyValueFromQueryProvider(services);
             return new Builder(services);

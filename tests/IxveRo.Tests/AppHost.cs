@@ -56,6 +56,10 @@ public class AppHost : IAsyncLifetime
             if (m.Success) BaseUrl = m.Groups[1].Value;
         }
         _ = _process.StandardOutput.ReadToEndAsync();
+        // The database is prepared without being awaited at the start; its last step stamps the schema in the preferences.
+        var prefsFile = Path.Combine(DataDir, "preferences.json");
+        while (!File.Exists(prefsFile) || !(await File.ReadAllTextAsync(prefsFile, timeout.Token)).Contains("melvotro.db.schemaStamp"))
+            await Task.Delay(100, timeout.Token);
 
         _playwright = await Playwright.CreateAsync();
         Browser = await _playwright.Chromium.LaunchAsync(new()

@@ -127,7 +127,7 @@ public class GatewayTests(GatewayHost app)
 
         var page = await app.InsideAsync("/settings");
         await page.Locator("input[type=password]").FillAsync("yeni-anahtar");
-        await page.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
+        await page.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).Last.ClickAsync(); // the gateway section is the last
         Assert.Equal(200, (await app.SendAsync("GET", "/api/v1/sync")).StatusCode);
     }
 }

@@ -121,7 +121,7 @@ public class LicenceTests(LicenceHost app)
         Assert.True(await page.Locator("#paytriframe").IsVisibleAsync());
         Assert.Contains("\"Status\":\"PendingPayment\"", app.Preference("melvotro.paytr.pending_purchase_v1"));
         await page.GetByTitle("Kapat").ClickAsync();
-        Assert.Equal(0, await page.Locator("#paytriframe").CountAsync());
+        await page.Locator("#paytriframe").WaitForAsync(new() { State = WaitForSelectorState.Detached });
     }
 
     [Fact]
