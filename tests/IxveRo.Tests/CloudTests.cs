@@ -131,7 +131,8 @@ public class CloudConnectionTests(CloudPageHost app)
         await page.Locator(".nx-cloud-progress :text('Senkron tamamlandı.')").WaitForAsync(new() { Timeout = 60000 });
 
         Assert.Contains("Ürünler indiriliyor", await page.InnerTextAsync(".nx-cloud-progress"));
-        Assert.Contains("Bulut Online", await page.InnerTextAsync(".nx-cloud-status"));
+        // A background cycle may still hold the gate when the interactive one reports; the status follows when it ends.
+        await page.Locator(".nx-cloud-status :text('Bulut Online')").WaitForAsync(new() { Timeout = 60000 });
         Assert.Equal(app.CloudUrl, app.Stored("preferences.json")["melvotro.omni.url"]!.GetValue<string>());
         await using var check = app.Db();
         var local = await check.Products.OrderBy(p => p.Barcode).ToListAsync();
