@@ -16,8 +16,12 @@ public sealed class SalesApp : AppHost, IAsyncLifetime
 
     public int ShiftId { get; private set; }
 
-    protected override Task<IReadOnlyDictionary<string, object>> PreferencesAsync()
-        => Task.FromResult<IReadOnlyDictionary<string, object>>(new Dictionary<string, object> { ["CurrentUserFullName"] = "Kasiyer 1" });
+    protected override async Task<IReadOnlyDictionary<string, object>> PreferencesAsync()
+    {
+        // The carts of the last run: the sales page that the gate leaves at the start is still reading them back.
+        await File.WriteAllTextAsync(Path.Combine(DataDir, "cart_state.json"), "{\"Carts\":[[],[],[],[]],\"ActiveCartIndex\":0}");
+        return new Dictionary<string, object> { ["CurrentUserFullName"] = "Kasiyer 1" };
+    }
 
     public PelvaZaDbContext Db() => new(new DbContextOptionsBuilder<PelvaZaDbContext>()
         .UseSqlite($"Data Source={Path.Combine(DataDir, "PelvaZa.db3")}").Options) { SuppressCloudPendingStamp = true };
@@ -53,14 +57,15 @@ public sealed class SalesApp : AppHost, IAsyncLifetime
     IPage? _page;
 
     /// <summary>
-    /// The sales screen with an empty active cart. One browser page serves every test: the carts and the search bridge
-    /// are the program's singletons, so a sales screen left open in another page would take each scan too.
+    /// The sales screen with an empty active cart, reached from the start at /. One browser page serves every test: the
+    /// carts and the search bridge are the program's singletons, so a sales screen left open in another page would take
+    /// each scan too.
     /// </summary>
     public async Task<IPage> OpenSalesAsync()
     {
         if (_page is null)
         {
-            _page = await OpenAsync("/sales");
+            _page = await OpenAsync("/");
             await _page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
         }
         await _page.EvaluateAsync("Blazor.navigateTo('/sales')");

@@ -96,8 +96,8 @@ public class Sales : ComponentBase, IDisposable
     {
         _loggedIn = !string.IsNullOrWhiteSpace(Preferences.Default.Get("CurrentUserFullName", ""));
         _search = Bridge.SearchQuery;
-        await CartState.LoadStateAsync();
-        // Servisler sayfadan uzun yaşar; her abonelik Dispose'da kaldırılır.
+        // Servisler sayfadan uzun yaşar; her abonelik Dispose'da kaldırılır. İlk await'ten önce abone olunur:
+        // sayfa o await sırasında bırakılırsa Dispose zaten çalışmıştır ve sonradan eklenen abonelik kalırdı.
         CartState.OnStateChanged += Refresh;
         Warmup.CatalogChanged += OnCatalogChanged;
         Bridge.SearchQueryChanged += OnSearchChanged;
@@ -105,6 +105,7 @@ public class Sales : ComponentBase, IDisposable
         Bridge.BarcodeClicked += OnCameraClicked;
         Bridge.FavoritesClicked += OnFavoritesClicked;
         Camera.BarcodeRead += OnBarcode;
+        await CartState.LoadStateAsync();
         _master = await CashRegister.GetMasterSettingsAsync();
         await LoadCatalogAsync();
     }
