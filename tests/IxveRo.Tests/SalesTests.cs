@@ -222,4 +222,51 @@ public class SalesTests(SalesApp app)
         Assert.Equal(balance + 10m, customer.CurrentBalance);
         Assert.Equal(("Veresiye Satış", 10m, 0m, customer.CurrentBalance), (movement.MovementType, movement.Debit, movement.Credit, movement.Balance));
     }
+
+    [Fact]
+    public async Task Account_sales_the_cancel_of_an_earlier_one_and_a_collection_in_one_session_each_start_from_the_stored_balance()
+    {
+        int customerId, earlierId;
+        decimal before;
+        await using (var db = app.Db())
+        {
+            var customer = await db.Customers.SingleAsync();
+            before = customer.CurrentBalance;
+            var earlier = new Sale { Date = DateTime.Now.AddMinutes(-5), TotalAmount = 5m, PaymentMethod = PaymentMethod.CreditAccount, CustomerId = customer.Id, LocalSaleId = "melvotro-earlier" };
+            db.Sales.Add(earlier);
+            customer.CurrentBalance += 5m;
+            db.CustomerMovements.Add(new CustomerMovement { CustomerId = customer.Id, MovementType = "Veresiye Satış", DocumentNo = earlier.LocalSaleId, Debit = 5m, Balance = customer.CurrentBalance });
+            await db.SaveChangesAsync();
+            (customerId, earlierId) = (customer.Id, earlier.Id);
+        }
+
+        // The sales screen writes in a scope of its own; the other screens share the session's context.
+        async Task<IPage> AccountSaleAsync()
+        {
+            var page = await app.OpenSalesAsync();
+            await SalesApp.ScanAsync(page, "8690000000028");
+            await page.Locator(".nx-sale-line", new() { HasText = "Ekmek" }).WaitForAsync();
+            await SalesApp.PayAsync(page, "VERESİYE");
+            await page.Locator(".mud-dialog").GetByText("Ali Veli").ClickAsync();
+            await app.LastSaleAsync(page);
+            return page;
+        }
+        var page = await AccountSaleAsync();
+        await page.EvaluateAsync("Blazor.navigateTo('/sales-history')");
+        await page.Locator(".sales-history-table tr", new() { HasText = earlierId.ToString("D6") }).GetByRole(AriaRole.Button, new() { Name = "İptal", Exact = true }).ClickAsync();
+        await page.GetByRole(AriaRole.Button, new() { Name = "İptal Et" }).ClickAsync();
+        await page.Locator(".mud-snackbar", new() { HasText = "Satış iptal edildi." }).WaitForAsync();
+        await AccountSaleAsync();
+        await page.EvaluateAsync("p => Blazor.navigateTo(p)", $"/customers/{customerId}/movements");
+        await page.ClickAsync("button:has-text('Tahsilat Al')");
+        await page.Locator(".hugin-collection-modal input").FillAsync("1");
+        await page.ClickAsync(".hugin-col-btn.cash");
+        var newest = page.Locator(".nx-ledger tbody tr").First;
+        await newest.Locator(".nx-tag-collect").WaitForAsync();
+
+        await using var check = app.Db();
+        var balance = (await check.Customers.SingleAsync()).CurrentBalance;
+        Assert.Equal(before + 5m + 10m - 5m + 10m - 1m, balance);
+        Assert.Contains(balance.ToString("N2", new System.Globalization.CultureInfo("tr-TR")) + " TL (B)", await newest.InnerTextAsync());
+    }
 }

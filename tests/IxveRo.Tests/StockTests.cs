@@ -10,7 +10,7 @@ namespace IxveRo.Tests;
 public class StockTests(ProductHost app)
 {
     [Fact]
-    public async Task Stock_in_and_out_show_in_the_product_movements_beside_its_sales_with_before_and_after()
+    public async Task Stock_in_and_out_show_in_the_product_movements_beside_its_sales_with_before_and_after_and_on_the_products_page()
     {
         var product = await app.ProductAsync("Nohut", stock: 8);
         await using (var db = app.Db())
@@ -19,7 +19,11 @@ public class StockTests(ProductHost app)
             await db.SaveChangesAsync();
         }
 
-        var page = await app.InsideAsync($"/stock-movement?ProductId={product.Id}");
+        // The products page is seen first: the session's context holds the row from before the entries.
+        var page = await app.InsideAsync("/products");
+        var listed = page.Locator("tr", new() { HasText = "Nohut" }).Locator(".nx-prod-stock");
+        await Assertions.Expect(listed).ToHaveTextAsync("8");
+        await page.EvaluateAsync($"Blazor.navigateTo('/stock-movement?ProductId={product.Id}')");
         foreach (var (direction, qty, button) in new[] { ("Stok Giriş", "5", "Girişi Kaydet"), ("Stok Çıkış", "3", "Çıkışı Kaydet") })
         {
             if (direction == "Stok Çıkış")
@@ -43,6 +47,8 @@ public class StockTests(ProductHost app)
         await using var check = app.Db();
         var moves = await check.StockMovements.Where(m => m.ProductId == product.Id).OrderBy(m => m.Id).Select(m => new { m.StockBefore, m.StockAfter }).ToListAsync();
         Assert.Equal([new { StockBefore = 8m, StockAfter = 13m }, new { StockBefore = 13m, StockAfter = 10m }], moves);
+        await page.EvaluateAsync("Blazor.navigateTo('/products')");
+        await Assertions.Expect(listed).ToHaveTextAsync("10");
     }
 
     [Fact]

@@ -93,7 +93,7 @@ public partial class Products
 
     private async Task LoadAsync()
     {
-        var query = DbContext.Products.Include(p => p.Group).AsQueryable();
+        var query = DbContext.Products.AsNoTracking().Include(p => p.Group).AsQueryable();
         if (!string.IsNullOrWhiteSpace(_search))
         {
             // The term and every compared column are lowercased, so the search ignores case. A

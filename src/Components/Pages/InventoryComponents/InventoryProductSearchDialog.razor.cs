@@ -36,7 +36,7 @@ public class InventoryProductSearchDialog : ComponentBase
 
     private async Task LoadAsync()
     {
-        var query = DbContext.Products.Where(p => p.IsActive);
+        var query = DbContext.Products.AsNoTracking().Where(p => p.IsActive);
         if (!string.IsNullOrWhiteSpace(_term))
         {
             var term = _term.Trim().ToLower();

@@ -529,6 +529,8 @@ namespace IxveRo.Components.Pages.SalesComponents
                 .FirstOrDefaultAsync();
             if (c == null)
                 throw new InvalidOperationException("Müşteri kaydı bulunamadı.");
+            // The context lives as long as the window; a sale saved elsewhere may have moved the stored balance.
+            await DbContext.Entry(c).ReloadAsync();
 
             var personnelCloudId = Preferences.Default.Get<string>("CurrentPersonnelCloudId", string.Empty);
             var collectedBy = Preferences.Default.Get<string>("CurrentUserFullName", string.Empty);

@@ -278,7 +278,7 @@ public class CustomerSelectionDialog : ComponentBase
     /// </summary>
     private async Task<TableData<Customer>> ServerReload(TableState state, CancellationToken token)
     {
-        var query = DbContext.Customers.Where(c => c.IsActive);
+        var query = DbContext.Customers.AsNoTracking().Where(c => c.IsActive);
 
         if (!string.IsNullOrWhiteSpace(_searchString))
         {
