@@ -120,6 +120,23 @@ public class CustomerTests(CustomerHost app)
     }
 
     [Fact]
+    public async Task A_collection_amount_typed_key_by_key_keeps_its_decimals()
+    {
+        var id = await app.AccountSaleAsync("Elif Kurt", 10m);
+        var page = await app.InsideAsync($"/customers/{id}/movements");
+        await page.ClickAsync("button:has-text('Tahsilat Al')");
+        var amount = page.Locator(".hugin-collection-modal input");
+        await Assertions.Expect(amount).ToBeFocusedAsync();
+        await amount.PressSequentiallyAsync("7,25");
+        await page.ClickAsync(".hugin-col-btn.cash");
+        await page.Locator(".nx-ledger tbody tr .nx-tag-collect").WaitForAsync();
+
+        await using var db = app.Db();
+        Assert.Equal(7.25m, (await db.CustomerCollections.SingleAsync(c => c.CustomerId == id)).CashAmount);
+        Assert.Equal(2.75m, (await db.Customers.SingleAsync(c => c.Id == id)).CurrentBalance);
+    }
+
+    [Fact]
     public async Task The_collection_dialog_picks_an_active_customer_by_search_and_adds_a_new_one()
     {
         var id = await app.AccountSaleAsync("Hasan Çelik", 40m);

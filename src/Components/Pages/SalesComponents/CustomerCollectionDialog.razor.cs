@@ -208,7 +208,6 @@ namespace IxveRo.Components.Pages.SalesComponents
             builder.AddComponentParameter(48, "Disabled", _customer == null);
             builder.AddComponentParameter(49, "Immediate", true);
             builder.AddComponentParameter(50, "InputMode", InputMode.@decimal);
-            builder.AddComponentParameter(51, "Pattern", "[0-9]*[.,]?[0-9]*");
             builder.AddComponentParameter(52, "Value", _amount);
             builder.AddComponentParameter(53, "ValueChanged",
                 EventCallback.Factory.Create<decimal?>(this, (decimal? value) => { _amount = value; }));
