@@ -120,20 +120,23 @@ public class CustomerTests(CustomerHost app)
     }
 
     [Fact]
-    public async Task A_collection_amount_typed_key_by_key_keeps_its_decimals()
+    public async Task A_collection_amount_typed_key_by_key_keeps_its_decimals_with_a_comma_or_a_dot()
     {
         var id = await app.AccountSaleAsync("Elif Kurt", 10m);
         var page = await app.InsideAsync($"/customers/{id}/movements");
-        await page.ClickAsync("button:has-text('Tahsilat Al')");
-        var amount = page.Locator(".hugin-collection-modal input");
-        await Assertions.Expect(amount).ToBeFocusedAsync();
-        await amount.PressSequentiallyAsync("7,25");
-        await page.ClickAsync(".hugin-col-btn.cash");
-        await page.Locator(".nx-ledger tbody tr .nx-tag-collect").WaitForAsync();
+        foreach (var typed in new[] { "7,25", "1.5" })
+        {
+            await page.ClickAsync("button:has-text('Tahsilat Al')");
+            var amount = page.Locator(".hugin-collection-modal input");
+            await Assertions.Expect(amount).ToBeFocusedAsync();
+            await amount.PressSequentiallyAsync(typed, new() { Delay = 100 }); // as a cashier types, one key after the other
+            await page.ClickAsync(".hugin-col-btn.cash");
+            await amount.WaitForAsync(new() { State = WaitForSelectorState.Detached });
+        }
 
         await using var db = app.Db();
-        Assert.Equal(7.25m, (await db.CustomerCollections.SingleAsync(c => c.CustomerId == id)).CashAmount);
-        Assert.Equal(2.75m, (await db.Customers.SingleAsync(c => c.Id == id)).CurrentBalance);
+        Assert.Equal([7.25m, 1.5m], await db.CustomerCollections.Where(c => c.CustomerId == id).OrderBy(c => c.Id).Select(c => c.CashAmount).ToListAsync());
+        Assert.Equal(1.25m, (await db.Customers.SingleAsync(c => c.Id == id)).CurrentBalance);
     }
 
     [Fact]

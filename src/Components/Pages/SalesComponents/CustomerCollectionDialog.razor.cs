@@ -38,6 +38,13 @@ namespace IxveRo.Components.Pages.SalesComponents
 
         Customer? _customer;
         decimal? _amount;
+        /// <summary>
+        /// Tabletin ondalık klavyesi nokta da verir: virgül yoksa nokta virgül gibi okunur ("7.25" = 7,25). Tek örnek
+        /// kalır; her çizimde yeni bir dönüştürücü alan, yazılan metni her tuşta biçimli değerle değiştirirdi.
+        /// </summary>
+        static readonly MudBlazor.Utilities.Converter.Chain.ReversibleChain<decimal?, string?> AmountConverter = Conversions.From(
+            (decimal? v) => v?.ToString("N2"),
+            (string? s) => decimal.TryParse(s != null && !s.Contains(',') ? s.Replace('.', ',') : s, out var d) ? d : (decimal?)null);
         MudNumericField<decimal?>? _amountField;
         bool _focusAmountPending;
         string _statementCode = "";
@@ -208,6 +215,7 @@ namespace IxveRo.Components.Pages.SalesComponents
             builder.AddComponentParameter(48, "Disabled", _customer == null);
             builder.AddComponentParameter(49, "Immediate", true);
             builder.AddComponentParameter(50, "InputMode", InputMode.@decimal);
+            builder.AddComponentParameter(51, "Converter", AmountConverter);
             builder.AddComponentParameter(52, "Value", _amount);
             builder.AddComponentParameter(53, "ValueChanged",
                 EventCallback.Factory.Create<decimal?>(this, (decimal? value) => { _amount = value; }));
