@@ -149,7 +149,7 @@ public class SalesTests(SalesApp app)
     }
 
     [Fact]
-    public async Task A_cash_sale_saves_sale_lines_vat_shift_and_cashier_lowers_stock_below_zero_clears_the_cart_and_the_receipt_copy_opens()
+    public async Task A_cash_sale_saves_sale_lines_vat_shift_and_cashier_lowers_stock_below_zero_clears_the_cart_and_the_receipt_copy_prints_whole()
     {
         var page = await app.OpenSalesAsync();
         await Assertions.Expect(page.GetByRole(AriaRole.Button, new() { Name = "ÖDEME AL" })).ToBeDisabledAsync();
@@ -171,7 +171,12 @@ public class SalesTests(SalesApp app)
 
         await page.GetByRole(AriaRole.Button, new() { Name = "Diğer" }).ClickAsync();
         await page.GetByText("Fiş Kopyası").ClickAsync();
-        Assert.Contains("125,00", await page.Locator(".receipt-paper").InnerTextAsync());
+        // Printed as Yazdır prints it (printPaper in app.js marks the body), to a PDF.
+        await page.Locator(".receipt-paper").WaitForAsync();
+        await page.EvaluateAsync("document.body.classList.add('nx-printing')");
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(await page.PdfAsync());
+        var printed = string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+        Assert.EndsWith("ÜRÜN TUTAR Elma Suyu 25,00 2 x 12,50 Kaşar Peyniri 100,00 1,25 x 80,00 ARA TOPLAM 111,74 KDV 13,26 GENEL TOPLAM 125,00 ÖDEME: NAKİT 125,00 Bizi tercih ettiğiniz için teşekkür ederiz.", printed);
         await page.GetByRole(AriaRole.Button, new() { Name = "Kapat" }).ClickAsync();
     }
 

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Playwright;
 
 namespace IxveRo.Tests;
 
@@ -67,15 +68,20 @@ public class SupportTests(CloudHost app)
     }
 
     [Fact]
-    public async Task A_reply_added_in_the_cloud_shows_as_unread_in_the_shell_and_in_the_thread()
+    public async Task A_reply_added_in_the_cloud_shows_as_unread_in_the_shell_clear_of_the_payment_button_and_in_the_thread()
     {
         var id = await TicketFromAnotherDeviceAsync("Yazarkasa bağlantısı");
         await app.Admin.PostAsJsonAsync($"/admin/firms/7/3/tickets/{id:D}/replies", new { message = "Cihazı yeniden başlatıp deneyin.", senderName = "Elif (Destek)" });
 
+        var page = await app.InsideAsync("/sales");
+        await page.GetByLabel("Kullanıcı Adı").FillAsync("Kasiyer 1");
+        await page.GetByLabel("Şifre").FillAsync("1234");
+        await page.GetByRole(AriaRole.Button, new() { Name = "GİRİŞ YAP" }).ClickAsync();
         // The monitor asks the cloud once a minute.
-        var page = await app.InsideAsync("/cloud-connection");
         var notice = page.Locator(".nx-support-unread:has-text('Destek: 1 okunmamış yanıt')");
         await notice.WaitForAsync(new() { Timeout = 90000 });
+        Assert.False(await page.GetByRole(AriaRole.Button, new() { Name = "ÖDEME AL" }).EvaluateAsync<bool>(
+            "b => { const r = b.getBoundingClientRect(); return !!document.elementFromPoint(r.x + r.width / 2, r.y + r.height / 2).closest('.nx-support-unread'); }"));
         await notice.ClickAsync();
         await page.WaitForURLAsync("**/support");
         await page.ClickAsync(".nx-support-ticket:has-text('Yazarkasa bağlantısı'):has-text('1 okunmamış')");

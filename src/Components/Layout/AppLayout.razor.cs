@@ -113,8 +113,6 @@ namespace IxveRo.Components.Layout
                 content.CloseComponent();
                 content.OpenComponent<AppExitStatusHost>(30);
                 content.CloseComponent();
-                content.OpenComponent<SupportUnreadNotifier>(32);
-                content.CloseComponent();
 
                 content.OpenElement(34, "div");
                 content.AddAttribute(35, "class", "app-body");

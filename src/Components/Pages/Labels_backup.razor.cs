@@ -40,7 +40,7 @@ namespace IxveRo.Components.Pages
         private LabelTemplate? SelectedTemplate;
         private A4LayoutProfile LayoutProfile = new A4LayoutProfile();
 
-        private const string SidebarStyle = "width: 350px; border-right: 1px solid var(--mud-palette-lines-default); background-color: var(--mud-palette-surface); overflow-y: auto;";
+        private const string SidebarStyle = "width: 350px; flex-shrink: 0; border-right: 1px solid var(--mud-palette-lines-default); background-color: var(--mud-palette-surface); overflow-y: auto;";
 
         private const string PrintStyles = @"<style>
     .selected-element {

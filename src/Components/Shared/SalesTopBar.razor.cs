@@ -7,8 +7,8 @@ using IxveRo.Services;
 namespace IxveRo.Components.Shared;
 
 /// <summary>
-/// Üst çubuk: menü düğmesi, arama alanı, kamera ve favoriler. Yazılan metin SalesSearchBridge.SearchQuery'ye,
-/// Enter ile gönderilen metin barkod olarak SubmitBarcode'a gider.
+/// Üst çubuk: menü düğmesi, arama alanı, kamera, favoriler ve okunmamış destek yanıtları. Yazılan metin
+/// SalesSearchBridge.SearchQuery'ye, Enter ile gönderilen metin barkod olarak SubmitBarcode'a gider.
 /// </summary>
 public class SalesTopBar : ComponentBase, IDisposable
 {
@@ -52,6 +52,8 @@ public class SalesTopBar : ComponentBase, IDisposable
         builder.AddComponentParameter(27, "Color", Live.IsConnected ? Color.Primary : Color.Default);
         builder.AddComponentParameter(28, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleVoiceAsync));
         builder.AddComponentParameter(29, "UserAttributes", new Dictionary<string, object> { ["aria-label"] = "Melvotro AI", ["title"] = Live.StatusMessage });
+        builder.CloseComponent();
+        builder.OpenComponent<SupportUnreadNotifier>(30);
         builder.CloseComponent();
         builder.CloseElement();
     }
