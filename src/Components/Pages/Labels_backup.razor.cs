@@ -274,19 +274,19 @@ namespace IxveRo.Components.Pages
             // Right Panel: Live Preview
             builder.OpenElement(190, "div");
             builder.AddAttribute(191, "class", "d-flex flex-column flex-grow-1");
-            builder.AddAttribute(192, "style", "background-color: var(--mud-palette-background);");
+            builder.AddAttribute(192, "style", "min-width: 0; background-color: var(--mud-palette-background);");
             builder.OpenElement(193, "div");
             builder.AddAttribute(194, "class", "pa-2 border-b");
             builder.AddAttribute(195, "style", "background-color: var(--mud-palette-surface); border-bottom: 1px solid var(--mud-palette-lines-default);");
             AddMudText(builder, 200, Typo.subtitle1, null, "fw-bold", t => t.AddContent(0, "3. Canlı A4 Ön İzleme"));
             builder.CloseElement();
             builder.OpenElement(210, "div");
-            builder.AddAttribute(211, "class", "flex-grow-1 overflow-auto d-flex justify-center pa-4");
-            builder.AddAttribute(212, "style", "background: #e0e0e0;");
+            builder.AddAttribute(211, "class", "flex-grow-1 overflow-auto d-flex pa-4");
+            builder.AddAttribute(212, "style", "justify-content: safe center; background: #e0e0e0;");
             builder.OpenElement(213, "div");
             // The sheet is drawn at true A4 size in mm and then scaled to 60%, so label mm offsets
             // match print exactly while fitting on screen.
-            builder.AddAttribute(214, "style", "width: 297mm; height: 210mm; background: white; position: relative; box-shadow: 0 4px 8px rgba(0,0,0,0.2); transform: scale(0.6); transform-origin: top center;");
+            builder.AddAttribute(214, "style", "width: 297mm; height: 210mm; flex-shrink: 0; background: white; position: relative; box-shadow: 0 4px 8px rgba(0,0,0,0.2); transform: scale(0.6); transform-origin: top center;");
             if (SelectedTemplate != null)
             {
                 // The preview shows only the first sheet: the expanded label list is capped at
