@@ -72,8 +72,9 @@ public static class CloudServerApp
 
         // Keyset pages in product id order. A version cursor wins over a time cursor; with neither the whole live catalogue
         // is read, and a boundary version holds the walk to the catalogue as it stood on its first page.
-        pos.MapGet("/products/changes", (Firm firm, string? since, int? pageSize, Guid? afterId, long? sinceVersion, long? boundaryVersion) => firm.Lock(() =>
+        pos.MapGet("/products/changes", (Firm firm, HttpRequest request, string? since, int? pageSize, Guid? afterId, long? sinceVersion, long? boundaryVersion) => firm.Lock(() =>
         {
+            firm.ApplyReportedStock(Device(request));
             var from = Since(since);
             var rows = firm.Products.Values
                 .Where(p => sinceVersion is { } v ? p.Version > v : from is { } s ? p.UpdatedAt > s : !p.IsDeleted)
@@ -83,6 +84,8 @@ public static class CloudServerApp
                 .ToList();
             var page = rows.Take(Math.Clamp(pageSize ?? 200, 1, 500)).ToList();
             var hasMore = rows.Count > page.Count;
+            foreach (var p in page)
+                p.DeviceStock[Device(request)] = p.StockQuantity;
             return Results.Ok(new
             {
                 success = true, data = page, hasMore, afterId = hasMore ? page[^1].ProductId : (Guid?)null,
@@ -146,7 +149,7 @@ public static class CloudServerApp
             }).ToList(),
         })));
 
-        pos.MapPost("/products/upsert", (Firm firm, ProductUpsert r) => firm.Lock(() => Denied(firm) ?? Results.Ok(new
+        pos.MapPost("/products/upsert", (Firm firm, HttpRequest request, ProductUpsert r) => firm.Lock(() => Denied(firm) ?? Results.Ok(new
         {
             success = true,
             items = r.Products.Where(p => !string.IsNullOrWhiteSpace(p.ProductName)).Select(p =>
@@ -164,7 +167,10 @@ public static class CloudServerApp
                 row.SalePrice2 = p.SalePrice2 ?? 0;
                 row.SalePrice3 = p.SalePrice3 ?? 0;
                 row.VatRate = p.VatRate;
-                row.StockQuantity = p.StockQuantity;
+                if (created)
+                    row.StockQuantity = row.DeviceStock[Device(request)] = p.StockQuantity;
+                else
+                    row.ReportedStock[Device(request)] = p.StockQuantity;
                 row.IsActive = p.IsActive;
                 row.IsDeleted = p.IsDeleted;
                 row.IsScaleProduct = p.IsScaleProduct;
@@ -197,7 +203,7 @@ public static class CloudServerApp
             return Results.Ok(new { success = true, cloudCariId = row.Id, cloudDocumentNo = row.CariKodu });
         }));
 
-        pos.MapPost("/sales", async (Firm firm, SalePost r) =>
+        pos.MapPost("/sales", async (Firm firm, HttpRequest request, SalePost r) =>
         {
             var (result, ack) = firm.Lock<(IResult, SaleRow?)>(() =>
             {
@@ -217,7 +223,7 @@ public static class CloudServerApp
                     Lines = r.Lines.Select(l => new FeedLine(l.ProductId, l.ProductName, l.Quantity, l.UnitPrice, l.LineTotal, l.VatRate)).ToList(),
                 };
                 firm.Sales.Add(sale);
-                firm.MoveStock(sale.Lines, -1);
+                firm.MoveStock(sale.Lines, -1, Device(request));
                 if (customer is not null && sale.PaymentType == "Credit")
                     firm.Move(customer, "SatisFaturasi", sale.LocalSaleId, sale.NetTotal, 0, "POS veresiye satış");
                 return (Results.Ok(new { success = true, cloudSaleId = sale.CloudSaleId, cloudDocumentNo = sale.CloudDocumentNo }), sale);
@@ -228,7 +234,7 @@ public static class CloudServerApp
         });
 
         // A return or cancellation marks its original sale, puts the stock back and credits an account sale's customer.
-        pos.MapPost("/returns", (Firm firm, ReturnPost r) => firm.Lock(() =>
+        pos.MapPost("/returns", (Firm firm, HttpRequest request, ReturnPost r) => firm.Lock(() =>
         {
             if (Denied(firm) is { } denied)
                 return denied;
@@ -245,7 +251,7 @@ public static class CloudServerApp
             else
                 sale.IsReturn = true;
             sale.UpdatedAt = DateTime.UtcNow;
-            firm.MoveStock(sale.Lines, +1);
+            firm.MoveStock(sale.Lines, +1, Device(request));
             if (sale.CustomerId is { } cid && sale.PaymentType == "Credit")
                 firm.Move(firm.Customers[cid], "SatisIadesi", sale.LocalSaleId, 0, sale.NetTotal, r.Reason);
             return Results.Ok(new { success = true, cloudSaleId = id, cloudDocumentNo = $"IA{firm.Next():000000}" });
@@ -394,6 +400,8 @@ public static class CloudServerApp
             ? d
             : null;
 
+    static string Device(HttpRequest request) => request.Headers["X-Device-Code"].ToString();
+
     static string Now() => DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
 
     static IResult Fail(int status, string message) => Results.Json(new { success = false, message }, statusCode: status);
@@ -524,13 +532,37 @@ public sealed class Firm(int tenantId, int firmaId)
     internal CustomerRow? CustomerOf(string? localCustomerId) =>
         string.IsNullOrWhiteSpace(localCustomerId) ? null : Customers.Values.FirstOrDefault(c => c.LocalCustomerId == localCustomerId);
 
-    internal void MoveStock(IEnumerable<FeedLine> lines, int sign)
+    /// <summary>A device's sale or return moves the stock, and the figure that device holds moves with it.</summary>
+    internal void MoveStock(IEnumerable<FeedLine> lines, int sign, string device)
     {
         foreach (var line in lines)
         {
             if (line.ProductId is { } id && Products.TryGetValue(id, out var p))
             {
                 p.StockQuantity += sign * line.Quantity;
+                if (p.DeviceStock.ContainsKey(device))
+                    p.DeviceStock[device] += sign * line.Quantity;
+                Touch(p);
+            }
+        }
+    }
+
+    /// <summary>
+    /// An upsert reports the device's whole stock figure, which already holds its sales and returns of that push; those
+    /// come after it as sales and returns of their own. So when the push is over, at the device's next catalogue read,
+    /// only the rest is added: the reported figure less the one the device held, that is its stock movements.
+    /// </summary>
+    internal void ApplyReportedStock(string device)
+    {
+        foreach (var p in Products.Values)
+        {
+            if (!p.ReportedStock.Remove(device, out var reported))
+                continue;
+            var change = reported - p.DeviceStock.GetValueOrDefault(device, reported);
+            p.DeviceStock[device] = reported;
+            if (change != 0)
+            {
+                p.StockQuantity += change;
                 Touch(p);
             }
         }
@@ -579,6 +611,9 @@ public sealed class ProductRow
     public List<AltBarcode> AlternativeBarcodes { get; set; } = [];
     [System.Text.Json.Serialization.JsonIgnore] public long Version { get; set; }
     [System.Text.Json.Serialization.JsonIgnore] public byte[]? Image { get; set; }
+    /// <summary>Per device, the stock figure it holds as far as the cloud knows, and its reported figure not yet applied.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public Dictionary<string, decimal> DeviceStock { get; } = [];
+    [System.Text.Json.Serialization.JsonIgnore] public Dictionary<string, decimal> ReportedStock { get; } = [];
 }
 
 public sealed class CustomerRow

@@ -176,6 +176,114 @@ public class CloudSyncTests(CloudHost app)
         Assert.Equal(180m, app.InCloud(f => f.Customers[cloudSale.CustomerId!.Value].ResolvedBalance));
     }
 
+    /// <summary>Waits for a customer added now to reach the cloud, so that a whole push and pull have run since.</summary>
+    async Task LaterCycleAsync()
+    {
+        await using var db = app.Db();
+        var customer = new Customer { Name = "Tur " + Guid.NewGuid().ToString("N")[..6], CloudSyncStatus = "Pending" };
+        db.Customers.Add(customer);
+        await db.SaveChangesAsync();
+        await app.UntilAsync(async () =>
+        {
+            await using var check = app.Db();
+            return await check.Customers.AnyAsync(c => c.Id == customer.Id && c.CloudSyncStatus == "Synced");
+        });
+    }
+
+    /// <summary>A local product, pushed: its id and its cloud id.</summary>
+    async Task<(int Id, Guid CloudId)> PushedAsync(Product product)
+    {
+        await using (var db = app.Db())
+        {
+            product.CloudSyncStatus = "Pending";
+            db.Products.Add(product);
+            await db.SaveChangesAsync();
+        }
+        await app.UntilAsync(async () =>
+        {
+            await using var db = app.Db();
+            return await db.Products.AnyAsync(p => p.Id == product.Id && p.CloudSyncStatus == "Synced");
+        });
+        await using var check = app.Db();
+        return (product.Id, Guid.Parse((await check.Products.SingleAsync(p => p.Id == product.Id)).CloudProductId!));
+    }
+
+    async Task<(decimal Local, decimal Cloud, string Status)> StockAsync(int id)
+    {
+        await using var db = app.Db();
+        var product = await db.Products.SingleAsync(p => p.Id == id);
+        return (product.StockQuantity, app.InCloud(f => f.Products[Guid.Parse(product.CloudProductId!)].StockQuantity), product.CloudSyncStatus!);
+    }
+
+    [Fact]
+    public async Task A_pushed_product_is_sent_once_and_a_sale_on_the_sales_screen_takes_its_stock_off_once_on_both_sides()
+    {
+        // Its prices and alternative barcodes read back from the cloud as they are, so no pull marks it Synced again.
+        var (id, cloudId) = await PushedAsync(new Product
+        {
+            Name = "Çay 500 g", Barcode = "8693001", SalePrice = 30, SalePrice2 = 28, SalePrice3 = 26, AlternativeBarcodes = "", StockQuantity = 40,
+        });
+        var sent = app.InCloud(f => f.Products[cloudId].Version);
+        await LaterCycleAsync();
+        Assert.Equal(sent, app.InCloud(f => f.Products[cloudId].Version));
+        Assert.Equal((40m, 40m, "Synced"), await StockAsync(id));
+
+        var page = await app.InsideAsync("/sales");
+        var user = page.GetByLabel("Kullanıcı Adı");
+        await user.Or(page.Locator(".nx-sales")).WaitForAsync();
+        if (await user.IsVisibleAsync())
+        {
+            await user.FillAsync("Kasiyer 1");
+            await page.GetByLabel("Şifre").FillAsync("1234");
+            await page.GetByRole(AriaRole.Button, new() { Name = "GİRİŞ YAP" }).ClickAsync();
+        }
+        await SalesApp.ScanAsync(page, "8693001");
+        await page.Locator(".nx-sales-lines", new() { HasText = "Çay 500 g" }).WaitForAsync();
+        await SalesApp.ScanAsync(page, "8693001");
+        await page.Locator(".nx-sales-lines", new() { HasText = "2 Adet" }).WaitForAsync();
+        await SalesApp.PayAsync(page, "NAKİT");
+        await page.Locator(".nx-sales-lines").GetByText("Sepet boş.").WaitForAsync();
+
+        await app.UntilAsync(async () =>
+        {
+            await using var db = app.Db();
+            return await db.Sales.AnyAsync(s => s.SaleItems.Any(i => i.ProductId == id) && s.CloudSyncStatus == "Synced");
+        });
+        await LaterCycleAsync();
+        Assert.Equal((38m, 38m, "Synced"), await StockAsync(id));
+    }
+
+    [Fact]
+    public async Task A_stock_entry_here_and_a_sale_on_another_device_each_change_the_cloud_stock_once()
+    {
+        var (id, cloudId) = await PushedAsync(new Product { Name = "Şeker 1 kg", Barcode = "8693002", SalePrice = 45, StockQuantity = 20 });
+        await using (var db = app.Db())
+        {
+            var product = await db.Products.SingleAsync(p => p.Id == id);
+            // What the stock page saves: the new figure, marked for the next push.
+            product.StockQuantity += 5;
+            product.CloudSyncStatus = "Pending";
+            await db.SaveChangesAsync();
+        }
+        using (var request = new HttpRequestMessage(HttpMethod.Post, "/api/pos/sales")
+        {
+            Content = JsonContent.Create(new
+            {
+                localSaleId = "kasa2-1", netTotal = 135m, paymentType = "Cash",
+                lines = new[] { new { productId = cloudId, productName = "Şeker 1 kg", quantity = 3m, unitPrice = 45m, lineTotal = 135m } },
+            }),
+        })
+        {
+            foreach (var (name, value) in new[] { ("X-Api-Key", CloudHost.ApiKey), ("X-Tenant-Id", "7"), ("X-Firma-Id", "3"), ("X-Device-Code", "KASA-2") })
+                request.Headers.Add(name, value);
+            (await app.Admin.SendAsync(request)).EnsureSuccessStatusCode();
+        }
+
+        await app.UntilAsync(async () => (await StockAsync(id)) == (22m, 22m, "Synced"));
+        await LaterCycleAsync();
+        Assert.Equal((22m, 22m, "Synced"), await StockAsync(id));
+    }
+
     [Fact]
     public async Task A_row_the_cloud_refuses_is_marked_failed_and_a_later_cycle_sends_it_again()
     {

@@ -375,12 +375,15 @@ public sealed class CloudSyncCoordinator : BackgroundService
 
             SalesPerf.LogRaw("syncCycle start");
             string? pushError;
+            // The push marks what it sent Synced, which the save stamp would otherwise turn back to Pending.
+            db.SuppressCloudPendingStamp = true;
             try { pushError = await _outbound.PushAsync(db, creds, cancellationToken).ConfigureAwait(false); }
             catch (Exception pushEx)
             {
                 pushError = "Push hatası: " + pushEx.Message;
                 SalesPerf.LogRaw("syncCycle push exception: " + pushEx.Message);
             }
+            finally { db.SuppressCloudPendingStamp = false; }
             // If the cycle is cancelled after the push, the pull is skipped and the state is not
             // touched. The next cycle runs push and pull again from the start.
             if (cancellationToken.IsCancellationRequested) return;
