@@ -167,10 +167,12 @@ public static class CloudServerApp
                 row.SalePrice2 = p.SalePrice2 ?? 0;
                 row.SalePrice3 = p.SalePrice3 ?? 0;
                 row.VatRate = p.VatRate;
-                if (created)
-                    row.StockQuantity = row.DeviceStock[Device(request)] = p.StockQuantity;
-                else
+                // A figure from a device that has not held this product yet (a new one, or one kept from its own
+                // catalogue) is the stock; any other is applied later as a change.
+                if (row.DeviceStock.ContainsKey(Device(request)))
                     row.ReportedStock[Device(request)] = p.StockQuantity;
+                else
+                    row.StockQuantity = row.DeviceStock[Device(request)] = p.StockQuantity;
                 row.IsActive = p.IsActive;
                 row.IsDeleted = p.IsDeleted;
                 row.IsScaleProduct = p.IsScaleProduct;
@@ -558,7 +560,7 @@ public sealed class Firm(int tenantId, int firmaId)
         {
             if (!p.ReportedStock.Remove(device, out var reported))
                 continue;
-            var change = reported - p.DeviceStock.GetValueOrDefault(device, reported);
+            var change = reported - p.DeviceStock[device];
             p.DeviceStock[device] = reported;
             if (change != 0)
             {
