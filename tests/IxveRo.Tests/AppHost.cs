@@ -79,6 +79,9 @@ public class AppHost : IAsyncLifetime
         return page;
     }
 
+    /// <summary>Waits for a dialog to take the focus, as it does once it is shown: keys typed before that may go astray.</summary>
+    public static Task DialogReadyAsync(ILocator dialog) => Assertions.Expect(dialog.Locator(":focus")).ToHaveCountAsync(1);
+
     public virtual async Task DisposeAsync()
     {
         if (Browser is not null) await Browser.DisposeAsync();

@@ -11,6 +11,7 @@ public class BankTests(ReportsApp app)
     static async Task<IReadOnlyList<string>> OfferedAsync(IPage page)
     {
         await ReportsApp.GoAsync(page, "/sales");
+        await SalesApp.CatalogueAsync(page);
         await page.GetByRole(AriaRole.Button, new() { Name = "Temizle" }).ClickAsync();
         await page.Locator(".nx-topbar-search input").FillAsync("8690000000028");
         await page.Locator(".nx-topbar-search input").PressAsync("Enter");

@@ -122,6 +122,7 @@ public class CloudConnectionTests(CloudPageHost app)
         }
 
         var page = await app.InsideAsync("/cloud-connection");
+        await Assertions.Expect(page.Locator("h1")).ToBeFocusedAsync(); // where the page puts the focus once it is shown
         await page.GetByLabel("API Adresi").FillAsync(app.CloudUrl);
         await page.GetByLabel("Tenant ID").FillAsync("7");
         await page.GetByLabel("Firma ID").FillAsync("3");
@@ -237,6 +238,7 @@ public class CloudSyncTests(CloudHost app)
             await page.GetByLabel("Şifre").FillAsync("1234");
             await page.GetByRole(AriaRole.Button, new() { Name = "GİRİŞ YAP" }).ClickAsync();
         }
+        await page.Locator(".nx-sale-card", new() { HasText = "Çay 500 g" }).WaitForAsync();
         await SalesApp.ScanAsync(page, "8693001");
         await page.Locator(".nx-sales-lines", new() { HasText = "Çay 500 g" }).WaitForAsync();
         await SalesApp.ScanAsync(page, "8693001");
@@ -404,6 +406,7 @@ public class CloudSyncTests(CloudHost app)
             }
 
             var page = await app.InsideAsync("/cloud-connection");
+            await Assertions.Expect(page.GetByLabel("X-Api-Key")).ToHaveValueAsync(CloudHost.ApiKey); // the saved connection is loaded
             await page.ClickAsync("button:has-text('Kaydet ve Bağlan')");
             await page.Locator(".nx-cloud-status:has-text('Geçersiz API anahtarı.')").WaitForAsync(new() { Timeout = 60000 });
 

@@ -61,6 +61,7 @@ public class CustomerTests(CustomerHost app)
         foreach (var name in new[] { "Ayşe Yılmaz", "Mehmet Demir" })
         {
             await page.ClickAsync("button:has-text('Yeni Müşteri')");
+            await AppHost.DialogReadyAsync(dialog);
             await dialog.GetByLabel("Telefon").FillAsync("0212 000 00 00");
             Assert.True(await save.IsDisabledAsync());
             await dialog.GetByLabel("Müşteri / Firma Adı").FillAsync(name);
@@ -71,6 +72,7 @@ public class CustomerTests(CustomerHost app)
 
         await page.ClickAsync(".nx-acc-head:has-text('Mehmet Demir')");
         await page.ClickAsync(".nx-acc.is-open button:has-text('Düzelt')");
+        await AppHost.DialogReadyAsync(dialog);
         await dialog.GetByLabel("Müşteri / Firma Adı").FillAsync("");
         await dialog.GetByLabel("Telefon").FocusAsync();
         await dialog.GetByText("Müşteri adı zorunludur").WaitForAsync();
@@ -99,7 +101,9 @@ public class CustomerTests(CustomerHost app)
         await page.Locator(".nx-ledger tbody tr:has-text('Veresiye Satış'):has-text('250,00 TL (B)')").WaitForAsync();
 
         await page.ClickAsync("button:has-text('Tahsilat Al')");
-        await page.Locator(".hugin-collection-modal input").FillAsync("100");
+        var amount = page.Locator(".hugin-collection-modal input");
+        await Assertions.Expect(amount).ToBeFocusedAsync();
+        await amount.FillAsync("100");
         await page.ClickAsync(".hugin-col-btn.cash");
         var collection = page.Locator(".nx-ledger tbody tr").First;
         await collection.Locator(".nx-tag-collect").WaitForAsync();
@@ -154,6 +158,7 @@ public class CustomerTests(CustomerHost app)
         await page.ClickAsync("button:has-text('Müşteri Seç')");
         var hasan = picker.Locator("tbody tr", new() { HasText = "Hasan Çelik" });
         await hasan.WaitForAsync();
+        await AppHost.DialogReadyAsync(page.Locator(".mud-dialog").Last);
         await picker.GetByPlaceholder("Müşteri ara (ad, tel)...").FillAsync("zehra");
         await hasan.WaitForAsync(new() { State = WaitForSelectorState.Detached });
         Assert.Equal(["Zehra Aksoy"], await picker.Locator("tbody tr td:first-child").AllInnerTextsAsync());
@@ -162,6 +167,7 @@ public class CustomerTests(CustomerHost app)
 
         await page.ClickAsync("button:has-text('Müşteri Seç')");
         await picker.GetByRole(AriaRole.Button, new() { Name = "YENİ EKLE" }).ClickAsync();
+        await AppHost.DialogReadyAsync(page.Locator(".mud-dialog").Last);
         await page.GetByLabel("Müşteri / Firma Adı").Last.FillAsync("Can Öztürk");
         await page.Locator(".mud-dialog").Last.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
         await page.Locator(".hugin-col-customer", new() { HasText = "Can Öztürk" }).WaitForAsync();

@@ -13,6 +13,7 @@ public class InventoryTests(ProductHost app)
         var first = await app.ProductAsync("Sayım Çayı", "8692222222220", 5);
         var second = await app.ProductAsync("Sayım Şekeri", stock: 7);
         var page = await app.InsideAsync("/inventory");
+        await Assertions.Expect(page.Locator("h1")).ToBeFocusedAsync(); // where the page puts the focus once it is shown
         var field = page.Locator(".cnt-barcode-field input");
         await field.FillAsync("8692222222220");
         await field.PressAsync("Enter");

@@ -70,6 +70,7 @@ public class ProductTests(ProductHost app)
         foreach (var (name, barcode) in new[] { ("Elma Sirkesi", "8691111111116"), ("Bezelye Konservesi", "8691111111123") })
         {
             await page.ClickAsync("button:has-text('Yeni Ürün')");
+            await AppHost.DialogReadyAsync(dialog);
             if (name == "Elma Sirkesi")
             {
                 var chooser = await page.RunAndWaitForFileChooserAsync(() => dialog.GetByRole(AriaRole.Button, new() { Name = "Görsel Seç" }).ClickAsync());
@@ -87,6 +88,7 @@ public class ProductTests(ProductHost app)
         Assert.StartsWith("data:image/png", await page.Locator("tr:has-text('Elma Sirkesi') img.nx-prod-thumb").GetAttributeAsync("src"));
 
         await page.ClickAsync("button:has-text('Yeni Ürün')");
+        await AppHost.DialogReadyAsync(dialog);
         await dialog.GetByLabel("Ürün Adı").FillAsync("x");
         await dialog.GetByLabel("Ürün Adı").FillAsync("");
         await dialog.GetByLabel("Barkod").FocusAsync();
@@ -96,6 +98,7 @@ public class ProductTests(ProductHost app)
 
         await page.ClickAsync("tr:has-text('Bezelye Konservesi')");
         await page.ClickAsync("button:has-text('Düzenle')");
+        await AppHost.DialogReadyAsync(dialog);
         await dialog.GetByLabel("Fiyat 1 (₺)").FillAsync("35");
         await dialog.GetByLabel("Barkod").FocusAsync();
         await save.ClickAsync();
@@ -138,11 +141,13 @@ public class ProductTests(ProductHost app)
         var page = await app.InsideAsync("/product-groups");
         var groupDialog = page.Locator(".nx-group-dialog");
         await page.ClickAsync("button:has-text('Yeni Grup')");
+        await AppHost.DialogReadyAsync(groupDialog);
         await groupDialog.GetByLabel("Grup Adı").FillAsync("Baharat");
         await groupDialog.GetByLabel("Sıralama No").FocusAsync();
         await groupDialog.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
         var card = page.Locator(".nx-group-card", new() { HasText = "Baharat" });
         await card.GetByRole(AriaRole.Button, new() { Name = "Düzenle" }).ClickAsync();
+        await AppHost.DialogReadyAsync(groupDialog);
         await groupDialog.GetByLabel("Grup Adı").FillAsync("Baharatlar");
         await groupDialog.GetByLabel("Sıralama No").FocusAsync();
         await groupDialog.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
@@ -153,6 +158,7 @@ public class ProductTests(ProductHost app)
         await page.ClickAsync("tr:has-text('Pul Biber')");
         await page.ClickAsync("button:has-text('Düzenle')");
         await page.ClickAsync(".nx-pd-add-group");
+        await AppHost.DialogReadyAsync(groupDialog);
         await groupDialog.GetByLabel("Grup Adı").FillAsync("Kuru Gıda");
         await groupDialog.GetByLabel("Sıralama No").FocusAsync();
         await groupDialog.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();

@@ -144,6 +144,7 @@ public sealed class RegisterApp : AppHost, IAsyncLifetime
     {
         var page = await PageAsync();
         await page.EvaluateAsync("Blazor.navigateTo('/sales')");
+        await SalesApp.CatalogueAsync(page);
         await page.GetByRole(AriaRole.Button, new() { Name = "Temizle" }).ClickAsync();
         foreach (var code in barcodes)
             await SalesApp.ScanAsync(page, code);
@@ -366,6 +367,7 @@ public class RegisterTests(RegisterApp app)
         await app.UseBrandAsync("PAVO");
         var page = await app.CartAsync(Bread);
         await RegisterApp.MenuAsync(page, "Faturalı Satış");
+        await AppHost.DialogReadyAsync(page.Locator(".mud-dialog"));
         await RegisterApp.FillAsync(page, "TCKN", "12345678901");
         await RegisterApp.FillAsync(page, "Ad", "Ayşe");
         await RegisterApp.FillAsync(page, "Soyad", "Yılmaz");

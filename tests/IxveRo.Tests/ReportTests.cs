@@ -59,6 +59,7 @@ public sealed class ReportsApp : AppHost, IAsyncLifetime
     public static async Task SellAsync(IPage page, string method, string? bank, params string[] barcodes)
     {
         await GoAsync(page, "/sales");
+        await SalesApp.CatalogueAsync(page);
         await page.GetByRole(AriaRole.Button, new() { Name = "Temizle" }).ClickAsync();
         foreach (var code in barcodes)
         {

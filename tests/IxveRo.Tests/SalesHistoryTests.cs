@@ -18,12 +18,17 @@ public class SalesHistoryTests(BackOfficeApp app)
             var sale = new Sale { Date = DateTime.Now, TotalAmount = 40m, PaymentMethod = PaymentMethod.CreditAccount, Customer = customer, LocalSaleId = "melvotro-t1" };
             sale.SaleItems.Add(new SaleItem { Product = product, ProductName = "Su", Quantity = 2, UnitPrice = 20m, TotalPrice = 40m });
             db.Sales.Add(sale);
+            // Another of today's sales, which the search leaves out (cancelled, so no total counts it).
+            db.Sales.Add(new Sale { Date = DateTime.Now, TotalAmount = 15m, IsCancelled = true, LocalSaleId = "melvotro-t2" });
             await db.SaveChangesAsync();
             (saleId, customerId, productId) = (sale.Id, customer.Id, product.Id);
         }
 
         var page = await app.InsideAsync("/completed-sales");
+        var retail = page.Locator(".nx-cs-row", new() { HasText = "Perakende" });
+        await retail.First.WaitForAsync();
         await page.GetByPlaceholder("Fiş no veya müşteri ara...").FillAsync("zeynep");
+        await retail.First.WaitForAsync(new() { State = WaitForSelectorState.Detached });
         await page.ClickAsync(".nx-cs-row:has-text('Zeynep Ak')");
         await page.ClickAsync(".nx-cs-body button:has-text('Yazdır')");
         await page.Locator(".receipt-paper").WaitForAsync();

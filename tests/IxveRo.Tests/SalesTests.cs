@@ -69,9 +69,13 @@ public sealed class SalesApp : AppHost, IAsyncLifetime
             await _page.WaitForURLAsync("**/activate", new() { Timeout = 30000 });
         }
         await _page.EvaluateAsync("Blazor.navigateTo('/sales')");
+        await CatalogueAsync(_page);
         await _page.GetByRole(AriaRole.Button, new() { Name = "Temizle" }).ClickAsync();
         return _page;
     }
+
+    /// <summary>Waits for the sales screen's product cards: they show once it has read back the carts and the catalogue.</summary>
+    public static Task CatalogueAsync(IPage page) => page.Locator(".nx-sale-card").First.WaitForAsync();
 
     public static async Task ScanAsync(IPage page, string code)
     {
@@ -135,10 +139,12 @@ public class SalesTests(SalesApp app)
     {
         var page = await app.OpenSalesAsync();
         var search = page.Locator(".nx-topbar-search input");
-        await search.FillAsync("elma");
-        await page.Locator(".nx-sale-card", new() { HasText = "Elma Suyu" }).ClickAsync();
-        await search.FillAsync("ekm");
-        await page.Locator(".nx-sale-card", new() { HasText = "Ekmek" }).ClickAsync();
+        foreach (var (typed, name) in new[] { ("elma", "Elma Suyu"), ("ekm", "Ekmek") })
+        {
+            await search.FillAsync(typed);
+            await Assertions.Expect(page.Locator(".nx-sale-card")).ToHaveCountAsync(1); // the filtered list
+            await page.Locator(".nx-sale-card", new() { HasText = name }).ClickAsync();
+        }
         await SalesApp.ScanAsync(page, "8690000000028");
         await SalesApp.ScanAsync(page, SalesApp.ScaleLabel);
 
@@ -264,7 +270,9 @@ public class SalesTests(SalesApp app)
         await AccountSaleAsync();
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", $"/customers/{customerId}/movements");
         await page.ClickAsync("button:has-text('Tahsilat Al')");
-        await page.Locator(".hugin-collection-modal input").FillAsync("1");
+        var amount = page.Locator(".hugin-collection-modal input");
+        await Assertions.Expect(amount).ToBeFocusedAsync();
+        await amount.FillAsync("1");
         await page.ClickAsync(".hugin-col-btn.cash");
         var newest = page.Locator(".nx-ledger tbody tr").First;
         await newest.Locator(".nx-tag-collect").WaitForAsync();

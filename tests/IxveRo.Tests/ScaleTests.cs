@@ -17,6 +17,7 @@ public class ScaleTests(LabelHost app)
     public async Task Scale_format_is_saved_a_sample_parses_and_a_wrong_length_sample_is_refused()
     {
         var page = await app.OpenInsideAsync("/scale-settings");
+        await page.Locator(".nx-barcode-svg-container svg").WaitForAsync(); // the saved format is loaded
         await page.GetByLabel("Terazi Markası").FillAsync("CAS");
         await page.GetByLabel("Örnek Barkod").FillAsync("2901001012505");
         await page.ClickAsync("button:has-text('Kaydet')");

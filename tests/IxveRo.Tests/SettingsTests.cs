@@ -21,6 +21,9 @@ public class SettingsTests(AppHost app)
     {
         var page = await app.OpenAsync("/activate");
         await page.EvaluateAsync("p => Blazor.navigateTo(p)", "/settings");
+        // From a light screen first: Otomatik is dark at night, and then only the switch shows that the choice was taken.
+        await page.GetByLabel("Açık", new() { Exact = true }).CheckAsync();
+        await page.Locator(".melvotro-theme-light").WaitForAsync();
         await page.GetByLabel("Koyu").CheckAsync();
         await page.Locator(".melvotro-theme-dark").WaitForAsync();
         await page.GotoAsync("about:blank");

@@ -32,12 +32,17 @@ public class StockTests(ProductHost app)
                 await page.ClickAsync("button:has-text('Stok Hareketi Yap')");
             }
             await page.Locator(".stk-cart-name", new() { HasText = "Nohut" }).WaitForAsync();
+            await Assertions.Expect(page.Locator(".stk-search-field input")).ToBeFocusedAsync(); // the page's last step once loaded
             await page.ClickAsync($".stk-dir-opt:has-text('{direction}')");
-            if (direction == "Stok Çıkış") await page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Değiştir" }).ClickAsync();
+            if (direction == "Stok Çıkış")
+            {
+                await page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Değiştir" }).ClickAsync();
+                await page.Locator(".mud-dialog").WaitForAsync(new() { State = WaitForSelectorState.Detached });
+            }
             await page.Locator(".stk-qty-input").FillAsync(qty);
             await page.Locator(".stk-qty-input").PressAsync("Tab");
             await page.ClickAsync($".stk-btn-submit:has-text('{button}')");
-            await page.Locator(".stk-cart-empty").WaitForAsync();
+            await page.Locator(".stk-cart-empty", new() { HasText = "Barkod okutun" }).WaitForAsync(); // the emptied cart, not the empty history
         }
 
         await page.EvaluateAsync($"Blazor.navigateTo('/products/{product.Id}/movements')");

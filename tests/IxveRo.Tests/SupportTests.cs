@@ -38,6 +38,7 @@ public class SupportTests(CloudHost app)
     public async Task A_new_ticket_reaches_the_cloud_and_opens_its_thread_and_one_without_a_subject_is_refused()
     {
         var page = await app.InsideAsync("/support/new");
+        await Assertions.Expect(page.Locator("h1")).ToBeFocusedAsync(); // where the page puts the focus once it is shown
         var before = app.InCloud(f => f.Tickets.Count);
         await page.GetByLabel("Mesaj").FillAsync("Kasada satışlar buluta gitmiyor.");
         await page.ClickAsync("button:has-text('Sohbeti Başlat')");
