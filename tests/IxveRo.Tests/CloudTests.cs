@@ -290,12 +290,16 @@ public class CloudSyncTests(CloudHost app)
     public async Task A_row_the_cloud_refuses_is_marked_failed_and_a_later_cycle_sends_it_again()
     {
         int id;
+        string localSaleId;
         await using (var db = app.Db())
         {
             var customer = new Customer { Name = " ", CloudSyncStatus = "Pending" };
-            db.Customers.Add(customer);
+            // A credit sale to it waits for it: sent before, it would stay in the cloud without its customer.
+            var sale = new Sale { Date = DateTime.Now, TotalAmount = 15, PaymentMethod = PaymentMethod.CreditAccount, Customer = customer, CloudSyncStatus = "Pending" };
+            sale.SaleItems.Add(new SaleItem { ProductName = "Simit", Quantity = 1, UnitPrice = 15, TotalPrice = 15 });
+            db.Sales.Add(sale);
             await db.SaveChangesAsync();
-            id = customer.Id;
+            (id, localSaleId) = (customer.Id, sale.LocalSaleId!);
         }
         await app.UntilAsync(async () =>
         {
@@ -313,7 +317,13 @@ public class CloudSyncTests(CloudHost app)
             await using var db = app.Db();
             return await db.Customers.AnyAsync(c => c.Id == id && c.CloudSyncStatus == "Synced" && c.CloudCariId != null);
         });
-        Assert.True(app.InCloud(f => f.Customers.Values.Any(c => c.CariAdi == "Mehmet Demir")));
+        await app.UntilAsync(async () =>
+        {
+            await using var db = app.Db();
+            return await db.Sales.AnyAsync(s => s.LocalSaleId == localSaleId && s.CloudSyncStatus == "Synced");
+        });
+        var cloudSale = app.InCloud(f => f.Sales.Single(s => s.LocalSaleId == localSaleId));
+        Assert.Equal("Mehmet Demir", app.InCloud(f => f.Customers.GetValueOrDefault(cloudSale.CustomerId ?? Guid.Empty)?.CariAdi));
     }
 
     [Fact]

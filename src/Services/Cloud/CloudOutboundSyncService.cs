@@ -278,9 +278,9 @@ public sealed class CloudOutboundSyncService
 
     /// <summary>
     /// Pushes a credit sale's customer on demand so the sale can reference its cloud cari id.
-    /// Failures are not reported or stored here.
+    /// Failures are not reported or stored here; false tells the caller to keep the sale back.
     /// </summary>
-    private async Task EnsureCreditCustomerPushedAsync(
+    private async Task<bool> EnsureCreditCustomerPushedAsync(
         PelvaZaDbContext db,
         OmniApiCredentials creds,
         Customer customer,
@@ -304,8 +304,7 @@ public sealed class CloudOutboundSyncService
         }, cancellationToken);
 
         // The pattern binds tighter than &&, so this reads as Ok && (Success or Duplicate). Any
-        // other outcome leaves the customer untouched and the sale is then sent without a
-        // CustomerId.
+        // other outcome leaves the customer untouched.
         if (result.Ok && result.Value is { Success: true } or { Duplicate: true })
         {
             if (result.Value.CloudSaleId is { } id && id != Guid.Empty)
@@ -315,7 +314,9 @@ public sealed class CloudOutboundSyncService
             customer.CloudSyncStatus = "Synced";
             customer.CloudSyncedAt = DateTime.UtcNow;
             await db.SaveChangesAsync(cancellationToken);
+            return true;
         }
+        return false;
     }
 
     private async Task<string?> PushSalesAsync(PelvaZaDbContext db, OmniApiCredentials creds, CancellationToken cancellationToken)
@@ -370,11 +371,13 @@ public sealed class CloudOutboundSyncService
                 await db.SaveChangesAsync(cancellationToken);
 
             // Only credit-account sales need the customer in the cloud first, and only when no
-            // cloud cari id is stored yet.
+            // cloud cari id is stored yet. A sale whose customer the cloud did not take waits for a
+            // later run: sent without it, the cloud would keep the sale without its customer.
             if (sale.PaymentMethod == PaymentMethod.CreditAccount && sale.Customer != null
-                && string.IsNullOrWhiteSpace(sale.Customer.CloudCariId))
+                && string.IsNullOrWhiteSpace(sale.Customer.CloudCariId)
+                && !await EnsureCreditCustomerPushedAsync(db, creds, sale.Customer, cancellationToken))
             {
-                await EnsureCreditCustomerPushedAsync(db, creds, sale.Customer, cancellationToken);
+                continue;
             }
 
             var localSaleId = sale.LocalSaleId;
