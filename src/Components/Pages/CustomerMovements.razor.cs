@@ -498,7 +498,8 @@ public class CustomerMovements : ComponentBase, IDisposable
         {
             // The gate is released in finally so that a failed pass cannot leave later loads
             // skipped forever.
-            _loadGate.Release();
+            try { _loadGate.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 
