@@ -339,10 +339,9 @@ public class Customers : ComponentBase, IDisposable
 
     private async Task LoadAsync()
     {
-        // Non-blocking try: if a load is already running, this call returns at once instead of
-        // queuing, so a search change or cloud event that arrives mid-load is dropped and the list
-        // reflects whatever filter was in place when that earlier load read _search.
-        if (!await _loadGate.WaitAsync(0)) return;
+        // If a load is already running, this call waits for it to finish and then runs, so a
+        // search change or cloud event that arrives mid-load reads the current _search afterwards.
+        await _loadGate.WaitAsync();
         try
         {
             using var scope = ScopeFactory.CreateScope();
@@ -373,7 +372,11 @@ public class Customers : ComponentBase, IDisposable
             _loaded = true;
             SalesPerf.LogRaw("customersLoad error: " + ex.Message);
         }
-        finally { _loadGate.Release(); }
+        finally
+        {
+            try { _loadGate.Release(); }
+            catch (ObjectDisposedException) { }
+        }
     }
 
     private async Task CreateAsync() => await OpenDialog(null);
