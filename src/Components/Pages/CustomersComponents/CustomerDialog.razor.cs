@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using MudBlazor;
 using IxveRo.Data;
 using IxveRo.Models;
@@ -11,6 +12,12 @@ namespace IxveRo.Components.Pages.CustomersComponents
     {
         [Inject]
         private PelvaZaDbContext DbContext { get; set; } = null!;
+
+        [Inject]
+        private ILogger<CustomerDialog> Logger { get; set; } = null!;
+
+        [Inject]
+        private ISnackbar Snackbar { get; set; } = null!;
 
         [CascadingParameter]
         private IMudDialogInstance? MudDialog { get; set; }
@@ -173,8 +180,10 @@ namespace IxveRo.Components.Pages.CustomersComponents
                     await DbContext.SaveChangesAsync();
                     MudDialog?.Close(DialogResult.Ok(true));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.LogError(ex, "Saving customer {CustomerId} failed", editModel.Id);
+                    Snackbar.Add($"Müşteri kaydedilemedi: {ex.Message}", Severity.Error);
                 }
             }
         }
