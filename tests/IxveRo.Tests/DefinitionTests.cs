@@ -45,5 +45,16 @@ public class DefinitionTests(BackOfficeApp app)
         await page.GetByLabel("Şifre").FillAsync("4321");
         await page.GetByRole(AriaRole.Button, new() { Name = "GİRİŞ YAP" }).ClickAsync();
         await page.Locator(".nx-sales").WaitForAsync();
+
+        // With Ayşe made inactive, Kasiyer 1 is the last active user and is not deleted.
+        await ReportsApp.GoAsync(page, "/definitions");
+        await page.ClickAsync("tr:has-text('Ayşe Kasa')");
+        await page.ClickAsync("button:has-text('Düzenle')");
+        await page.Locator(".mud-switch input").UncheckAsync();
+        await page.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
+        await page.Locator("tr:has-text('Ayşe Kasa') .nx-status-chip.passive").WaitForAsync();
+        await page.ClickAsync("tr:has-text('Kasiyer 1')");
+        await page.ClickAsync(".nx-acc-btn-delete");
+        await page.Locator(".mud-snackbar", new() { HasText = "Sistemde en az bir kullanıcı kalmalıdır." }).WaitForAsync();
     }
 }

@@ -72,7 +72,8 @@ namespace IxveRo.Components.Pages
 
         private async Task DeleteUserAsync(AppUser user)
         {
-            if (await DbContext.AppUsers.CountAsync() <= 1)
+            if (await DbContext.AppUsers.CountAsync() <= 1
+                || (user.IsActive && !await DbContext.AppUsers.AnyAsync(u => u.IsActive && u.Id != user.Id)))
             {
                 Snackbar.Add("Sistemde en az bir kullanıcı kalmalıdır.", Severity.Warning);
                 return;
