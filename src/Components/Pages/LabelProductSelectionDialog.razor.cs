@@ -257,7 +257,7 @@ namespace IxveRo.Components.Pages
              if (_showOverlay) return;
 
              // Yüklemeyi başlat
-             Task loadTask = action();
+             Task loadTask = RunSerializedAsync(action);
 
              // 250ms bekle
              Task delayTask = Task.Delay(250);
@@ -299,6 +299,21 @@ namespace IxveRo.Components.Pages
                  // Yükleme 250ms içinde bitti, zaten render edilmesi yeterli
                  StateHasChanged();
              }
+        }
+
+        private readonly SemaphoreSlim _loadLock = new(1, 1);
+
+        private async Task RunSerializedAsync(Func<Task> action)
+        {
+            await _loadLock.WaitAsync();
+            try
+            {
+                await action();
+            }
+            finally
+            {
+                _loadLock.Release();
+            }
         }
 
         private async Task LoadProductsCore()
