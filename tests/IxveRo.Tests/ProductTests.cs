@@ -123,15 +123,21 @@ public class ProductTests(ProductHost app)
     }
 
     [Fact]
-    public async Task The_new_barcode_and_new_entries_open_the_new_product_form()
+    public async Task The_new_barcode_and_new_entries_open_the_new_product_form_and_the_saved_product_shows_in_the_list()
     {
-        var page = await app.InsideAsync("/products?newBarcode=8690000000999");
-        await page.WaitForURLAsync("**/products");
-        Assert.Equal("8690000000999", await page.Locator(".nx-product-dialog").GetByLabel("Barkod").InputValueAsync());
-
-        page = await app.InsideAsync("/products?new=1");
-        await page.WaitForURLAsync("**/products");
-        Assert.Equal("", await page.Locator(".nx-product-dialog").GetByLabel("Barkod").InputValueAsync());
+        foreach (var (path, barcode, name) in new[] { ("/products?newBarcode=8690000000999", "8690000000999", "Kuru Kayısı"), ("/products?new=1", "", "Kuru İncir") })
+        {
+            var page = await app.InsideAsync(path);
+            await page.WaitForURLAsync("**/products");
+            var dialog = page.Locator(".nx-product-dialog");
+            await AppHost.DialogReadyAsync(dialog);
+            Assert.Equal(barcode, await dialog.GetByLabel("Barkod").InputValueAsync());
+            await dialog.GetByLabel("Ürün Adı").FillAsync(name);
+            await dialog.GetByLabel("Fiyat 1 (₺)").FillAsync("60");
+            await dialog.GetByLabel("Barkod").FocusAsync();
+            await dialog.GetByRole(AriaRole.Button, new() { Name = "Kaydet" }).ClickAsync();
+            await page.Locator(".nx-prod-name", new() { HasText = name }).WaitForAsync();
+        }
     }
 
     [Fact]

@@ -50,11 +50,13 @@ public partial class Products
             // of history.
             Nav.NavigateTo("/products", forceLoad: false, replace: true);
             await OpenDialog(null, barcode);
+            StateHasChanged();
         }
         else if (firstRender && !string.IsNullOrWhiteSpace(NewFlag))
         {
             Nav.NavigateTo("/products", forceLoad: false, replace: true);
             await CreateAsync();
+            StateHasChanged();
         }
     }
 
