@@ -23,6 +23,9 @@ namespace IxveRo.Components.Pages.ProductsComponents
         [Inject]
         private PelvaZaDbContext DbContext { get; set; } = default!;
 
+        [Inject]
+        private ISnackbar Snackbar { get; set; } = default!;
+
         /// <summary>
         /// One model instance per dialog; the fields edit it in place and the same object is added
         /// to the context and returned to the caller.
@@ -53,7 +56,17 @@ namespace IxveRo.Components.Pages.ProductsComponents
                 // Add then SaveChangesAsync: the row is written only by the save call, and any key
                 // the store generates is set on groupModel before the dialog returns it.
                 DbContext.ProductGroups.Add(groupModel);
-                await DbContext.SaveChangesAsync();
+                try
+                {
+                    await DbContext.SaveChangesAsync();
+                }
+                catch (DbUpdateException)
+                {
+                    // A rejected insert must not stay tracked in the shared context; the dialog stays open.
+                    DbContext.Entry(groupModel).State = EntityState.Detached;
+                    Snackbar.Add("Grup kaydedilemedi.", Severity.Error);
+                    return;
+                }
                 // The caller receives the saved entity itself, so it can show or select the new
                 // group without reloading.
                 MudDialog.Close(DialogResult.Ok(groupModel));
