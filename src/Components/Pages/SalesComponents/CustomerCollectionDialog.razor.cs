@@ -438,13 +438,17 @@ namespace IxveRo.Components.Pages.SalesComponents
                     return;
                 }
 
-                var config = await CashRegisterService.GetConfigAsync(CashRegisterBrand.Hugin);
+                _busy = true;
+                CashRegisterConfig? config;
+                try { config = await CashRegisterService.GetConfigAsync(CashRegisterBrand.Hugin); }
+                catch { _busy = false; throw; }
                 // Needs an IP address, plus either pairing or a serial number. Otherwise the
                 // collection stops before anything is printed or saved.
                 if (config == null || string.IsNullOrWhiteSpace(config.IpAddress) ||
                     (!config.IsPaired && string.IsNullOrWhiteSpace(config.SerialNo)))
                 {
                     Snackbar.Add("Hugin yazarkasa bağlı veya eşleşmiş değil. Tahsilat kaydedilmedi.", Severity.Warning);
+                    _busy = false;
                     return;
                 }
 
@@ -461,7 +465,6 @@ namespace IxveRo.Components.Pages.SalesComponents
                     FooterNote = "CARİ TAHSİLAT"
                 };
 
-                _busy = true;
                 try
                 {
                     // Local saving happens only after the register reports success. Any failure,
@@ -542,7 +545,7 @@ namespace IxveRo.Components.Pages.SalesComponents
             var personnelCloudId = Preferences.Default.Get<string>("CurrentPersonnelCloudId", string.Empty);
             var collectedBy = Preferences.Default.Get<string>("CurrentUserFullName", string.Empty);
 
-            DbContext.CustomerCollections.Add(new CustomerCollection
+            var collectionEntry = DbContext.CustomerCollections.Add(new CustomerCollection
             {
                 CollectionId = collectionKey,
                 CustomerId = c.Id,
@@ -564,7 +567,7 @@ namespace IxveRo.Components.Pages.SalesComponents
             c.CurrentBalance -= amount;
             c.UpdatedAt = DateTime.Now;
 
-            DbContext.CustomerMovements.Add(new CustomerMovement
+            var movementEntry = DbContext.CustomerMovements.Add(new CustomerMovement
             {
                 CustomerId = c.Id,
                 Date = DateTime.Now,
@@ -580,8 +583,18 @@ namespace IxveRo.Components.Pages.SalesComponents
             });
 
             // Nothing is written until this call. Both new rows are marked Pending for cloud sync.
-            await DbContext.SaveChangesAsync();
-            await tx.CommitAsync();
+            try
+            {
+                await DbContext.SaveChangesAsync();
+                await tx.CommitAsync();
+            }
+            catch
+            {
+                collectionEntry.State = EntityState.Detached;
+                movementEntry.State = EntityState.Detached;
+                DbContext.Entry(c).State = EntityState.Detached;
+                throw;
+            }
             // Sync is requested only after commit, and a failure to request it does not undo the
             // saved collection.
             try { CloudCoordinator?.RequestSyncNow(); } catch { }
