@@ -123,6 +123,13 @@ public class BarcodeCameraOverlay : ComponentBase, IAsyncDisposable
             var result = await JS.InvokeAsync<CameraStartResult>(
                 "melvotroBarcodeCameraStart", _video, _canvas, _self);
 
+            // The overlay may have been hidden while the start call was pending.
+            if (!_visible)
+            {
+                await StopJsAsync();
+                return;
+            }
+
             _statusText = result.Ok
                 ? "Barkodu çerçeveye hizalayın"
                 : (result.Message ?? "Kamera açılamadı.");
