@@ -152,6 +152,9 @@ public class CloudSyncTests(CloudHost app)
         int saleId;
         await using (var db = app.Db())
         {
+            // A full batch of older sales stamped with another firm waits ahead of it and is never sent.
+            db.Sales.AddRange(Enumerable.Range(0, 25).Select(_ => new Sale { Date = DateTime.Now, TotalAmount = 5, TenantFirmaId = "99", CloudSyncStatus = "Pending" }));
+            await db.SaveChangesAsync();
             var product = new Product { Name = "Peynir", Barcode = "8691001", SalePrice = 90, CloudSyncStatus = "Pending" };
             var customer = new Customer { Name = "Ayşe Yılmaz", Phone = "0555 111 22 33", CloudSyncStatus = "Pending" };
             var sale = new Sale { Date = DateTime.Now, TotalAmount = 180, PaymentMethod = PaymentMethod.CreditAccount, Customer = customer, CloudSyncStatus = "Pending" };

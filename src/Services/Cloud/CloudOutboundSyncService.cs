@@ -321,10 +321,13 @@ public sealed class CloudOutboundSyncService
 
     private async Task<string?> PushSalesAsync(PelvaZaDbContext db, OmniApiCredentials creds, CancellationToken cancellationToken)
     {
+        var activeTenantUpper = creds.FirmaId.Trim().ToUpperInvariant();
         var pending = await db.Sales
             .Include(s => s.SaleItems)
             .Include(s => s.Customer)
             .Where(s => s.CloudSyncStatus == "Pending" || s.CloudSyncStatus == "Failed")
+            .Where(s => s.TenantFirmaId == null || s.TenantFirmaId.Trim() == ""
+                        || s.TenantFirmaId.Trim().ToUpper() == activeTenantUpper)
             .OrderBy(s => s.Id)
             .Take(25)
             .ToListAsync(cancellationToken);
@@ -342,8 +345,8 @@ public sealed class CloudOutboundSyncService
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            // A sale stamped with another tenant is skipped without a status change, so it is
-            // selected again on every run while that tenant is active.
+            // A sale stamped with another tenant is skipped without a status change; the query
+            // above already leaves such sales out of the batch.
             if (!string.IsNullOrWhiteSpace(sale.TenantFirmaId) &&
                 !string.Equals(sale.TenantFirmaId.Trim(), creds.FirmaId.Trim(), StringComparison.OrdinalIgnoreCase))
             {
