@@ -70,7 +70,7 @@ public sealed class CloudSyncCoordinator : BackgroundService
 
         try
         {
-            await RunCycleAsync(cancellationToken).ConfigureAwait(false);
+            await RunCycleAsync(cancellationToken, waitForGate: true).ConfigureAwait(false);
             // Image download is awaited only in an interactive session, so the setup screen
             // finishes after images are cached while background cycles do not wait for them.
             if (_progress.IsInteractiveSession)
@@ -80,9 +80,8 @@ public sealed class CloudSyncCoordinator : BackgroundService
             }
 
             var lastError = _state.LastError;
-            // Success is judged from LastError, which RunCycleAsync sets instead of throwing. A
-            // cycle that returned early because another run held the gate reports whatever error
-            // the last completed run left.
+            // Success is judged from LastError, which RunCycleAsync sets instead of throwing. The
+            // interactive cycle waits for the gate, so it reports the result of its own run.
             return (string.IsNullOrWhiteSpace(lastError), lastError);
         }
         catch (OperationCanceledException)
@@ -211,7 +210,7 @@ public sealed class CloudSyncCoordinator : BackgroundService
             "İnternet bağlantısı yok. Satışlar yerel olarak kaydedilmeye devam eder.");
     }
 
-    private async Task RunCycleAsync(CancellationToken cancellationToken)
+    private async Task RunCycleAsync(CancellationToken cancellationToken, bool waitForGate = false)
     {
         await _dbInit.EnsureInitializedAsync().ConfigureAwait(false);
 
@@ -247,11 +246,11 @@ public sealed class CloudSyncCoordinator : BackgroundService
             return;
         }
 
-        // With a zero timeout, a second caller such as an interactive run or a signal-triggered
-        // cycle returns at once instead of queueing, so push and pull never overlap. The gate is
-        // taken only after the cheap offline and credential checks, which keeps those states up to
-        // date even while a run is going.
-        if (!await _runGate.WaitAsync(0, cancellationToken).ConfigureAwait(false))
+        // With a zero timeout, a second background caller such as a signal-triggered cycle returns
+        // at once instead of queueing, while an interactive run waits for the gate, so push and
+        // pull never overlap. The gate is taken only after the cheap offline and credential
+        // checks, which keeps those states up to date even while a run is going.
+        if (!await _runGate.WaitAsync(waitForGate ? Timeout.Infinite : 0, cancellationToken).ConfigureAwait(false))
             return;
 
         try
