@@ -171,9 +171,11 @@ public sealed class GatewayConnectionService(GatewayCommandDispatcher dispatcher
             Status = "Çevrimiçi";
             return Task.CompletedTask;
         };
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         connection.Closed += _ =>
         {
             Status = "Bağlantı kapandı. Yerel satış çalışmaya devam eder.";
+            closed.TrySetResult();
             return Task.CompletedTask;
         };
         connection.On<DeviceRequest>("Execute", async request =>
@@ -195,9 +197,10 @@ public sealed class GatewayConnectionService(GatewayCommandDispatcher dispatcher
         {
             await connection.StartAsync(cancellationToken);
             Status = "Çevrimiçi";
-            // Holds the session open until cancelled; disposal in finally then closes the
+            // Holds the session open until cancelled or closed; disposal in finally then closes the
             // connection.
-            await Task.Delay(Timeout.InfiniteTimeSpan, cancellationToken);
+            await closed.Task.WaitAsync(cancellationToken);
+            await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
         }
         finally { try { await connection.DisposeAsync(); } catch (Exception) { } }
     }
