@@ -421,9 +421,9 @@ public sealed class LocalCommerceGateway
         // Sync reads only "since"; page and pageSize are still validated, so a bad value there
         // still returns 400.
         if (!TryPage(query, out _, out _, out var since, out var error)) return error!;
-        // ServerTime echoes the caller's since value, or null when it is absent, not the current
-        // clock.
-        var serverTime = since;
+        // ServerTime is the current UTC clock, read before counting, so callers can pass it back
+        // as the next since value.
+        var serverTime = DateTime.UtcNow;
         var products = await Changed(_db.Products.AsNoTracking(), since).CountAsync(cancellationToken);
         var groups = await Changed(_db.ProductGroups.AsNoTracking(), since).CountAsync(cancellationToken);
         var customers = await Changed(_db.Customers.AsNoTracking(), since).CountAsync(cancellationToken);
