@@ -228,6 +228,12 @@ public class GeminiLiveService : IAsyncDisposable
             if (!result)
             {
                 IsActive = false;
+                if (Status == "connecting")
+                {
+                    Status = "error";
+                    StatusMessage = ErrorMessage ?? "Asistan başlatılamadı.";
+                }
+                NotifyStateChanged();
             }
 
             return result;
