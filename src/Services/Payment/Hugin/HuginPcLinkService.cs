@@ -336,13 +336,14 @@ namespace IxveRo.Services.Payment.Hugin
                 }
             }
             // A document left open by an earlier attempt blocks opening a new SALE. It is
-            // cancelled automatically only when this store shows no card capture or settlement.
+            // cancelled automatically only when this store shows no card capture, settlement or
+            // uncertain card outcome and the device reports no card payment on it.
             // Otherwise the sale stops with CARD_CAPTURED_OPEN_DOC, so a charged customer's
             // document is never discarded.
             if (status.IsDoc)
             {
                 var oldDocId = status.ActiveDocumentId;
-                if (txn.HasCapturedCardPayment || txn.HasSettledCardPayment)
+                if (txn.HasCapturedCardPayment || txn.HasSettledCardPayment || txn.PaymentUncertain || status.ActiveDocumentHasEft)
                 {
                     txn.DocumentId = oldDocId;
                     txn.Phase = "RECOVERY_REQUIRED";
@@ -433,9 +434,9 @@ namespace IxveRo.Services.Payment.Hugin
 
             if (completeHttp.TimedOut || completeHttp.ConnectionFailed)
             {
-                // Only a pure card sale is marked as having an uncertain payment. Cash and
-                // open-account timeouts only move the phase to UNKNOWN.
-                txn.PaymentUncertain = odemeTuru == "KREDI_KARTI";
+                // A card sale, or a split sale with a card part, is marked as having an uncertain
+                // payment. Cash and open-account timeouts only move the phase to UNKNOWN.
+                txn.PaymentUncertain = odemeTuru == "KREDI_KARTI" || (odemeTuru == "PARCALI" && receipt.KartToplam > 0m);
                 txn.Phase = "UNKNOWN";
                 HuginPcLinkTransactionStore.Save(txn);
                 return FailUnreachable(completeHttp, txn);
@@ -514,6 +515,7 @@ namespace IxveRo.Services.Payment.Hugin
                 }
             }
 
+            if (odemeTuru == "PARCALI" && receipt.KartToplam > 0m) txn.PaymentUncertain = true;
             txn.Phase = "UNKNOWN";
             HuginPcLinkTransactionStore.Save(txn);
 
@@ -902,7 +904,7 @@ namespace IxveRo.Services.Payment.Hugin
                                         || string.Equals(txn.DocumentId, documentId, StringComparison.OrdinalIgnoreCase);
 
                 // DÜZELTME 3, 15, 20, 21: Hugin onayı ve kart çekildikten sonra mali fişi ASLA iptal etme
-                if (txnMatchesOpenDoc)
+                if (txnMatchesOpenDoc || status.ActiveDocumentHasEft)
                 {
                     if (txn.HasSettledCardPayment || txn.HasCapturedCardPayment || status.ActiveDocumentHasEft)
                     {
