@@ -320,6 +320,7 @@ public class PavoRestService : IPavoRestService
                     if (!string.IsNullOrWhiteSpace(followUp.ReceiptNo) || !string.IsNullOrWhiteSpace(followUp.InvoiceNo))
                     {
                         result.ReceiptNo = FirstNonEmpty(followUp.ReceiptNo, followUp.InvoiceNo);
+                        result.Success = followUp.Success;
                         result.InvoiceNo = followUp.InvoiceNo;
                         if (!string.IsNullOrWhiteSpace(followUp.SaleNumber))
                             result.SaleNumber = followUp.SaleNumber;
@@ -444,9 +445,12 @@ public class PavoRestService : IPavoRestService
         try
         {
             var savedTxn = PavoRestTransactionStore.Load();
-            // Explicit arguments win, then the saved record. SaleNumber is sent in preference to
-            // OrderNo. If neither is known, the request carries no target.
-            var targetSaleNumber = saleNumber ?? savedTxn?.SaleNumber ?? string.Empty;
+            // Explicit arguments win, then the saved record, whose sale number is used only when no
+            // order number or its own is given. SaleNumber is sent in preference to OrderNo. If
+            // neither is known, the request carries no target.
+            var savedMatches = savedTxn != null && (string.IsNullOrWhiteSpace(orderNo) ||
+                string.Equals(ClampOrderNo(orderNo), ClampOrderNo(savedTxn.OrderNo), StringComparison.OrdinalIgnoreCase));
+            var targetSaleNumber = saleNumber ?? (savedMatches ? savedTxn?.SaleNumber : null) ?? string.Empty;
             var targetOrderNo = orderNo ?? savedTxn?.OrderNo ?? string.Empty;
 
             var sale = new Dictionary<string, object?>
@@ -541,10 +545,12 @@ public class PavoRestService : IPavoRestService
             if (result.Success && !result.HasError)
             {
                 result.Phase = "Cancelled";
-                // Marks whatever record is saved as cancelled. That record is not matched against
-                // the invoice number.
+                // Marks the saved record as cancelled only when its invoice or receipt number
+                // matches the cancelled invoice number.
                 var savedTxn = PavoRestTransactionStore.Load();
-                if (savedTxn != null)
+                if (savedTxn != null &&
+                    (string.Equals(FirstNonEmpty(savedTxn.InvoiceNo), invoiceNo.Trim(), StringComparison.OrdinalIgnoreCase) ||
+                     string.Equals(FirstNonEmpty(savedTxn.ReceiptNo), invoiceNo.Trim(), StringComparison.OrdinalIgnoreCase)))
                 {
                     savedTxn.Phase = "Cancelled";
                     PavoRestTransactionStore.Save(savedTxn);
