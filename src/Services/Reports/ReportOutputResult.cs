@@ -65,15 +65,15 @@ namespace IxveRo.Services.Reports
                     continue;
                 }
 
-                if (line.Contains('\t'))
+                if (raw.Contains('\t'))
                 {
-                    var cells = line.Split('\t', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    var cells = raw.Split('\t', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     lines.Add(
                         cells.Length switch
                         {
-                            1 => cells[0],
-                            2 => Pad2(cells[0], cells[1]),
-                            _ => Pad3(cells[0], cells[1], cells[2])
+                            1 => CollapseSpaces(cells[0]),
+                            2 => Pad2(CollapseSpaces(cells[0]), CollapseSpaces(cells[1])),
+                            _ => Pad3(CollapseSpaces(cells[0]), CollapseSpaces(cells[1]), CollapseSpaces(cells[2]))
                         });
                     continue;
                 }
@@ -186,7 +186,7 @@ namespace IxveRo.Services.Reports
         /// at the first closing div, so nested divs are not handled.
         /// </summary>
         private static readonly Regex FlexRow = new(
-            "<div[^>]*justify-space-between[^>]*>\\s*(?:<span[^>]*>\\s*)?(.*?)\\s*(?:</span>)?\\s*(?:<span[^>]*>\\s*)?(.*?)\\s*(?:</span>)?\\s*(?:<span[^>]*>\\s*)?(.*?)\\s*(?:</span>)?\\s*</div>",
+            "<div[^>]*justify-space-between[^>]*>\\s*(?:<span[^>]*>(.*?)</span>\\s*)?(?:<span[^>]*>(.*?)</span>\\s*)?(?:<span[^>]*>(.*?)</span>\\s*)?</div>",
             RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 
         private static readonly Regex Tag = new(@"<[^>]+>", RegexOptions.Compiled);
