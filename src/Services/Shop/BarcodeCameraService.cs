@@ -222,14 +222,15 @@ public sealed class BarcodeCameraService : IBarcodeCamera
         lock (_gate)
         {
             _lastSeenUtc = DateTime.UtcNow;
+            code = code.Trim();
             if (_exclusiveCapture is not null)
             {
-                // The raw code is compared with the trimmed latched value, so a code with
-                // surrounding spaces is never seen as a repeat.
+                // The code is trimmed before it is compared with the latched value, so a code
+                // with surrounding spaces is still seen as a repeat.
                 if (string.Equals(code, _latched, StringComparison.Ordinal))
                     return;
-                _latched = code.Trim();
-                _exclusiveCapture.TrySetResult(code.Trim());
+                _latched = code;
+                _exclusiveCapture.TrySetResult(code);
                 return;
             }
 
@@ -238,12 +239,12 @@ public sealed class BarcodeCameraService : IBarcodeCamera
             if (string.Equals(code, _latched, StringComparison.Ordinal))
                 return;
 
-            _latched = code.Trim();
+            _latched = code;
         }
 
         // Raised outside the lock so handlers can call back into this service without holding
         // _gate.
-        BarcodeRead?.Invoke(code.Trim());
+        BarcodeRead?.Invoke(code);
     }
 
     private void Hook(MainPage page)
