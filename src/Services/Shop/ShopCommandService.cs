@@ -115,7 +115,10 @@ public sealed class ShopCommandService
             // A product that is not in the cart yet gets a new line through the normal count path,
             // with "set" so no duplicate question is asked.
             if (line is null)
-                return await CountItemCoreAsync(target.Item1!.Name, null, quantity, null, "set");
+            {
+                _cart.CurrentProductId = target.Item1!.Id;
+                return await CountItemCoreAsync(null, null, quantity, null, "set");
+            }
             // The unit argument is null here, so the outcome depends on how
             // ShopVoiceLogic.UnitsMatch treats a missing unit.
             if (!ShopVoiceLogic.UnitsMatch(line.Unit, null))
@@ -336,9 +339,10 @@ public sealed class ShopCommandService
             var product = await db.Products.AsNoTracking().FirstAsync(item => item.Id == productId);
             return SelectOnly(product);
         }
-        // The choice's name and barcode are passed on again. When the barcode is set, it decides
-        // which product is used.
-        return await CountItemCoreAsync(choice.Name, choice.Barcode, quantity, unit, mode);
+        // The chosen product is made current and resolved by its id, so the name is not searched
+        // again.
+        _cart.CurrentProductId = choice.Id;
+        return await CountItemCoreAsync(null, null, quantity, unit, mode);
     }
 
     private async Task<ShopReply> FindCoreAsync(string? name, string? barcode)
