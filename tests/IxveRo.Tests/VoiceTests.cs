@@ -197,6 +197,7 @@ public class VoiceTests(VoiceHost app)
     [Theory]
     [InlineData("1 500", true, 1500)]
     [InlineData("2,5", true, 2.5)]
+    [InlineData("2.5", true, 2.5)]
     [InlineData("-1", false, 0)]
     [InlineData("iki", false, 0)]
     public void Spoken_quantities_are_read_in_Turkish_and_never_negative(string text, bool ok, decimal expected)

@@ -23,7 +23,11 @@ public static class ShopVoiceLogic
         var normalized = text.Trim().Replace(" ", "");
         // The invariant culture is tried only when the Turkish parse fails or gives a negative
         // value; negatives are rejected either way.
-        if (decimal.TryParse(normalized, NumberStyles.Number, Tr, out quantity) && quantity >= 0)
+        // Without a decimal comma, a dot is read as the decimal point rather than as grouping.
+        var trStyles = normalized.Contains(',')
+            ? NumberStyles.Number
+            : NumberStyles.Number & ~NumberStyles.AllowThousands;
+        if (decimal.TryParse(normalized, trStyles, Tr, out quantity) && quantity >= 0)
             return true;
 
         return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out quantity)
