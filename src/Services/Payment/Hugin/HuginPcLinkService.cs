@@ -903,7 +903,7 @@ namespace IxveRo.Services.Payment.Hugin
                 var txnMatchesOpenDoc = string.IsNullOrWhiteSpace(txn.DocumentId) 
                                         || string.Equals(txn.DocumentId, documentId, StringComparison.OrdinalIgnoreCase);
 
-                // DÜZELTME 3, 15, 20, 21: Hugin onayı ve kart çekildikten sonra mali fişi ASLA iptal etme
+                // Hugin onayı ve kart çekildikten sonra mali fişi ASLA iptal etme
                 if (txnMatchesOpenDoc || status.ActiveDocumentHasEft)
                 {
                     if (txn.HasSettledCardPayment || txn.HasCapturedCardPayment || status.ActiveDocumentHasEft)
@@ -915,7 +915,7 @@ namespace IxveRo.Services.Payment.Hugin
                     }
                 }
 
-                // DÜZELTME 17, 18, 21: Sonucu belirsizse veya pinpad/hugin durumu bilinmiyorsa otomatik iptal yapma
+                // Sonucu belirsizse veya pinpad/hugin durumu bilinmiyorsa otomatik iptal yapma
                 if (txnMatchesOpenDoc && txn.PaymentUncertain)
                 {
                     result.Success = false;
