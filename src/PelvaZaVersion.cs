@@ -56,8 +56,8 @@ public static class PelvaZaVersion
     if (string.IsNullOrWhiteSpace(t)) return "—";
     // A purely numeric value is parsed so leading zeros drop, e.g. "v007" gives "V7"; zero or
     // negative numbers fall through and keep their text, e.g. "0" gives "V0".
-    if (int.TryParse(t, out var radix) && radix > 0)
-      return $"V{radix}";
+    if (int.TryParse(t, out var number) && number > 0)
+      return $"V{number}";
     return $"V{t}";
   }
 }

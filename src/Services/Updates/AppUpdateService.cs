@@ -324,9 +324,9 @@ namespace IxveRo.Services.Updates
                 return UpdateCheckFailure.Timeout;
             }
 
-            if (ex is HttpRequestException hex)
+            if (ex is HttpRequestException httpEx)
             {
-                var message = (hex.Message + " " + (hex.InnerException?.Message ?? string.Empty)).ToLowerInvariant();
+                var message = (httpEx.Message + " " + (httpEx.InnerException?.Message ?? string.Empty)).ToLowerInvariant();
                 if (message.Contains("network") || message.Contains("name or service")
                     || message.Contains("no address") || message.Contains("unreachable")
                     || message.Contains("connection") || message.Contains("internet"))
@@ -351,14 +351,14 @@ namespace IxveRo.Services.Updates
         /// </summary>
         private string ResolveUpdateBaseUrl()
         {
-            var base32Url = _licenseService.GetCloudUrl();
-            if (IsLocalDevelopmentHost(base32Url))
+            var cloudUrl = _licenseService.GetCloudUrl();
+            if (IsLocalDevelopmentHost(cloudUrl))
             {
                 LogUpdate("yerel gelistirme adresi yok sayildi, canli guncelleme servisi kullanilacak");
                 return ProductionUpdateBaseUrl;
             }
 
-            return base32Url.Trim().TrimEnd('/');
+            return cloudUrl.Trim().TrimEnd('/');
         }
 
         private static bool IsLocalDevelopmentHost(string url)

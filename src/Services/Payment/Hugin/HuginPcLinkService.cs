@@ -1028,11 +1028,11 @@ namespace IxveRo.Services.Payment.Hugin
                 // A blank line name is sent as "Ürün" so the device never receives an empty item
                 // name.
                 var nameEsc = JsonEscape(string.IsNullOrWhiteSpace(line.Name) ? "Ürün" : line.Name.Trim());
-                var vatAmountStr = line.LineTotal.ToString("F2", CultureInfo.InvariantCulture);
+                var amountStr = line.LineTotal.ToString("F2", CultureInfo.InvariantCulture);
                 var vatRateStr = (line.VatRate > 0 ? line.VatRate : 20).ToString(CultureInfo.InvariantCulture);
 
                 sb.Append("{\"name\":\"").Append(nameEsc).Append("\",");
-                sb.Append("\"amount\":\"").Append(vatAmountStr).Append("\",");
+                sb.Append("\"amount\":\"").Append(amountStr).Append("\",");
                 sb.Append("\"vatRate\":").Append(vatRateStr).Append('}');
             }
 
@@ -1296,12 +1296,12 @@ namespace IxveRo.Services.Payment.Hugin
                 return result;
             }
 
-            var ypDocId = NormalizeDocumentId(deviceStatus.ActiveDocumentId) ?? docId;
-            if (!string.Equals(ypDocId, docId, StringComparison.OrdinalIgnoreCase))
+            var activeDocId = NormalizeDocumentId(deviceStatus.ActiveDocumentId) ?? docId;
+            if (!string.Equals(activeDocId, docId, StringComparison.OrdinalIgnoreCase))
             {
                 result.Success = false;
                 result.StillOpen = true;
-                result.DocumentId = ypDocId;
+                result.DocumentId = activeDocId;
                 result.ErrorCode = "WRONG_DOC";
                 result.ErrorMessage = "Cihazdaki açık belge bu tahsilata ait değil. Yeni çekim gönderilmedi.";
                 return result;

@@ -1666,17 +1666,17 @@ public class PavoRestService : IPavoRestService
 
         if (node.ValueKind == JsonValueKind.Array)
         {
-            var mediatorish = 0;
+            var mediatorCount = 0;
             foreach (var el in node.EnumerateArray())
             {
                 if (el.ValueKind != JsonValueKind.Object) continue;
                 if (!string.IsNullOrWhiteSpace(Pick(el, "Id", "ID", "MediatorId", "PaymentMediatorId", "Mediator", "Code")))
-                    mediatorish++;
+                    mediatorCount++;
             }
 
             // An array counts as a mediator list if at least one object in it has an id. Ids are
             // deduplicated case-insensitively, and nested arrays are still searched.
-            if (mediatorish > 0)
+            if (mediatorCount > 0)
             {
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var el in node.EnumerateArray())
