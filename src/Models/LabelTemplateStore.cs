@@ -534,21 +534,19 @@ namespace IxveRo.Models
 
             // The footer starts at footerX with the code label (11.2 wide), then the code value
             // (8.4), then the separator at +19.6 (1.6 wide). The date label begins at +20.4.
-            double codeLabelW = 20.4;
-            // importDate and exportDate are the x starts of the date label and the date value, not
-            // dates.
-            double importDate = footerX + codeLabelW;
+            double dateLabelOffset = 20.4;
+            double dateLabelX = footerX + dateLabelOffset;
             double dateW = 18.2;
             // The date label is 18.2 wide, but its end is capped at 66 so the date value keeps at
             // least 12.4 before 78.4. For footerX 2.4: label 22.8–41, value 41–78.4 (37.4 wide).
             // For footerX 23.6: label 44–62.2, value 62.2–78.4 (16.2 wide).
-            double exportDate = Math.Min(importDate + dateW, 66.0);
+            double dateValueX = Math.Min(dateLabelX + dateW, 66.0);
 
             template.Elements.Add(Text("", "Ürün Kodu:", footerX, 32.2, 11.2, 4.2, "Arial", 4.0, false, "#1a1a1a", "left"));
             template.Elements.Add(Text("ProductCode", "", footerX + 11.2, 32.2, 8.4, 4.2, "Arial", 4.0, true, "#1a1a1a", "left"));
             template.Elements.Add(Text("", "|", footerX + 19.6, 32.2, 1.6, 4.2, "Arial", 4.0, false, "#b0b0b0", "center"));
-            template.Elements.Add(Text("", "Fiyat Değişiklik Tarihi:", importDate, 32.2, exportDate - importDate, 4.2, "Arial", 3.8, false, "#1a1a1a", "left"));
-            template.Elements.Add(Text("PriceChangeDate", "", exportDate, 32.2, rightEdge - exportDate, 4.2, "Arial", 4.0, true, "#1a1a1a", "left"));
+            template.Elements.Add(Text("", "Fiyat Değişiklik Tarihi:", dateLabelX, 32.2, dateValueX - dateLabelX, 4.2, "Arial", 3.8, false, "#1a1a1a", "left"));
+            template.Elements.Add(Text("PriceChangeDate", "", dateValueX, 32.2, rightEdge - dateValueX, 4.2, "Arial", 4.0, true, "#1a1a1a", "left"));
         }
 
         private static string IyiFiyatGraphicsDataUri()
