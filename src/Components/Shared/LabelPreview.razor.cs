@@ -205,7 +205,7 @@ namespace IxveRo.Components.Shared
         }
 
         private string SafeCardStyle =>
-            $"position: absolute; left: {ShelfLabelSheet.Mm(2)}; top: {ShelfLabelSheet.Mm(3)}; width: {ShelfLabelSheet.Mm(ShelfLabelSheet.InnerCardWidthMm)}; height: {ShelfLabelSheet.Mm(ShelfLabelSheet.InnerCardHeightMm)}; z-index: 0; pointer-events: none; background: {DesignBackgroundCss}; -webkit-print-color-adjust: exact; print-color-adjust: exact;";
+            $"position: absolute; left: {ShelfLabelSheet.Mm(ShelfLabelSheet.ContentInsetLeftMm)}; top: {ShelfLabelSheet.Mm(ShelfLabelSheet.ContentInsetTopMm)}; width: {ShelfLabelSheet.Mm(ShelfLabelSheet.InnerCardWidthMm)}; height: {ShelfLabelSheet.Mm(ShelfLabelSheet.InnerCardHeightMm)}; z-index: 0; pointer-events: none; background: {DesignBackgroundCss}; -webkit-print-color-adjust: exact; print-color-adjust: exact;";
 
         /// <summary>
         /// The sheet is transparent in inset mode, so the safe card's background shows through
@@ -332,10 +332,10 @@ namespace IxveRo.Components.Shared
         {
             // This counts digits before the first comma only, so "1.234,50" counts 4 and any
             // thousands dot is ignored.
-            var rubles = price.Split(',')[0].Count(char.IsDigit);
-            if (rubles >= 4)
+            var liraDigits = price.Split(',')[0].Count(char.IsDigit);
+            if (liraDigits >= 4)
                 return 0.58;
-            if (rubles >= 3)
+            if (liraDigits >= 3)
                 return 0.74;
             return 1;
         }
@@ -366,13 +366,13 @@ namespace IxveRo.Components.Shared
             if (string.IsNullOrEmpty(price) || el.Width <= 1 || scaledMain <= 0)
                 return scaledMain;
 
-            var rubleDigits = price.Split(',')[0].Count(char.IsDigit);
+            var liraDigits = price.Split(',')[0].Count(char.IsDigit);
             // At least one digit is counted so that prices with no digits still get a nonzero
             // width.
-            rubleDigits = Math.Max(1, rubleDigits);
+            liraDigits = Math.Max(1, liraDigits);
             // With no base font size, the fraction is assumed to be 0.55 of the main size.
             var kurusScale = el.FontSize <= 0 ? 0.55 : el.FractionFontSize / el.FontSize;
-            var mainMm = rubleDigits * (scaledMain * 25.4 / 72) * 0.72;
+            var mainMm = liraDigits * (scaledMain * 25.4 / 72) * 0.72;
             // The fraction is costed as a fixed five characters at half width, whatever the actual
             // suffix is.
             var kurusMm = 5 * (scaledMain * kurusScale * 25.4 / 72) * 0.5;
