@@ -20,29 +20,29 @@ public class A4LayoutProfile
     public string Name { get; set; } = "Matbaa A4 Yatay — 80x38 — 15'li";
 
     /// <summary>A4 yatay standart: 3 sütun × 5 satır = 15 etiket/sayfa.</summary>
-    public int Columns => 3;
+    public int Columns => ShelfLabelSheet.Columns;
     /// <summary>
     /// Check: 25.5 + 3·80 + 2·3 = 271.5mm, which fits in a page width of 297.
     /// </summary>
-    public int Rows => 5;
+    public int Rows => ShelfLabelSheet.Rows;
 
     /// <summary>Sol kenar boşluğu (mm).</summary>
-    public double MarginLeft => 25.5;
+    public double MarginLeft => ShelfLabelSheet.MarginLeftMm;
 
     /// <summary>Üst kenar boşluğu (mm).</summary>
-    public double MarginTop => 8;
+    public double MarginTop => ShelfLabelSheet.MarginTopMm;
 
     /// <summary>Sütun aralığı (mm) — yatay gap, iki etiket arası.</summary>
-    public double HorizontalGap => 3;
+    public double HorizontalGap => ShelfLabelSheet.HorizontalGapMm;
 
     /// <summary>Satır aralığı (mm) — dikey gap, iki etiket arası.</summary>
-    public double VerticalGap => 1;
+    public double VerticalGap => ShelfLabelSheet.VerticalGapMm;
 
     /// <summary>Sayfa üzerindeki etiket ebatı. ShelfLabelSheet sabitleriyle
     /// uyumludur (80x38mm).</summary>
-    public double LabelWidth => 80;
+    public double LabelWidth => ShelfLabelSheet.LabelWidthMm;
     /// <summary>
     /// Check: 8 + 5·38 + 4·1 = 202mm, which fits in a page height of 210.
     /// </summary>
-    public double LabelHeight => 38;
+    public double LabelHeight => ShelfLabelSheet.LabelHeightMm;
 }
