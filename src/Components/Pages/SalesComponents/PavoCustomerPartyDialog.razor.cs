@@ -11,7 +11,7 @@ namespace IxveRo.Components.Pages.SalesComponents
     {
         [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = default!;
 
-        private int _type = 1;
+        private int _type = PavoCustomerParty.TypeIndividual;
         private string _taxNumber = "";
         private string _firstName = "";
         private string _familyName = "";
@@ -58,9 +58,9 @@ namespace IxveRo.Components.Pages.SalesComponents
             builder.AddComponentParameter(15, "Class", "mb-3");
             builder.AddComponentParameter(16, "ChildContent", (RenderFragment)(r =>
             {
-                AddRadio(r, 0, 1, "Şahıs (TCKN)");
-                AddRadio(r, 10, 2, "Tüzel Kişi (VKN)");
-                AddRadio(r, 20, 3, "Kamu Kurumu (VKN)");
+                AddRadio(r, 0, PavoCustomerParty.TypeIndividual, "Şahıs (TCKN)");
+                AddRadio(r, 10, PavoCustomerParty.TypeCorporate, "Tüzel Kişi (VKN)");
+                AddRadio(r, 20, PavoCustomerParty.TypePublic, "Kamu Kurumu (VKN)");
             }));
             builder.CloseComponent();
 
@@ -89,25 +89,25 @@ namespace IxveRo.Components.Pages.SalesComponents
             // Customer type 1 is a private person whose number is an 11-character TCKN; types 2
             // and 3 use a 10-character VKN. The same field and backing value serve both, so
             // switching type keeps whatever was typed.
-            AddItem(builder, 0, true, f => AddTextField(f, _type == 1 ? "TCKN" : "VKN", _type == 1 ? 11 : 10, _taxNumber, v => _taxNumber = v));
+            AddItem(builder, 0, true, f => AddTextField(f, _type == PavoCustomerParty.TypeIndividual ? "TCKN" : "VKN", _type == PavoCustomerParty.TypeIndividual ? 11 : 10, _taxNumber, v => _taxNumber = v));
 
             // Name fields appear only for type 1 and company fields only for types 2 and 3, but
             // all values stay in their fields when hidden and are still copied into the result by
             // Start.
-            if (_type == 1)
+            if (_type == PavoCustomerParty.TypeIndividual)
             {
                 AddItem(builder, 10, true, f => AddTextField(f, "Ad", null, _firstName, v => _firstName = v));
                 AddItem(builder, 20, true, f => AddTextField(f, "Soyad", null, _familyName, v => _familyName = v));
             }
             else
             {
-                AddItem(builder, 30, true, f => AddTextField(f, _type == 3 ? "Kurum Ünvanı" : "Firma Ünvanı", null, _companyName, v => _companyName = v));
+                AddItem(builder, 30, true, f => AddTextField(f, _type == PavoCustomerParty.TypePublic ? "Kurum Ünvanı" : "Firma Ünvanı", null, _companyName, v => _companyName = v));
                 AddItem(builder, 40, true, f => AddTextField(f, "Vergi Dairesi Kodu", null, _taxOffice, v => _taxOffice = v));
             }
 
             // Type 3 is the public institution, which alone shows the spending unit VKN and the
             // IBAN. The IBAN item passes half as false, so it takes the full row width.
-            if (_type == 3)
+            if (_type == PavoCustomerParty.TypePublic)
             {
                 AddItem(builder, 50, true, f => AddTextField(f, "Harcama Birimi VKN", 10, _spendVkn, v => _spendVkn = v));
                 AddItem(builder, 60, false, f => AddTextField(f, "IBAN", 32, _iban, v => _iban = v));

@@ -91,7 +91,7 @@ public sealed class PavoReceiptRequest
 /// </summary>
 public sealed class PavoCustomerParty
 {
-    public int CustomerType { get; set; } = 1;
+    public int CustomerType { get; set; } = TypeIndividual;
     public string FirstName { get; set; } = string.Empty;
     public string MiddleName { get; set; } = string.Empty;
     public string FamilyName { get; set; } = string.Empty;
