@@ -345,9 +345,9 @@ public class CashRegisterService : ICashRegisterService
             {
                 Brand = CashRegisterBrand.Pavo,
                 DeviceName = "PAVO POS Terminali",
-                ConnectionType = "HTTPS / 4567",
+                ConnectionType = Pavo.PavoConfigExtras.SchemeHttps,
                 IpAddress = "192.168.1.105",
-                Port = 4567,
+                Port = Pavo.PavoConfigExtras.HttpsPort,
                 SoftwareId = "dev",
                 TimeoutSeconds = 30
             },

@@ -1764,7 +1764,7 @@ namespace IxveRo.Services.Payment.Hugin
         {
             if (http == null || http.TimedOut || http.ConnectionFailed || http.IsHttp206 || http.IsHuginSuccess) return false;
             if (IsResumeEligible(http)) return false;
-            if (http.HttpStatus == 417) return true;
+            if (http.HttpStatus == (int)HttpStatusCode.ExpectationFailed) return true;
             // The text is built from body, error and Hugin status, so a keyword in any of the
             // three decides. Null parts just become empty strings around the spaces.
             var text = (http.Body + " " + http.Error + " " + http.HuginStatus).ToLowerInvariant();
