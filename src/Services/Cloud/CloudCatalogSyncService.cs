@@ -17,7 +17,7 @@ public sealed class CloudCatalogSyncService
     /// <summary>
     /// Also used as the page size for collection changes.
     /// </summary>
-    private const int ProductPageSize = 200;
+    private const int ProductPageSize = CloudCatalogSyncLimits.ProductPageSize;
 
     private readonly OmniMarketApiClient _api;
     private readonly CloudSyncProgressHub _progress;
