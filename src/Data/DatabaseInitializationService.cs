@@ -505,8 +505,7 @@ namespace IxveRo.Data
                     cmd.Parameters.Add(p);
                     // ExecuteScalar returns null when no row matches, which means the column is
                     // absent.
-                    var exists = cmd.ExecuteScalar() != null;
-                    if (exists) return;
+                    if (cmd.ExecuteScalar() != null) return;
                 }
 
                 using var alterCmd = conn.CreateCommand();

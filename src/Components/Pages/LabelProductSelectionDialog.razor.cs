@@ -237,10 +237,9 @@ namespace IxveRo.Components.Pages
                 await LoadDataWithLoadingAsync(async () =>
                 {
                     // Grupları yükle
-                    var groupsResult = await DbContext.ProductGroups.OrderBy(x => x.SortOrder).ToListAsync();
                     // Groups are fetched in SortOrder order, and the select lists them in that
                     // order.
-                    ProductGroups = groupsResult;
+                    ProductGroups = await DbContext.ProductGroups.OrderBy(x => x.SortOrder).ToListAsync();
                     await LoadProductsCore();
                 });
             }
@@ -340,10 +339,9 @@ namespace IxveRo.Components.Pages
             }
 
             // Performans için limit koyalım (örn 500)
-            var products = await query.Take(500).ToListAsync();
             // The result replaces the list rather than merging with it. SelectedProducts is kept,
             // so a selection can hold products that the current filter hides.
-            AllProducts = products;
+            AllProducts = await query.Take(500).ToListAsync();
         }
 
         private async Task OnSearch(KeyboardEventArgs e)

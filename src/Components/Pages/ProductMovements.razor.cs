@@ -865,7 +865,7 @@ public class ProductMovements : ComponentBase
 
         // The unit is encoded once and reused in every row. All free text inserted into the HTML
         // goes through the encoding helper.
-        var unit = Html($"{_product.Unit}");
+        var unit = Html(_product.Unit);
 
         // Header
         sb.AppendLine("<div class='head'>");

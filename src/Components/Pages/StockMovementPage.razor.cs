@@ -765,14 +765,12 @@ public class StockMovementPage : ComponentBase, IDisposable
 
         var term = value.Trim().ToLower();
 
-        var products = await DbContext.Products
+        return await DbContext.Products
             .AsNoTracking()
             .Where(p => p.IsActive && (p.Name.ToLower().Contains(term) || (p.Barcode != null && p.Barcode.ToLower().Contains(term)) || (p.ProductCode != null && p.ProductCode.ToLower().Contains(term))))
             .OrderBy(p => p.Name)
             .Take(12)
             .ToListAsync(token);
-
-        return products;
     }
 
     /// <summary>
@@ -898,22 +896,19 @@ public class StockMovementPage : ComponentBase, IDisposable
     {
         try
         {
-            var totalCount = await DbContext.StockMovements.AsNoTracking().CountAsync();
-            _totalCount = totalCount;
+            _totalCount = await DbContext.StockMovements.AsNoTracking().CountAsync();
 
             var maxPage = Math.Max(1, (int)Math.Ceiling((double)_totalCount / _pageSize));
             if (_currentPage > maxPage) _currentPage = maxPage;
             if (_currentPage < 1) _currentPage = 1;
 
-            var recent = await DbContext.StockMovements
+            _recent = await DbContext.StockMovements
                 .AsNoTracking()
                 .Include(m => m.Product)
                 .OrderByDescending(m => m.Id)
                 .Skip((_currentPage - 1) * _pageSize)
                 .Take(_pageSize)
                 .ToListAsync();
-
-            _recent = recent;
         }
         catch (Exception)
         {

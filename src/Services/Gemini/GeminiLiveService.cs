@@ -1016,8 +1016,7 @@ public class GeminiLiveService : IAsyncDisposable
         {
             IsMicTesting = true;
             EnsureDotNetRef();
-            var result = await _jsRuntime!.InvokeAsync<bool>("geminiLive.testMicrophone", _dotNetRef);
-            return result;
+            return await _jsRuntime!.InvokeAsync<bool>("geminiLive.testMicrophone", _dotNetRef);
         }
         catch (Exception ex)
         {

@@ -80,7 +80,6 @@ namespace IxveRo.Components.Pages.InventoryComponents
                 else
                 {
                     editModel.CreatedAt = DateTime.UtcNow;
-                    editModel.ShowProductImages = editModel.ShowProductImages;
                     DbContext.ProductGroups.Add(editModel);
                 }
                 await DbContext.SaveChangesAsync();
