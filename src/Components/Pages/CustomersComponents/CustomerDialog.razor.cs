@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging;
 using MudBlazor;
 using IxveRo.Data;
 using IxveRo.Models;
@@ -12,9 +11,6 @@ namespace IxveRo.Components.Pages.CustomersComponents
     {
         [Inject]
         private PelvaZaDbContext DbContext { get; set; } = null!;
-
-        [Inject]
-        private ILogger<CustomerDialog> Logger { get; set; } = null!;
 
         [Inject]
         private ISnackbar Snackbar { get; set; } = null!;
@@ -182,7 +178,6 @@ namespace IxveRo.Components.Pages.CustomersComponents
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogError(ex, "Saving customer {CustomerId} failed", editModel.Id);
                     Snackbar.Add($"Müşteri kaydedilemedi: {ex.Message}", Severity.Error);
                 }
             }
