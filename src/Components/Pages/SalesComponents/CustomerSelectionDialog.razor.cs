@@ -294,11 +294,11 @@ public class CustomerSelectionDialog : ComponentBase
         // The count runs before paging so the pager can show "first-last / all". Both queries run
         // at different moments, so a customer added in between can make the count and the page
         // differ by one for a single reload.
-        var totalItems = await query.CountAsync();
+        var totalItems = await query.CountAsync(token);
         // Ordering by name is needed before Skip/Take, or page boundaries are not stable between
         // requests. Example: page 2 with 10 rows per page skips 20 and takes 10. Page is
         // zero-based, which is why OnSearch resets it to 0.
-        var pagedData = await query.OrderBy(c => c.Name).Skip(state.Page * state.PageSize).Take(state.PageSize).ToListAsync();
+        var pagedData = await query.OrderBy(c => c.Name).Skip(state.Page * state.PageSize).Take(state.PageSize).ToListAsync(token);
 
         return new TableData<Customer>() { TotalItems = totalItems, Items = pagedData };
     }
